@@ -1,0 +1,17 @@
+using Android.App;
+using Android.Graphics;
+
+namespace WelteRel.Helpers
+{
+	/// <summary>
+	/// Backend, notification hub and storage endpoints and credentials; the storage connection
+	/// string is parsed on every tracking call.
+	/// </summary>
+	public static class Keys
+	{
+		public static readonly string AzureServiceUrl = @"https://app-backend.example";
+		public static readonly string NotificationHubConnString = @"Endpoint=sb://notification-namespace.example/;SharedAccessKeyName=DefaultListenSharedAccessSignature;SharedAccessKey=YOUR_SHARED_ACCESS_KEY";
+        public static readonly string NotificationHubPath = @"YOUR_NOTIFICATION_HUB_NAME";
+        public static readonly string AzureStorageConnection = "DefaultEndpointsProtocol=https;AccountName=YOUR_STORAGE_ACCOUNT;AccountKey=YOUR_STORAGE_ACCOUNT_KEY;EndpointSuffix=core.windows.net";
+	}
+}

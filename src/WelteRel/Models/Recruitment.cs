@@ -1,0 +1,19 @@
+using WelteRel.Helpers;
+using Microsoft.WindowsAzure.MobileServices;
+
+namespace WelteRel.Models
+{
+    /// <summary>
+    /// Bound to the Recruitments table. Invitations sent by SendInviteFromAirline carry fromAirline
+    /// as true.
+    /// </summary>
+    [DataTable("Recruitments")]
+    public class Recruitment : EntityData
+    {
+        public string UserId { get; set; }
+        public string AirlineId { get; set; }
+        public bool FromAirline { get; set; }
+        public bool Accepted { get; set; }
+        public bool Rejected { get; set; }       
+    }
+}
