@@ -13,6 +13,7 @@ using Xamarin.InAppBilling.Utilities;
 using Android.Content.Res;
 using Android.Content;
 using Android.Support.V7.App;
+using WelteRel.Helpers;
 
 
 namespace WelteRel

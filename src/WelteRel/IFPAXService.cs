@@ -13,6 +13,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Fds.IFAPI;
+using Fds.IFConnector;
 using Microsoft.WindowsAzure.MobileServices;
 using Newtonsoft.Json;
 using WelteRel.Common;
@@ -47,7 +48,7 @@ namespace WelteRel
         IFConnectorClient client2;
         IFConnectorClient client3;
         IFConnectorClient client4;
-        WelteRel.Helpers.BroadcastReceiver br;
+        BroadcastReceiver br;
 
         List<string> Report;
 
@@ -126,7 +127,7 @@ namespace WelteRel
             if (_killThread)
                 return;
 
-            br = new WelteRel.Helpers.BroadcastReceiver();
+            br = new BroadcastReceiver();
             Report = new List<string>();
 
             // Discovery and connection block while they loop, so they run on a pool thread instead

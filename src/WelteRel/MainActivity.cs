@@ -24,6 +24,7 @@ using Xamarin.InAppBilling.Utilities;
 using Microsoft.Azure.Mobile;
 using Microsoft.Azure.Mobile.Analytics;
 using Microsoft.Azure.Mobile.Crashes;
+using WelteRel.Helpers;
 
 namespace WelteRel
 {

@@ -15,6 +15,7 @@ using Android.Content.PM;
 using Android.Gms.Ads;
 using Android.Support.V4.App;
 using WelteRel.Models;
+using WelteRel.Helpers;
 
 namespace WelteRel
 {

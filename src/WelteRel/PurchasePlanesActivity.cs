@@ -12,11 +12,10 @@ using WelteRel.Helpers;
 using System.Collections.Generic;
 using WelteRel.Models;
 using Newtonsoft.Json;
-using MyXamarin.Models;
 using System.Linq;
 using Android.Gms.Ads;
 using System.Text.RegularExpressions;
-using MyXamarin.DroidTwo;
+using System.Threading.Tasks;
 
 namespace WelteRel
 {
@@ -858,6 +857,29 @@ namespace WelteRel
             }
 
             return bm;
+        }
+
+        /// <summary>
+        /// The average score of the airline's flights, counting a starting score of 50 as one
+        /// flight, e.g. "72%".
+        /// </summary>
+        private async Task<string> GetAirlineRating()
+        {
+            var azureService = await Helper.GetAzureService();
+            var flights = await azureService.flightsTable.Where(x => x.AirlineId == airline.Id).ToListAsync();
+
+            int val = 50;
+            int count = 1;
+            foreach(var flight in flights)
+            {
+                val = val + flight.Score;
+                count = count + 1;
+            }
+
+            val = val / count;
+            string rating = val.ToString() + "%";
+
+            return rating;
         }
 
         private async void BtPlane_Click(object sender, EventArgs e)

@@ -5,11 +5,11 @@ using Android.Widget;
 using Android.Graphics;
 using Android.Views;
 using Android.Content.Res;
-using PCLCrypto;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System;
 using System.Collections.Generic;
+using WelteRel.Helpers;
 
 namespace WelteRel
 {

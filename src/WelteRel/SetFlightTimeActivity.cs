@@ -14,6 +14,7 @@ using Android.Util;
 using Android.Support.V4.Content;
 using Android.Graphics;
 using Android.Gms.Ads;
+using WelteRel.Helpers;
 
 namespace WelteRel
 {

@@ -6,6 +6,7 @@ using System;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Views.Animations;
+using WelteRel.Helpers;
 
 namespace WelteRel
 {

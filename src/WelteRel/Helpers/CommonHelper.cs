@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Android.Content;
 using Android.Net;
+using Uri = System.Uri;
 
 namespace WelteRel.Helpers
 {

@@ -14,4 +14,14 @@ namespace WelteRel.Helpers
         public static readonly string NotificationHubPath = @"YOUR_NOTIFICATION_HUB_NAME";
         public static readonly string AzureStorageConnection = "DefaultEndpointsProtocol=https;AccountName=YOUR_STORAGE_ACCOUNT;AccountKey=YOUR_STORAGE_ACCOUNT_KEY;EndpointSuffix=core.windows.net";
 	}
+
+	/// <summary>
+	/// Store billing keys and the interstitial ad unit, one set per flavour.
+	/// </summary>
+	public static class AndroidKeys
+	{
+		public static readonly string FreeVersionInAppBillingKey = "YOUR_FREE_VERSION_BILLING_KEY";
+		public static readonly string PaidVersionInAppBillingKey = "YOUR_PAID_VERSION_BILLING_KEY";
+		public static readonly string FreeAdMobInterstitialUnitId = "YOUR_INTERSTITIAL_AD_UNIT_ID";
+	}
 }

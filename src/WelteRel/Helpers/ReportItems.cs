@@ -1,5 +1,18 @@
+using Android.Graphics;
+
 namespace WelteRel.Helpers
 {
+    /// <summary>
+    /// Both colours have alpha 255, so they are fully opaque.
+    /// </summary>
+    public class BrandColors
+    {
+        public BrandColors() { }
+
+        public static Color Gold { get { return Color.Argb(255, 233, 212, 168); } }
+        public static Color DarkGold { get { return Color.Argb(255, 131, 109, 79); } }
+    }
+
     /// <summary>
     /// Text of the score-report lines. The bracketed number is only part of the text, and nothing
     /// here applies it.

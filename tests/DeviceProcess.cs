@@ -1,0 +1,35 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the device as a child process, for jobs that end the process; returns its exit code
+    /// and what it printed.
+    /// </summary>
+    static class DeviceProcess
+    {
+        public static (int code, string output) Run(string dataDir, string input, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Device.dll"));
+            foreach (var a in args)
+                info.ArgumentList.Add(a);
+            info.Environment["DEVICE_DATA"] = dataDir;
+            using var process = Process.Start(info);
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+
+        public static string NewDataDir()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
