@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http;
@@ -26,7 +27,7 @@ namespace DraveTo
         
 
 
-        string AzureServiceUrl = "https://sync-backend.example";
+        string AzureServiceUrl = Keys.Backend("https://sync-backend.example");
         bool isInitialized;
 
         public MobileServiceClient MobileService { get; set; }
@@ -522,6 +523,37 @@ namespace DraveTo
             await SyncUserPlanesTable(true, true);
 
             return item;
+        }
+    
+        /// <summary>
+        /// The users and flights are pulled first; the airline, pilot and recruitment filters read
+        /// the local tables as they stand.
+        /// </summary>
+        public async Task<List<AspNetUser>> GetUsers()
+        {
+            await SyncUsersTable(false, true);
+            return await usersTable.ToListAsync();
+        }
+
+        public async Task<List<Flight>> GetFlights()
+        {
+            await SyncFlightsTable(false, true);
+            return await flightsTable.ToListAsync();
+        }
+
+        public async Task<List<Airline>> FilterAirlineById(string airlineId)
+        {
+            return await airlinesTable.Where(x => x.Id == airlineId).ToListAsync();
+        }
+
+        public async Task<List<AirlinePilot>> FilterAirlinePilotByAirlineId(string airlineId)
+        {
+            return await airlinePilotsTable.Where(x => x.AirlineId == airlineId).ToListAsync();
+        }
+
+        public async Task<List<Recruitment>> FilterRecruitmentsByAirlineId(string airlineId)
+        {
+            return await recruitmentTable.Where(x => x.AirlineId == airlineId).ToListAsync();
         }
     }
 }

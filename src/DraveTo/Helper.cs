@@ -25,6 +25,27 @@ namespace DraveTo
         public static readonly string NotificationHubConnString =
             @"Endpoint=sb://notify-hub.example/;SharedAccessKeyName=DefaultListenSharedAccessSignature;SharedAccessKey=YOUR_SHARED_ACCESS_KEY";
         public static readonly string NotificationHubPath = @"ifpaxnotificationhub";
+
+        /// <summary>
+        /// The setting BACKEND_URL (e.g. http://127.0.0.1:5080), when set, replaces the scheme and
+        /// host of a backend address; unset, the address stands as written.
+        /// </summary>
+        public static string Backend(string url)
+        {
+            var backend = System.Environment.GetEnvironmentVariable("BACKEND_URL");
+            if (string.IsNullOrEmpty(backend))
+                return url;
+            return backend.TrimEnd('/') + url.Substring(new System.Uri(url).GetLeftPart(System.UriPartial.Authority).Length);
+        }
+    }
+
+    /// <summary>
+    /// The account functions' base address (ending in "/") and their function key.
+    /// </summary>
+    public static class Constant
+    {
+        public static readonly string AZURE_SERVICE = Keys.Backend(@"https://functions-backend.example/");
+        public static readonly string AZURE_API_KEY = "YOUR_FUNCTION_KEY";
     }
 
     public class Helper
@@ -124,6 +145,23 @@ namespace DraveTo
                 client.SendAsync(request);
             }
             catch (Exception) { }
+        }
+
+        public static void LogError(string message, Exception ex)
+        {
+            Android.Util.Log.Error("DraveTo", message + ": " + ex);
+        }
+
+        /// <summary>
+        /// The SHA-256 of the UTF-8 text as lowercase hex, which is how passwords are sent.
+        /// </summary>
+        public static string ComputeSha256Hash(string rawData)
+        {
+            using (var sha256 = System.Security.Cryptography.SHA256.Create())
+            {
+                var bytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(rawData));
+                return string.Concat(bytes.Select(b => b.ToString("x2")));
+            }
         }
 
         public static void SaveString(string prefName, string value)

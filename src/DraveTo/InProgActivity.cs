@@ -23,6 +23,7 @@ using Android.Widget;
 using Fds.IFAPI;
 using Fds.IFConnector;
 using DraveTo.Models;
+using WelteRel;
 using System.Threading;
 using Java.Net;
 using Java.IO;
@@ -1141,7 +1142,7 @@ namespace DraveTo
             }
             catch (Exception et)
             {
-                Helper.SendEmail("support@mail.example", "error", "error in generate report at step: " + step, et.Message);
+                Helper.SendEmail("support@mail.example", "error", "error in generate report at step: " + step, et.Message, string.Empty);
             }
         }
 

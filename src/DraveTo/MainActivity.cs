@@ -71,7 +71,7 @@ namespace DraveTo
 
         public async void CheckVersion()
         {
-            string url = "https://api.flightcompanion.example/api/getversion?platform=android";
+            string url = Keys.Backend("https://api.flightcompanion.example/api/getversion?platform=android");
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.ContentType = "application/json";
 

@@ -127,6 +127,50 @@ namespace DraveTo
             }
         }
 
+        /// <summary>
+        /// Lists the pending applications to the user's airline: sent by a pilot, not yet
+        /// accepted or rejected, each with the pilot's hours and average score.
+        /// </summary>
+        private async void LoadPilotRequests()
+        {
+            TableItemsPilots.Clear();
+
+            spinner.Visibility = ViewStates.Visible;
+
+            AzureService azureService = await Helper.GetAzureService();
+            await azureService.SyncRecruitmentTable(false, true);
+            await azureService.SyncFlightsTable(false, true);
+
+            var userinvites = await azureService.recruitmentTable.Where(x => x.Accepted == false && x.Rejected == false && x.AirlineId == this.userAirlineId && x.FromAirline == false).ToListAsync();
+
+            foreach (Recruitment invite in userinvites)
+            {
+                List<Flight> flights = await azureService.flightsTable.Where(x => x.UserId.ToLower() == invite.UserId.ToLower()).ToListAsync();
+
+                int totalMin = 0;
+                int scoreSum = 0;
+                foreach (Flight f in flights)
+                {
+                    totalMin += f.Duration;
+                    scoreSum += f.Score;
+                }
+
+                TableItemsPilots.Add(new CustomTableCell
+                {
+                    Screen = "PILOT",
+                    Title = invite.UserId,
+                    AvgRating = flights.Count > 0 ? scoreSum / flights.Count : 0,
+                    AllowAccept = true,
+                    AllowReject = true,
+                    RecruitmentObject = invite,
+                    HoursLogged = String.Format("{0:F1}", totalMin / 60.0)
+                });
+            }
+
+            spinner.Visibility = ViewStates.Gone;
+            ((CustomListAdapter)table2.Adapter).UpdateList(TableItemsPilots);
+        }
+
         public async void LoadAirlineData()
         {
             spinner.Visibility = ViewStates.Visible;
@@ -351,7 +395,7 @@ namespace DraveTo
             {
                 spinner.Visibility = ViewStates.Visible;
 
-                string url = "https://invites.example/api/sendinvite";
+                string url = Keys.Backend("https://invites.example/api/sendinvite");
 
                 var http = (HttpWebRequest)WebRequest.Create(new Uri(url));
                 http.ContentType = "application/json";
@@ -400,7 +444,7 @@ namespace DraveTo
             {
                 spinner.Visibility = ViewStates.Visible;
 
-                string url = "https://invites.example/api/updateinvite";
+                string url = Keys.Backend("https://invites.example/api/updateinvite");
 
                 var http = (HttpWebRequest)WebRequest.Create(new Uri(url));
                 http.ContentType = "application/json";

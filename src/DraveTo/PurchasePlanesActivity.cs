@@ -141,7 +141,7 @@ namespace DraveTo
 		//
 		private async void BtUser_Click(object sender, EventArgs e)
 		{
-            var result = await Helper.ShowAlert(this, "What would you like to do?", new List<string>() { "Sign out", "Manage account", "Cancel" });
+            var result = await Helper.ShowAlert(this, "What would you like to do?", new List<string>() { "Sign out", "Manage account", "Cancel" }.ToArray());
 			if (result == 0)
 			{
 				SignOut();
@@ -228,7 +228,7 @@ namespace DraveTo
 
         async void Sell()
         {
-            var result = await Helper.ShowAlert(this, "Are you sure you want to sell this plane?", new List<string>() { "No", "Yes" });
+            var result = await Helper.ShowAlert(this, "Are you sure you want to sell this plane?", new List<string>() { "No", "Yes" }.ToArray());
             if (result == 1)
             {
                 // Get selected plane

@@ -93,18 +93,18 @@ namespace DraveTo
                 };
 
                 // Counts flights by exact username match; a user with no flights shows "0".
-                List<Flight> userFlights = flights.FindAll(x => x.Username == user.UserName);
+                List<Flight> userFlights = flights.FindAll(x => x.UserId == user.UserName);
                 cell.Flights = userFlights.Count + "";
 
                 // Find returns the first match only, so a user with several pilot rows for this
                 // airline is judged by the first one.
-                AirlinePilot airlinePilot = _airlinePilots.Find(x => x.Username == user.UserName);
+                AirlinePilot airlinePilot = _airlinePilots.Find(x => x.UserId == user.UserName);
 
                 if (airlinePilot != null)
                 {
                     // Invite is hidden only when a recruitment already exists for this pilot row;
                     // users with no pilot row can always be invited.
-                    Recruitment recruitment = recruitments.Find(x => x.AirlinePilotId == airlinePilot.Id);
+                    Recruitment recruitment = recruitments.Find(x => x.UserId == airlinePilot.UserId);
                     if (recruitment == null)
                     {
                         cell.AllowInvite = true;
@@ -245,7 +245,7 @@ namespace DraveTo
 
             try
             {
-                string url = "https://mobile-service.example/api/sendinvite";
+                string url = Keys.Backend("https://mobile-service.example/api/sendinvite");
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.ContentType = "application/json";
                 request.Method = "POST";

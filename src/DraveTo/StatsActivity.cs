@@ -8,7 +8,6 @@ using Android.Content;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics;
-using System.Diagnostics;
 
 namespace DraveTo
 {

@@ -158,7 +158,7 @@ namespace WelteRel
 
             {
 
-                var url = "https://game-backend.example/.auth/login/forgot";
+                var url = Keys.Backend("https://game-backend.example/.auth/login/forgot");
 
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 

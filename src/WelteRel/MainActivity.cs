@@ -194,7 +194,7 @@ namespace WelteRel
 		{
             try
             {
-                var Uri = @"https://api.example/api/getversion?platform=android";
+                var Uri = Keys.Backend(@"https://api.example/api/getversion?platform=android");
 
                 var request = WebRequest.Create(Uri) as HttpWebRequest;
 

@@ -388,7 +388,7 @@ namespace WelteRel
 
             try
             {
-                string url = "https://pax-service.example/api/sendinvite";
+                string url = Keys.Backend("https://pax-service.example/api/sendinvite");
 
                 // Create the web request  
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
@@ -443,7 +443,7 @@ namespace WelteRel
 
             try
             {
-                string url = "https://pax-service.example/api/updateinvite";
+                string url = Keys.Backend("https://pax-service.example/api/updateinvite");
 
                 // Create the web request  
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;

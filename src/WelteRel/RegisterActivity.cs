@@ -154,7 +154,7 @@ namespace WelteRel
 
             {
 
-                var url = "https://game-backend.example/.auth/login/register";
+                var url = Keys.Backend("https://game-backend.example/.auth/login/register");
 
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 

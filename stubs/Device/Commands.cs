@@ -112,7 +112,7 @@ namespace Device
                     Walk(activity.Window.DecorView, "", sb);
                 if (Phone.OpenDialog is AlertDialog dialog)
                 {
-                    sb.AppendLine("dialog \"" + dialog.Heading + "\"");
+                    sb.AppendLine("dialog \"" + Phone.OneLine(dialog.Heading) + "\"");
                     if (dialog.View != null)
                         Walk(dialog.View, "  ", sb);
                     var choices = dialog.Choices;
@@ -157,7 +157,7 @@ namespace Device
             if (id != null)
                 sb.Append(' ').Append(id);
             if (text != null)
-                sb.Append(" \"").Append(text).Append('"');
+                sb.Append(" \"").Append(Phone.OneLine(text)).Append('"');
             if (v is TextView tv && text == "" && !string.IsNullOrEmpty(tv.Hint))
                 sb.Append(" hint \"").Append(tv.Hint).Append('"');
             if (v is CompoundButton check && check.Checked)

@@ -30,6 +30,7 @@ namespace DraveTo
             public const int Register = 0x7f04000b;
             public const int playbook = 0x7f04000c;
             public const int tableRow = 0x7f04000d;
+            public const int AirlineReport = 0x7f04000e;
             public const int SetFlightTime = 0x7f040043;
         }
 
@@ -232,6 +233,10 @@ namespace DraveTo
             public const int btTurkish = 0x7f0c0146;
             public const int btUnited = 0x7f0c0147;
             public const int btStart = 0x7f0c0148;
+            public const int lbAirlineName = 0x7f0c0149;
+            public const int lbFlights = 0x7f0c014a;
+            public const int lbIncome = 0x7f0c014b;
+            public const int lbAverageScore = 0x7f0c014c;
         }
     }
 }

@@ -171,6 +171,11 @@ namespace Android.Content
             return extras == null ? defaultValue : extras.GetBoolean(name, defaultValue);
         }
 
+        public int GetIntExtra(string name, int defaultValue)
+        {
+            return extras == null ? defaultValue : extras.GetInt(name, defaultValue);
+        }
+
         public long GetLongExtra(string name, long defaultValue)
         {
             return extras == null ? defaultValue : extras.GetLong(name, defaultValue);

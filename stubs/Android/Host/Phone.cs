@@ -33,9 +33,16 @@ namespace Android.Host
             get { return ui; }
         }
 
+        /// <summary>Text on one line: line breaks are written as \n.</summary>
+        public static string OneLine(string text)
+        {
+            return text?.Replace("\r\n", "\n").Replace("\n", "\\n");
+        }
+
         /// <summary>One line the phone shows (toast, dialog, notification, sound, browser ...).</summary>
         public static void Print(string line)
         {
+            line = OneLine(line);
             lock (printLock)
             {
                 Console.Out.WriteLine(line);

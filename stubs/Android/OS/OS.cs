@@ -50,6 +50,11 @@ namespace Android.OS
             return Read(key, defaultValue);
         }
 
+        public int GetInt(string key, int defaultValue)
+        {
+            return Read(key, defaultValue);
+        }
+
         public long GetLong(string key, long defaultValue)
         {
             return Read(key, defaultValue);

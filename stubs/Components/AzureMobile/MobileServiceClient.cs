@@ -137,7 +137,7 @@ namespace Microsoft.WindowsAzure.MobileServices
 
         public MobileServiceClient(string mobileAppUri, params HttpMessageHandler[] handlers)
         {
-            MobileAppUri = new Uri(BackendAddress(mobileAppUri).TrimEnd('/') + "/");
+            MobileAppUri = new Uri(mobileAppUri.TrimEnd('/') + "/");
             http = new HttpClient();
             SyncContext = new MobileServiceSyncContext(this);
         }
@@ -230,21 +230,6 @@ namespace Microsoft.WindowsAzure.MobileServices
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// The setting BACKEND_URL (e.g. http://127.0.0.1:5080) replaces the scheme and host of
-        /// the address the app names; unset, the app's address stands.
-        /// </summary>
-        internal static string BackendAddress(string url)
-        {
-            var setting = Environment.GetEnvironmentVariable("BACKEND_URL");
-            if (string.IsNullOrEmpty(setting))
-                return url;
-            var named = new Uri(url);
-            var backend = new Uri(setting);
-            var mapped = new UriBuilder(named) { Scheme = backend.Scheme, Host = backend.Host, Port = backend.Port };
-            return mapped.Uri.ToString();
         }
     }
 }
