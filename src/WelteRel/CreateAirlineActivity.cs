@@ -477,9 +477,8 @@ namespace WelteRel
             btMed.Enabled = true;
             // Display Airline screen
             var intent = new Intent(this, typeof(PurchasePlanesActivity));
-            // Unlike ShowPlanesScreen, this passes the airline name rather than its id and sends
-            // no "isCargo" extra.
-            intent.PutExtra("airlineName", newAirlineName);
+            intent.PutExtra("airlineId", newAirline.Id);
+            intent.PutExtra("isCargo", IsCargo);
             this.StartActivity(intent);
         }
     }
