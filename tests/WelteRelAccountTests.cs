@@ -8,7 +8,7 @@ namespace Tests
 {
     public class WelteRelAccountTests
     {
-        static Commands SignIn(string user, string data = null, bool remember = false, bool isCargo = false, string network = null)
+        internal static Commands SignIn(string user, string data = null, bool remember = false, bool isCargo = false, string network = null)
         {
             var device = Commands.Start("WelteRel", "LoginActivity", new Dictionary<string, string> { ["isCargo"] = isCargo ? "true" : "false" },
                 data ?? DeviceProcess.NewDataDir(), network);
@@ -20,7 +20,7 @@ namespace Tests
             return device;
         }
 
-        static bool Shows(Commands device, string text, double seconds = 5)
+        internal static bool Shows(Commands device, string text, double seconds = 5)
         {
             for (int i = 0; i < seconds * 10; i++, device.Wait(0.1))
                 if (device.Screen().Contains(text))

@@ -415,10 +415,9 @@ namespace WelteRel
 			
 			var routes = await azure.routesTable.Where(x => x.AirlineId == _airline.Id).OrderBy(x => x.StartICAO).ThenBy(x => x.EndICAO).ToListAsync();
 			var monday = DateTime.Now;
-			// Steps back to Monday of the current week: on Wednesday (3), dayDiff is 1 - 3 = -2.
-			// Sunday is 0 in DayOfWeek, so on Sunday dayDiff is +1 and the window starts on the
-			// next day.
-			var dayDiff = 1 - (int)monday.DayOfWeek;
+			// Steps back to Monday of the current week: on Wednesday (3), dayDiff is -2; Sunday (0)
+			// ends the week, so it steps back 6 days.
+			var dayDiff = -(((int)monday.DayOfWeek + 6) % 7);
 			monday = monday.AddDays(dayDiff);
 
 			//get all flights for current week

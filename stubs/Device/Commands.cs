@@ -151,7 +151,7 @@ namespace Device
             var text = (v as TextView)?.Text;
             if (v is Spinner spinner)
                 text = (spinner.GetChildAt(spinner.SelectedItemPosition) as TextView)?.Text ?? "";
-            if (id == null && string.IsNullOrEmpty(text))
+            if (id == null && string.IsNullOrEmpty(text) && !(v is EditText))
                 return null;
             var sb = new StringBuilder(v.GetType().Name);
             if (id != null)
@@ -205,6 +205,10 @@ namespace Device
             if (dialog != null && root == null)
                 throw new DeviceException("a dialog is open; use choose or back");
             int key = AppResources.Id("Id", id);
+            // A view the app made without an id is named by its type, e.g. a dialog's EditText.
+            var byType = key == 0 && root != null ? All(root).Where(v => v.Id == 0 && v.GetType().Name == id && Shown(v)).ToList() : null;
+            if (byType?.Count == 1)
+                return byType[0];
             if (key == 0)
                 throw new DeviceException("unknown id " + id);
             var found = root == null ? new List<View>() : All(root).Where(v => v.Id == key).ToList();
@@ -217,18 +221,26 @@ namespace Device
             return pick;
         }
 
-        /// <summary>Taps the view with that id (the one in list row `row` if given).</summary>
+        /// <summary>
+        /// Taps the view with that id (the one in list row `row` if given; on a layout, its child
+        /// `row`, as for the buttons an app adds to a layout itself).
+        /// </summary>
         public void Tap(string id, int? row = null)
         {
             Ui(() =>
             {
-                var v = Find(id, row);
+                var whole = row != null ? Find(id, null) : null;
+                if (whole is AdapterView list && RowOf(list) < 0)
+                {
+                    ClickRow(list, row.Value);
+                    return;
+                }
+                var v = whole is ViewGroup layout && RowOf(layout) < 0
+                    ? layout.GetChildAt(row.Value) ?? throw new DeviceException(id + " has no child " + row)
+                    : Find(id, row);
                 if (!v.Enabled)
                     throw new DeviceException(id + " is disabled");
-                if (v is AdapterView list && row != null)
-                    ClickRow(list, row.Value);
-                else
-                    v.PerformClick();
+                v.PerformClick();
             });
         }
 
