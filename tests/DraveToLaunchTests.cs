@@ -1,4 +1,7 @@
+extern alias DraveToApp;
+
 using Device;
+using DraveTo = DraveToApp::DraveTo;
 using Xunit;
 
 namespace Tests

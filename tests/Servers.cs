@@ -7,7 +7,8 @@ namespace Tests
 {
     /// <summary>
     /// Starts the backend stand-in once for the test run, on a free local port with a fresh data
-    /// folder, and points BACKEND_URL at it before any test runs.
+    /// folder, and points BACKEND_URL at it before any test runs; STORAGE_CONNECTION, unless
+    /// set, points at Azurite's table service, started if need be.
     /// </summary>
     static class Servers
     {
@@ -19,6 +20,11 @@ namespace Tests
             var backend = Start("Backend", "--data", DeviceProcess.NewDataDir());
             var line = backend.StandardOutput.ReadLine();
             Environment.SetEnvironmentVariable("BACKEND_URL", line.Substring(line.IndexOf("http")));
+            if (Environment.GetEnvironmentVariable("STORAGE_CONNECTION") == null)
+            {
+                var storage = Process.Start(new ProcessStartInfo(Path.Combine(Root, "stubs", "Storage", "start")) { RedirectStandardOutput = true });
+                Environment.SetEnvironmentVariable("STORAGE_CONNECTION", storage.StandardOutput.ReadToEnd().Trim());
+            }
         }
 
         /// <summary>Starts a stand-in program built beside this one; it ends with the test run.</summary>
