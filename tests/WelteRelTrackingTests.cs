@@ -22,5 +22,41 @@ namespace Tests
             Assert.Equal(47.46, row.Latitude);
             Assert.Equal(270, row.Heading);
         }
+
+        [Fact]
+        public void MapDrawsEachFlightInProgressWithAMarkerAtItsLastPosition()
+        {
+            var session = Guid.NewGuid().ToString();
+            var pilot = "pilot" + session.Substring(0, 6);
+            Api.Post("/api/flightsinprogress", "{\"userid\":\"" + pilot + "\",\"planeid\":\"\",\"cargo\":\"0\",\"trackingsession\":\"" + session + "\",\"routeid\":\"\",\"airlineid\":\"\"}");
+            TrackingInfo.SaveTrackingInfo(session, new APIAircraftState { Location = new Coordinate { Latitude = 47.45, Longitude = 8.56 }, HeadingMagnetic = 250 });
+            Thread.Sleep(200);
+            TrackingInfo.SaveTrackingInfo(session, new APIAircraftState { Location = new Coordinate { Latitude = 47.47, Longitude = 8.50 }, HeadingMagnetic = 280 });
+            Thread.Sleep(500);
+
+            var device = Device.Commands.Start("WelteRel", "MapActivity", dataDir: DeviceProcess.NewDataDir());
+            Assert.True(device.WaitFor("map: line 2 points from (47.45,8.56) to (47.47,8.5)", 10));
+            Assert.True(device.WaitFor("map: marker \"" + pilot + "\" at (47.47,8.5) heading 280", 5));
+        }
+
+        [Fact]
+        public void APushShowsItsNotificationAndDialog()
+        {
+            var device = Device.Commands.Start("WelteRel", "LoginActivity", dataDir: DeviceProcess.NewDataDir());
+            device.Push("{\"message\":\"Your airline has a new pilot\"}");
+            Assert.True(device.WaitFor("notification: MelriNia - Your airline has a new pilot", 5));
+            Assert.True(device.WaitFor("dialog: MelriNia - Your airline has a new pilot", 5));
+        }
+
+        [Fact]
+        public void LaunchWithAStoredUsernameRegistersWithTheNotificationHub()
+        {
+            var data = DeviceProcess.NewDataDir();
+            Device.Commands.Start("WelteRel", "LoginActivity", dataDir: data);
+            WelteRel.Helpers.Helper.SaveString("Username", "hubpilot");
+
+            var (code, output) = DeviceProcess.Run(data, "", "WelteRel");
+            Assert.Matches("gcm: registered (\\w+)\n(.*\n)*hub: registered \\w+ tags hubpilot\n(.*\n)*toast: This app appears to have been side loaded", output);
+        }
     }
 }

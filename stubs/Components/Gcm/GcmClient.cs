@@ -3,7 +3,6 @@
 // message to the same service, as GCM would.
 using System;
 using System.Linq;
-using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -82,7 +81,7 @@ namespace Gcm.Client
 
         /// <summary>
         /// Makes this device's registration id (one per process) and hands it to the app's push
-        /// service off the UI thread, as the GCM callback arrives.
+        /// service before returning.
         /// </summary>
         public static void Register(Context context, params string[] senderIds)
         {
@@ -94,8 +93,7 @@ namespace Gcm.Client
                 id = registrationId;
             }
             Android.Host.Phone.Print("gcm: registered " + id);
-            var target = Service();
-            Task.Run(() => target.Registered(context, id));
+            Service().Registered(context, id);
         }
 
         /// <summary>
