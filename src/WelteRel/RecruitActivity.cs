@@ -121,6 +121,7 @@ namespace WelteRel
             SetContentView(Resource.Layout.Recruit_Activity);
 
             airlineId = Intent.GetStringExtra("airlineId");
+            cargoMode = Intent.GetBooleanExtra("isCargo", false);
 
 
             spinner = FindViewById<LinearLayout>(Resource.Id.loadingPanel);

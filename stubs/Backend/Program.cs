@@ -441,9 +441,9 @@ namespace Backend
                 }
             });
 
-            // Airlines of the asked kind not owned by the user, those inviting the user first
-            // (with the invitation id), each with hired pilots (owner included), 7-day income and
-            // average score.
+            // Airlines of the asked kind the user neither owns nor flies for, those inviting the
+            // user first (with the invitation id), each with hired pilots (owner included), 7-day
+            // income and average score.
             app.MapGet("/api/airlinemsgs", (HttpRequest req) =>
             {
                 var user = req.Query["userid"].ToString();
@@ -451,9 +451,10 @@ namespace Backend
                 lock (store.Lock)
                 {
                     var invites = Pending().Where(r => Flag(r["fromAirline"]) && Same(Str(r, "userId"), user) && Str(r, "airlineId") != "").ToList();
+                    var flown = Rows("AirlinePilots").Where(p => Same(Str(p, "userId"), user)).Select(p => Str(p, "airlineId")).ToList();
                     var weekAgo = DateTime.UtcNow.AddDays(-7);
                     var items = new List<JObject>();
-                    foreach (var airline in Rows("Airlines").Where(a => IsCargo(a) == cargo && !Same(Str(a, "userId"), user)).OrderBy(a => Str(a, "airlineName"), StringComparer.OrdinalIgnoreCase))
+                    foreach (var airline in Rows("Airlines").Where(a => IsCargo(a) == cargo && !Same(Str(a, "userId"), user) && !flown.Contains(Str(a, "id"))).OrderBy(a => Str(a, "airlineName"), StringComparer.OrdinalIgnoreCase))
                     {
                         var id = Str(airline, "id");
                         var invite = invites.FirstOrDefault(r => Str(r, "airlineId") == id);
