@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Linq;
 using System.Text;
@@ -20,8 +21,7 @@ namespace Tests
 
         public static JsonElement[] Rows(string table)
         {
-            var json = http.GetStringAsync(Environment.GetEnvironmentVariable("BACKEND_URL") + "/tables/" + table).Result;
-            return JsonDocument.Parse(json).RootElement.EnumerateArray().ToArray();
+            return Get("/tables/" + table);
         }
 
         /// <summary>A new user with a unique name, registered as the current app registers.</summary>
@@ -30,6 +30,26 @@ namespace Tests
             var name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
             Post("/.auth/login/register", "{\"email\":\"" + name + "@example.com\",\"username\":\"" + name + "\",\"password\":\"" + password + "\"}");
             return name;
+        }
+
+        public static JsonElement[] Get(string path)
+        {
+            var json = http.GetStringAsync(Environment.GetEnvironmentVariable("BACKEND_URL") + path).Result;
+            return JsonDocument.Parse(json).RootElement.EnumerateArray().ToArray();
+        }
+
+        public static string NewAirline(string owner, string name, bool isCargo = false)
+        {
+            return Insert("Airlines", "{\"userId\":\"" + owner + "\",\"airlineName\":\"" + name + "\",\"founder\":\"F " + owner
+                + "\",\"difficulty\":\"MEDIUM\",\"isCargo\":" + (isCargo ? "true" : "false") + "}");
+        }
+
+        /// <summary>A flown flight of the airline, dated hoursAgo before now.</summary>
+        public static void Flight(string airlineId, string user, double hoursAgo, long income, int score)
+        {
+            var date = DateTime.UtcNow.AddHours(-hoursAgo).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            Insert("Flights", "{\"airlineId\":\"" + airlineId + "\",\"userId\":\"" + user + "\",\"flightDate\":\"" + date
+                + "\",\"income\":" + income + ",\"score\":" + score + "}");
         }
 
         /// <summary>Inserts a row and returns its id.</summary>
