@@ -3,6 +3,7 @@ using System.Linq;
 using Device;
 using WelteRel.Helpers;
 using Xunit;
+using static Tests.Screens;
 
 namespace Tests
 {
@@ -18,14 +19,6 @@ namespace Tests
                 device.Tap("chkRemember");
             device.Tap("btSignIn");
             return device;
-        }
-
-        internal static bool Shows(Commands device, string text, double seconds = 5)
-        {
-            for (int i = 0; i < seconds * 10; i++, device.Wait(0.1))
-                if (device.Screen().Contains(text))
-                    return true;
-            return false;
         }
 
         [Fact]

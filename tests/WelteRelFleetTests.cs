@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Device;
 using Xunit;
+using static Tests.Screens;
 using static Tests.WelteRelAccountTests;
 
 namespace Tests
@@ -10,11 +11,6 @@ namespace Tests
     public class WelteRelFleetTests
     {
         const string A320 = "plane-a320";
-
-        static string NewAirline(string owner)
-        {
-            return Api.Insert("Airlines", "{\"userId\":\"" + owner + "\",\"airlineName\":\"Fleet " + owner + "\",\"founder\":\"F\",\"difficulty\":\"MEDIUM\",\"isCargo\":false}");
-        }
 
         static void Own(string airline, string plane = A320)
         {
@@ -57,7 +53,7 @@ namespace Tests
         public void FleetShowsFundsAndRatingThenBuysSellsAndSelects()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Flown(airline, 90);
             Flown(airline, 70);
             var device = Fleet(user, airline);
@@ -80,7 +76,7 @@ namespace Tests
         public void BuyingNeedsTheFundsAndAPlaneNotOwned()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             var device = Fleet(user, airline);
             device.Tap("planeLayout", 4);
             Assert.True(Shows(device, "\"$180,000,000\""));
@@ -89,6 +85,7 @@ namespace Tests
             device.Choose(0);
 
             device.Tap("planeLayout", 0);
+            Assert.True(Shows(device, "\"$45,000,000\""));
             Own(airline);
             device.Tap("btBuyNew");
             Assert.True(device.WaitFor("dialog: You have already purchased this plane", 5));
@@ -97,7 +94,7 @@ namespace Tests
         [Fact]
         public void APilotWhoIsNotTheOwnerOnlySelectsAndSeesTheReport()
         {
-            var airline = NewAirline(Api.NewUser());
+            var airline = Api.NewAirline(Api.NewUser(), "Other");
             Own(airline);
             var device = Fleet(Api.NewUser(), airline);
             var screen = device.Screen();
@@ -112,7 +109,7 @@ namespace Tests
         public void AirlineMenuShowsTheReportAndRenames()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Flown(airline, 80);
             var device = Fleet(user, airline);
             device.Tap("btAirlineNamePx");
@@ -142,7 +139,7 @@ namespace Tests
         public void AvailableRoutesStartTheFlightWithOrWithoutARoute()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Own(airline);
             Api.Insert("Routes", "{\"airlineId\":\"" + airline + "\",\"planeId\":\"" + A320 + "\",\"startICAO\":\"LSZH\",\"endICAO\":\"LFSB\",\"frequency\":3,\"inactive\":false}");
             var device = Routes(user, airline);
@@ -164,7 +161,7 @@ namespace Tests
         public void ManageAddsEditsAndDeletesRoutes()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Own(airline);
             var device = Routes(user, airline);
             device.Tap("tab_button_3");
@@ -191,7 +188,7 @@ namespace Tests
         public void RouteFormChecksCodesFrequencyAndDuplicates()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Own(airline);
             Api.Insert("Routes", "{\"airlineId\":\"" + airline + "\",\"planeId\":\"" + A320 + "\",\"startICAO\":\"LSZH\",\"endICAO\":\"LFSB\",\"frequency\":3,\"inactive\":false}");
             var device = Routes(user, airline);
@@ -216,7 +213,7 @@ namespace Tests
         public void CompletedListsThisWeeksRouteFlightsAndAFlownRouteTurnsInactive()
         {
             var user = Api.NewUser();
-            var airline = NewAirline(user);
+            var airline = Api.NewAirline(user, "Fleet " + user);
             Own(airline);
             var route = Api.Insert("Routes", "{\"airlineId\":\"" + airline + "\",\"planeId\":\"" + A320 + "\",\"startICAO\":\"LSZH\",\"endICAO\":\"LFSB\",\"frequency\":3,\"inactive\":false}");
             Flown(airline, 75, route);

@@ -12,8 +12,8 @@ namespace Android.App
 {
     public class Application : ContextWrapper
     {
-        /// <summary>The process-wide application context.</summary>
-        public static Context Context { get; } = new Application();
+        /// <summary>The application context of the current device session.</summary>
+        public static Context Context { get; internal set; } = new Application();
     }
 
     public enum Result

@@ -70,9 +70,13 @@ namespace Android.Content
             StartActivity(new Intent(this, type));
         }
 
+        /// <summary>The device session this context belongs to: one from an ended session starts nothing.</summary>
+        readonly UiLoop session = Phone.Ui;
+
         public virtual void StartActivity(Intent intent)
         {
-            Phone.StartActivity(intent);
+            if (session == Phone.Ui)
+                Phone.StartActivity(intent);
         }
     }
 

@@ -97,6 +97,7 @@ namespace Android.Host
                 ui.Invoke(() => running.ForEach(s => s.Destroy()), 2000);
             ui.Stop();
             ui = new UiLoop();
+            Android.App.Application.Context = new Android.App.Application();
             lock (stack)
             {
                 stack.Clear();

@@ -65,6 +65,9 @@ namespace Android.Host
                 items.Clear();
                 Monitor.PulseAll(gate);
             }
+            // The work item running now finishes before a new session starts.
+            if (!IsCurrent)
+                thread.Join(5000);
         }
 
         /// <summary>Runs work on this thread and waits for it and for what it posted.</summary>
