@@ -245,12 +245,20 @@ namespace Device
             });
         }
 
-        /// <summary>Selects item n of a Spinner, or clicks row n of a ListView.</summary>
+        /// <summary>Selects item n of a Spinner, or clicks row n of a ListView (child n of a layout).</summary>
         public void Pick(string id, int n)
         {
             Ui(() =>
             {
-                if (!(Find(id, null) is AdapterView list))
+                var found = Find(id, null);
+                if (found is ViewGroup layout && !(found is AdapterView))
+                {
+                    if (n < 0 || n >= layout.ChildCount)
+                        throw new DeviceException(id + " has no child " + n);
+                    layout.GetChildAt(n).PerformClick();
+                    return;
+                }
+                if (!(found is AdapterView list))
                     throw new DeviceException(id + " is not a list");
                 if (n < 0 || n >= list.ChildCount)
                     throw new DeviceException(id + " has no row " + n);

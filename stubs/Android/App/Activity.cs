@@ -25,6 +25,9 @@ namespace Android.App
     public class Activity : ContextWrapper
     {
         bool created, resumed, finishing, destroyed;
+        // The UI thread of the session that made this activity; once that session ends, work
+        // posted from an activity of it is dropped.
+        readonly UiLoop loop = Phone.Ui;
         LayoutInflater inflater;
         FragmentManager fragments;
 
@@ -129,10 +132,10 @@ namespace Android.App
         /// <summary>Runs at once on the UI thread, else posts to it.</summary>
         public void RunOnUiThread(Action action)
         {
-            if (Phone.IsUiThread)
+            if (loop.IsCurrent)
                 action();
             else
-                Phone.RunOnUi(action);
+                loop.Post(action);
         }
 
         internal void Create()
