@@ -423,9 +423,7 @@ namespace DraveTo
             btHard.Enabled = true;
 
             var intent = new Intent(this, typeof(PurchasePlanesActivity));
-            // Unlike the other routes into PurchasePlanesActivity, this one passes the airline
-            // name instead of an Id, because only the name is known here.
-            intent.PutExtra("airlineName", newAirlineName);
+            intent.PutExtra("airlineId", newAirline.Id);
             this.StartActivity(intent);
         }
     }

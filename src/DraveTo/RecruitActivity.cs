@@ -80,8 +80,7 @@ namespace DraveTo
             List<AirlinePilot> _airlinePilots = await azureService.FilterAirlinePilotByAirlineId(airlineId);
             List<Recruitment> recruitments = await azureService.FilterRecruitmentsByAirlineId(airlineId);
           
-            // Each call appends to TableItems without clearing it, so running LoadData again after
-            // an invite adds a second copy of every user.
+            RecruitActivity.TableItems.Clear();
             foreach (var user in list)
             {
                 CustomTableCell cell = new CustomTableCell
