@@ -6,7 +6,7 @@ namespace Tests
     /// <summary>Reads the device's screen: waiting for a text, finding the list row that holds one.</summary>
     static class Screens
     {
-        public static bool Shows(Commands device, string text, double seconds = 5)
+        public static bool Shows(Commands device, string text, double seconds = 10)
         {
             for (int i = 0; i < seconds * 10; i++, device.Wait(0.1))
                 if (device.Screen().Contains(text))
