@@ -39,7 +39,8 @@ namespace Device
 
         /// <summary>
         /// Loads the app assembly, resets the phone and starts the launcher or the named activity
-        /// with extras typed as `am start` would (true/false: bool, integer: int, else string).
+        /// with extras typed as `am start` would (true/false: bool, integer: int, else string; a
+        /// value in single quotes is the string inside them, as `--es` gives).
         /// </summary>
         public static Commands Start(string app, string activity = null, IDictionary<string, string> extras = null,
             string dataDir = null, string network = null)
@@ -58,7 +59,9 @@ namespace Device
             var intent = new Intent(Application.Context, type);
             foreach (var e in extras ?? new Dictionary<string, string>())
             {
-                if (e.Value == "true" || e.Value == "false")
+                if (e.Value.Length > 1 && e.Value[0] == '\'' && e.Value[e.Value.Length - 1] == '\'')
+                    intent.PutExtra(e.Key, e.Value.Substring(1, e.Value.Length - 2));
+                else if (e.Value == "true" || e.Value == "false")
                     intent.PutExtra(e.Key, e.Value == "true");
                 else if (int.TryParse(e.Value, out int n))
                     intent.PutExtra(e.Key, n);

@@ -1,5 +1,6 @@
-// Stand-in for Android.Media.MediaPlayer: Start prints `sound: <raw name or url>`; a player that
-// is not looping raises Completion on the UI thread after DEVICE_SOUND_SECONDS (default 1).
+// Stand-in for Android.Media.MediaPlayer: Start prints `sound: <raw name or url>` unless the player
+// is already playing; a player that is not looping raises Completion on the UI thread after
+// DEVICE_SOUND_SECONDS (default 1).
 using System;
 using System.IO;
 using System.Linq;
@@ -12,6 +13,7 @@ namespace Android.Media
     {
         readonly string source;
         readonly UiLoop loop = Phone.Ui;
+        bool playing;
 
         MediaPlayer(string source)
         {
@@ -47,6 +49,9 @@ namespace Android.Media
 
         public void Start()
         {
+            if (playing)
+                return;
+            playing = true;
             Phone.Print("sound: " + source);
             if (Looping)
                 return;
@@ -54,16 +59,22 @@ namespace Android.Media
                 System.Globalization.CultureInfo.InvariantCulture, out double seconds);
             if (Environment.GetEnvironmentVariable("DEVICE_SOUND_SECONDS") == null)
                 seconds = 1;
-            loop.Post(() => Completion?.Invoke(this, EventArgs.Empty), (long)(seconds * 1000), this);
+            loop.Post(() =>
+            {
+                playing = false;
+                Completion?.Invoke(this, EventArgs.Empty);
+            }, (long)(seconds * 1000), this);
         }
 
         public void Pause()
         {
+            playing = false;
             loop.Remove(this, null);
         }
 
         public void Stop()
         {
+            playing = false;
             loop.Remove(this, null);
         }
     }
