@@ -14,6 +14,14 @@ namespace Tests
             return false;
         }
 
+        public static bool Gone(Commands device, string text, double seconds = 10)
+        {
+            for (int i = 0; i < seconds * 10; i++, device.Wait(0.1))
+                if (!device.Screen().Contains(text))
+                    return true;
+            return false;
+        }
+
         /// <summary>The text of each list row on the screen.</summary>
         public static List<string> Rows(string screen)
         {

@@ -131,8 +131,8 @@ namespace Tests
         {
             var owner = Api.NewUser();
             var pilot = Api.NewUser();
-            var own = Api.Insert("Airlines", "{\"userId\":\"" + pilot + "\",\"airlineName\":\"Own " + pilot + "\",\"founder\":\"P\",\"difficulty\":\"MEDIUM\",\"isCargo\":false}");
-            var other = Api.Insert("Airlines", "{\"userId\":\"" + owner + "\",\"airlineName\":\"Other " + owner + "\",\"founder\":\"O\",\"difficulty\":\"MEDIUM\",\"isCargo\":false}");
+            var own = Api.NewAirline(pilot, "Own " + pilot);
+            var other = Api.NewAirline(owner, "Other " + owner);
             Api.Insert("AirlinePilots", "{\"userId\":\"" + pilot + "\",\"airlineId\":\"" + other + "\"}");
             Api.Insert("Recruitments", "{\"userId\":\"someone\",\"airlineId\":\"" + own + "\",\"fromAirline\":false,\"accepted\":false,\"rejected\":false}");
 
@@ -165,7 +165,7 @@ namespace Tests
         public void AccountMenuOpensManageAndStatsPages()
         {
             var user = Api.NewUser();
-            var airline = Api.Insert("Airlines", "{\"userId\":\"" + user + "\",\"airlineName\":\"Menu " + user + "\",\"founder\":\"M\",\"difficulty\":\"MEDIUM\",\"isCargo\":false}");
+            var airline = Api.NewAirline(user, "Menu " + user);
             var data = DeviceProcess.NewDataDir();
             SignIn(user, data);
             var device = Commands.Start("WelteRel", "PurchasePlanesActivity", new Dictionary<string, string> { ["airlineId"] = airline }, data);

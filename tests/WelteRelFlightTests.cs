@@ -153,7 +153,8 @@ namespace Tests
             var device = Fly(Hop, "PlayMusic=true", "PlaySafety=true", "PlayVSpeeds=true", "SoundFolder=generic", "Time='1'",
                 "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route);
 
-            foreach (var line in new[] { "notification: WelteRel - Connected. 130 PAX on board", "sound: ArmDoors", "generic/safety.mp3",
+            Assert.Contains("toast: Souls on board: 130", device.Lines);
+            foreach (var line in new[] { "sound: ArmDoors", "generic/safety.mp3",
                 "sound: _80knots", "sound: V_1", "sound: V_R", "generic/seatbelt.mp3", "generic/descent.mp3", "sound: DescendAndLand1",
                 "generic/postlanding.mp3", "notification: WelteRel - Switch to WelteRel to see flight report" })
                 Assert.True(device.WaitFor(line, 0), line);
@@ -196,7 +197,7 @@ namespace Tests
         [Fact]
         public void ReportShowsTheStoredFlightAndSaveRecordsItOnTheBackend()
         {
-            var airline = Api.Insert("Airlines", "{\"airlineName\":\"Report Air\"}");
+            var airline = Api.NewAirline(Api.NewUser(), "Report Air");
             var userPlane = Api.Insert("UserPlanes", "{\"planeId\":\"plane-a320\",\"airlineId\":\"" + airline + "\",\"age\":100,\"sold\":false}");
             var data = DeviceProcess.NewDataDir();
             Commands.Start("WelteRel", "ReportActivity", dataDir: data);
@@ -210,7 +211,7 @@ namespace Tests
             Assert.Contains("TextView textView7 \"95/100\"", output);
             Assert.Contains("toast: Flight saved", output);
 
-            var flight = Api.Rows("Flights").Single(r => r.GetProperty("trackingSession").GetString() == "track-" + airline);
+            var flight = Api.Rows("Flights").Single(r => r.TryGetProperty("trackingSession", out var t) && t.GetString() == "track-" + airline);
             Assert.Equal(95, flight.GetProperty("score").GetInt32());
             Assert.Equal(130, flight.GetProperty("passengers").GetInt32());
             Assert.Equal(3375000, flight.GetProperty("income").GetInt64());
@@ -322,9 +323,7 @@ namespace Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            // The client is compiled into both apps; this is the current app's.
-            var type = typeof(IFPAXService).Assembly.GetType("Fds.IFConnector.IFConnectorClient");
-            dynamic client = Activator.CreateInstance(type);
+            var client = new Fds.IFConnector.IFConnectorClient();
             var accept = listener.AcceptTcpClientAsync();
             client.Connect("127.0.0.1", port);
             using (var server = accept.Result)
@@ -348,16 +347,16 @@ namespace Tests
                 client.ExecuteCommand("Airplane.GetInfo");
                 answer.Wait();
                 Assert.Equal("{\"Command\":\"Airplane.GetInfo\",\"Parameters\":[]}", received);
-                Assert.Equal("{\"Name\":\"Airbus A320\"}", (string)client.CurrentCommandResult);
-                Assert.True((bool)client.IsConnected);
+                Assert.Equal("{\"Name\":\"Airbus A320\"}", client.CurrentCommandResult);
+                Assert.True(client.IsConnected);
             }
 
             client.ExecuteCommand("Airplane.GetState");
-            Assert.False((bool)client.IsConnected);
-            Assert.Null((string)client.CurrentCommandResult);
+            Assert.False(client.IsConnected);
+            Assert.Null(client.CurrentCommandResult);
 
             listener.Stop();
-            Assert.ThrowsAny<SocketException>(() => { ((dynamic)Activator.CreateInstance(type)).Connect("127.0.0.1", port); });
+            Assert.ThrowsAny<SocketException>(() => new Fds.IFConnector.IFConnectorClient().Connect("127.0.0.1", port));
         }
     }
 }

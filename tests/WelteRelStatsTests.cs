@@ -61,6 +61,8 @@ namespace Tests
             {
                 device.Tap("scrollablebutton" + (tab + 1));
                 var count = hoursAgo.Count(h => now.AddHours(-h) > starts[tab]);
+                // Each tab's load ends before the next starts: two in flight can end in either order.
+                Assert.True(Gone(device, "profilespinner"));
                 Assert.True(Shows(device, "\"" + count + " flts - Period " + tag), "tab " + (tab + 1));
             }
         }
