@@ -260,12 +260,18 @@ namespace Device
             });
         }
 
-        /// <summary>Selects item n of a Spinner, or clicks row n of a ListView.</summary>
+        /// <summary>Selects item n of a Spinner, clicks row n of a ListView, or drags a SeekBar to n.</summary>
         public void Pick(string id, int n)
         {
             Ui(() =>
             {
-                if (!(Find(id, null) is AdapterView list))
+                var view = Find(id, null);
+                if (view is SeekBar bar)
+                {
+                    bar.Progress = n;
+                    return;
+                }
+                if (!(view is AdapterView list))
                     throw new DeviceException(id + " is not a list");
                 if (n < 0 || n >= list.ChildCount)
                     throw new DeviceException(id + " has no row " + n);
