@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -18,53 +16,13 @@ namespace Tests
 {
     public class WelteRelFlightTests
     {
-        const string Start = "0 lat=47.4515 lon=8.5615 msl=1416 agl=0 gs=0 ias=0 vs=0 g=1 weight=62000 ground=1 ";
-
-        // Zurich gate to Basel: pushback, take-off with strobes and lights, a 45-degree bank and
-        // 270 kt below 10,000 ft in the climb, above 10,000 ft, descent, landing, engines off.
-        const string Hop = Start + "engines=0\n3 pushback=1 gs=2\n8 engines=1\n12 pushback=0 gs=15 ias=15 flaps=1\n"
-            + "20 gs=0 ias=0 runway=1 strobe=1 landing=1\n24 gs=60 ias=60\n32 gs=150 ias=150\n"
-            + "40 gs=165 ias=160 ground=0 agl=100 msl=1516 vs=2000\n44 agl=1000 msl=2416 runway=0 flaps=0\n"
-            + "48 bank=45 ias=270 gs=280\n56 msl=6000 agl=4600\n58 bank=0 msl=11000 agl=9600 landing=0\n68 vs=-2000 landing=1\n"
-            + "76 msl=9000 agl=7600 ias=250 gs=260\n88 lat=47.5700 lon=7.5400 msl=2500 agl=1600 ias=150 gs=150 flaps=3\n"
-            + "100 lat=47.5800 lon=7.5387 msl=885 agl=0 gs=135 ias=135 vs=0 ground=1 runway=1 spoilers=Full reverse=1\n"
-            + "108 gs=70 ias=70 reverse=0\n116 lat=47.5900 lon=7.5292 gs=15 ias=15 runway=0 spoilers=Retracted\n"
-            + "124 gs=0 ias=0 engines=0\n128\n";
-
         const string Route = "Route={\"id\":\"route-1\",\"StartICAO\":\"LSZH\",\"EndICAO\":\"LFSB\"}";
-
-        static WelteRelFlightTests()
-        {
-            Environment.SetEnvironmentVariable("SIM_SPEED", "8");
-            Environment.SetEnvironmentVariable("DEVICE_SOUND_SECONDS", "0");
-        }
-
-        static Dictionary<string, string> Extras(params string[] pairs)
-        {
-            return pairs.ToDictionary(p => p.Substring(0, p.IndexOf('=')), p => p.Substring(p.IndexOf('=') + 1));
-        }
-
-        /// <summary>Replays the profile on the simulator stand-in (its clock starts at the first connection).</summary>
-        static Process Simulator(string profile)
-        {
-            var path = Path.Combine(DeviceProcess.NewDataDir(), "profile.txt");
-            File.WriteAllText(path, "aircraft Airbus A320\nengines 2\n" + profile);
-            var sim = Servers.Start("Simulator", path);
-            sim.StandardOutput.ReadLine();
-            return sim;
-        }
-
-        static void Stop(Process sim)
-        {
-            sim.Kill();
-            sim.WaitForExit();
-        }
 
         /// <summary>Monitors a flight of the profile from InProgActivity until the report is stored.</summary>
         static Commands Fly(string profile, params string[] extras)
         {
-            var device = Commands.Start("WelteRel", "InProgActivity", Extras(extras), DeviceProcess.NewDataDir());
-            var sim = Simulator(profile);
+            var device = Commands.Start("WelteRel", "InProgActivity", Flights.Extras(extras), DeviceProcess.NewDataDir());
+            var sim = Flights.Simulator(profile);
             try
             {
                 for (int i = 0; i < 400 && !device.Lines.Any(l => l.Contains("to see flight report")); i++)
@@ -72,7 +30,7 @@ namespace Tests
             }
             finally
             {
-                Stop(sim);
+                Flights.Stop(sim);
             }
             return device;
         }
@@ -90,7 +48,7 @@ namespace Tests
         {
             var data = DeviceProcess.NewDataDir();
             var device = Commands.Start("WelteRel", "SetFlightTimeActivityNoPurchase",
-                Extras("SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route), data);
+                Flights.Extras("SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route), data);
             device.Type("textView13", "soon");
             device.Tap("checkBoxPlayMusic");
             device.Tap("checkBoxRemote");
@@ -150,7 +108,7 @@ namespace Tests
         [Fact]
         public void AirlineFlightOnARouteIsMonitoredAndItsReportStored()
         {
-            var device = Fly(Hop, "PlayMusic=true", "PlaySafety=true", "PlayVSpeeds=true", "SoundFolder=generic", "Time='1'",
+            var device = Fly(Flights.Hop, "PlayMusic=true", "PlaySafety=true", "PlayVSpeeds=true", "SoundFolder=generic", "Time='1'",
                 "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route);
 
             Assert.Contains("toast: Souls on board: 130", device.Lines);
@@ -173,8 +131,8 @@ namespace Tests
         [Fact]
         public void CancelStopsTheServiceAndHelpOpensTheSupportArticle()
         {
-            var device = Commands.Start("WelteRel", "InProgActivity", Extras("CheckRemote=true"), DeviceProcess.NewDataDir());
-            var sim = Simulator(Hop);
+            var device = Commands.Start("WelteRel", "InProgActivity", Flights.Extras("CheckRemote=true"), DeviceProcess.NewDataDir());
+            var sim = Flights.Simulator(Flights.Hop);
             try
             {
                 Assert.True(device.WaitFor("toast: Found ", 10));
@@ -185,7 +143,7 @@ namespace Tests
             }
             finally
             {
-                Stop(sim);
+                Flights.Stop(sim);
             }
 
             device = Commands.Start("WelteRel", "InProgActivity", dataDir: DeviceProcess.NewDataDir());
@@ -224,13 +182,9 @@ namespace Tests
         [Fact]
         public void CleanFreeFlightScoresTheFullHundredAndItsReportHasNoSave()
         {
-            const string clean = Start + "engines=1 flaps=1\n4 gs=15 ias=15\n12 gs=0 ias=0 runway=1 strobe=1 landing=1\n16 gs=160 ias=160\n"
-                + "24 ground=0 agl=200 msl=1616 vs=1500\n32 agl=2000 msl=3416 runway=0\n44 vs=-700\n"
-                + "56 agl=0 msl=1416 ground=1 runway=1 gs=140 ias=140 vs=0 spoilers=Full reverse=1\n64 gs=60 ias=60 reverse=0\n"
-                + "72 gs=10 ias=10 runway=0\n80 gs=0 ias=0 engines=0\n84\n";
             var data = DeviceProcess.NewDataDir();
             Phone.Reset();
-            var sim = Simulator(clean);
+            var sim = Flights.Simulator(Flights.Clean);
             string output;
             try
             {
@@ -238,7 +192,7 @@ namespace Tests
             }
             finally
             {
-                Stop(sim);
+                Flights.Stop(sim);
             }
             Assert.Contains("toast: Switch to WelteRel to see flight report", output);
 
@@ -251,12 +205,7 @@ namespace Tests
         [Fact]
         public void PenaltiesOfABadFlightAreReportedAndTheScoreStopsAtZero()
         {
-            const string bad = "mtow 60000\nmlw 60000\n" + Start + "engines=1\n4 gs=40 ias=40\n16 runway=1\n"
-                + "24 gs=160 ias=160 ground=0 agl=100 msl=1516\n34 agl=200 msl=1616\n36 agl=600 msl=2016 runway=0\n"
-                + "40 bank=50 ias=380 gs=380 g=2.5\n52 bank=50\n56 bank=0 g=0 stall=1 vs=-5000 ias=200 gs=200\n68 g=0\n72 g=1 stall=0 vs=-700\n"
-                + "80 agl=0 msl=1416 ground=1 runway=1 gs=150 ias=150 vs=0 reverse=1\n92 gs=80 ias=80\n100 gs=40 ias=40\n"
-                + "108 gs=0 ias=0 engines=0 reverse=0\n112\n";
-            var device = Fly(bad, "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route);
+            var device = Fly(Flights.Bad, "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1", Route);
 
             var text = Helper.RetrieveString("ReportText");
             foreach (var item in new[] { ReportItems.TaxiSpeed, ReportItems.LandingLights, ReportItems.StrobeLights, ReportItems.ExceedTOWeight,
@@ -275,8 +224,7 @@ namespace Tests
         [Fact]
         public void CrashAfterTakeOffEndsTheFlightWithOnlyTheCrashReported()
         {
-            Fly(Start + "engines=1 strobe=1 landing=1\n4 gs=160 ias=160 runway=1\n12 ground=0 agl=400 msl=1816 bank=60\n"
-                + "20 crashed=1 agl=0 msl=1416 gs=0 ias=0\n24\n", "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1");
+            Fly(Flights.Crash, "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1");
 
             Assert.StartsWith(ReportItems.Crash + "\r\nIf you choose to save this flight", Helper.RetrieveString("ReportText"));
             Assert.DoesNotContain(ReportItems.BankAngle, Helper.RetrieveString("ReportText"));
@@ -287,16 +235,16 @@ namespace Tests
         [Fact]
         public void OtherPlaneThanTheSelectedOneIsReported()
         {
-            var device = Commands.Start("WelteRel", "InProgActivity", Extras("SelectedPlane=Boeing 737-800", "AirlineRating='80'"),
+            var device = Commands.Start("WelteRel", "InProgActivity", Flights.Extras("SelectedPlane=Boeing 737-800", "AirlineRating='80'"),
                 DeviceProcess.NewDataDir());
-            var sim = Simulator(Hop);
+            var sim = Flights.Simulator(Flights.Hop);
             try
             {
                 Assert.True(device.WaitFor("toast: This plane does not match selected", 10));
             }
             finally
             {
-                Stop(sim);
+                Flights.Stop(sim);
             }
         }
 
