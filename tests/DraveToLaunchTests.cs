@@ -28,6 +28,16 @@ namespace Tests
         }
 
         [Fact]
+        public void PushMessageIsShownAsANotification()
+        {
+            var device = Launch();
+            device.Push("{\"message\":\"Fuel prices rise\"}");
+            Assert.True(device.WaitFor("notification: MelriNia - Fuel prices rise", 5));
+            device.Push("{\"airline\":\"Air One\"}");
+            Assert.True(device.WaitFor("notification: Unknown message details - airline=Air One", 5));
+        }
+
+        [Fact]
         public void StoredThreadIdIsClearedAndEndsOnlyThatLaunch()
         {
             var data = DeviceProcess.NewDataDir();
