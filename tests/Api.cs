@@ -34,8 +34,12 @@ namespace Tests
 
         public static JsonElement[] Get(string path)
         {
-            var json = http.GetStringAsync(Environment.GetEnvironmentVariable("BACKEND_URL") + path).Result;
-            return JsonDocument.Parse(json).RootElement.EnumerateArray().ToArray();
+            return JsonDocument.Parse(Text(path)).RootElement.EnumerateArray().ToArray();
+        }
+
+        public static string Text(string path)
+        {
+            return http.GetStringAsync(Environment.GetEnvironmentVariable("BACKEND_URL") + path).Result;
         }
 
         public static string NewAirline(string owner, string name, bool isCargo = false)

@@ -3,8 +3,6 @@ extern alias DraveToApp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Host;
@@ -196,7 +194,6 @@ namespace Tests
     static class Drave
     {
         public const string Password = "secret1";
-        static readonly HttpClient http = new HttpClient();
 
         public static string NewName()
         {
@@ -278,20 +275,13 @@ namespace Tests
 
         public static JArray Rows(string table)
         {
-            return JArray.Parse(http.GetStringAsync(Url("/tables/" + table)).Result);
+            return JArray.Parse(Api.Text("/tables/" + table));
         }
 
         /// <summary>Adds a row to a backend table; returns its id.</summary>
         public static string Insert(string table, object row)
         {
-            var body = new StringContent(JsonConvert.SerializeObject(row), Encoding.UTF8, "application/json");
-            var answer = http.PostAsync(Url("/tables/" + table), body).Result.EnsureSuccessStatusCode();
-            return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["id"];
-        }
-
-        static string Url(string path)
-        {
-            return Environment.GetEnvironmentVariable("BACKEND_URL") + path;
+            return Api.Insert(table, JsonConvert.SerializeObject(row));
         }
     }
 }
