@@ -150,6 +150,8 @@ namespace Tests
             d.Type("tbEmail", "x" + user);
             d.Tap("btResetPass");
             Assert.True(d.WaitFor("dialog: This username could not be found", 10));
+            d.Back();
+            Assert.Contains("dialog \"This username could not be found\"", d.Screen());
             d.Choose(0);
             d.Type("tbEmail", user + "@x.org");
             d.Tap("btResetPass");
@@ -158,11 +160,13 @@ namespace Tests
             Assert.StartsWith("activity LoginActivity", d.Screen());
         }
 
-        [Fact]
-        public async Task SignOutClearsTheLoginAndPurgesTheLocalTables()
+        [Theory]
+        [InlineData("buttonBack")]
+        [InlineData("btSignout")]
+        public async Task SignOutClearsTheLoginAndPurgesTheLocalTables(string button)
         {
             var d = Drave.Register(DeviceProcess.NewDataDir(), Drave.NewName());
-            d.Tap("buttonBack");
+            d.Tap(button);
             Assert.True(Screens.Shows(d, "activity MainActivity"));
             Assert.Equal("", Helper.RetrieveString("Username"));
             Assert.Equal("", Helper.RetrieveString("Password"));
@@ -187,6 +191,26 @@ namespace Tests
             await svc.PurgeAll();
             Assert.Empty(await svc.airlinesTable.ToListAsync());
             Assert.Empty(await svc.userPlanesTable.ToListAsync());
+        }
+
+        [Fact]
+        public async Task ChangesMadeWhileTheBackendIsDownStayQueued()
+        {
+            var shared = Environment.GetEnvironmentVariable("BACKEND_URL");
+            var backend = Servers.Start("Backend", "--data", DeviceProcess.NewDataDir());
+            var line = backend.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable("BACKEND_URL", line.Substring(line.IndexOf("http")));
+            Drave.Start(activity: "LoginActivity");
+            var svc = new AzureService();
+            Environment.SetEnvironmentVariable("BACKEND_URL", shared);
+            await svc.Initialize();
+            backend.Kill();
+            backend.WaitForExit();
+
+            var airline = await svc.AddAirline(new Airline { AirlineName = "Offline", UserId = "nobody", Difficulty = "EASY" });
+            var plane = await svc.AddUserPlane(new UserPlane { UserId = "nobody", PlaneId = "plane-c172", AirlineId = airline.Id });
+            Assert.Single(await svc.FilterAirlineById(airline.Id));
+            Assert.Single(await svc.userPlanesTable.Where(x => x.Id == plane.Id).ToListAsync());
         }
     }
 

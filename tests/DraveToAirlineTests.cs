@@ -69,6 +69,17 @@ namespace Tests
         }
 
         [Fact]
+        public void FirstPlaneOwnedShowsWhatWasPaidForIt()
+        {
+            var d = Drave.Register(DeviceProcess.NewDataDir(), Drave.NewName());
+            var id = Drave.Found(d, "Air " + Drave.NewName(), "btEasy");
+            d.Tap("btBuyUsed");
+            Assert.True(Screens.Shows(d, "tbNewPrice \"Purchase Price\""));
+            var paid = (int)Drave.Rows("UserPlanes").Single(p => (string)p["airlineId"] == id)["purchaseVal"];
+            Assert.Contains("lbNewPrice \"$" + string.Format("{0:n0}", paid) + "\"", d.Screen());
+        }
+
+        [Fact]
         public void BuyingNeedsEnoughFunds()
         {
             var d = Drave.Register(DeviceProcess.NewDataDir(), Drave.NewName());
@@ -118,6 +129,18 @@ namespace Tests
             Assert.Contains("1 flts - " + easy, Drave.Row(d, easy).cells);
             d.Tap("vxv_table_tabrating");
             Assert.Contains("77.0% - " + easy, Drave.Row(d, easy).cells);
+        }
+
+        [Fact]
+        public void RankingTabTappedWhileLoadingShowsOnceLoaded()
+        {
+            var name = "Early " + Drave.NewName();
+            var id = Drave.Insert("Airlines", new { airlineName = name, founder = "E", userId = "nobody", difficulty = "EASY" });
+            Drave.Insert("Flights", new { airlineId = id, flightDate = DateTime.UtcNow.AddMinutes(-5), income = 10, score = 60 });
+            var d = Drave.Start(activity: "StatsActivity");
+            d.Tap("vxv_table_tabflights");
+            Assert.True(Screens.Shows(d, "1 flts - " + name));
+            Assert.DoesNotContain(d.Lines, l => l.StartsWith("crash:"));
         }
 
         [Fact]
@@ -206,6 +229,28 @@ namespace Tests
             Assert.True(p.WaitFor("dialog: This invitation has been rejected", 10));
             p.Choose(0);
             Assert.True(Drave.Until(() => Drave.Row(p, "Air " + owner).cells?.Contains("btnMessage") == true));
+        }
+
+        [Fact]
+        public void MessagesLeaveOutAMissingAirlinesInviteAndListEachRequestOnce()
+        {
+            string owner = Drave.NewName(), pilot = Drave.NewName(), data = DeviceProcess.NewDataDir();
+            var other = "Air " + Drave.NewName();
+            Drave.Insert("Airlines", new { airlineName = other, founder = "F", userId = "nobody", difficulty = "EASY" });
+            var airlineId = Drave.Insert("Airlines", new { airlineName = "Air " + owner, founder = "F", userId = owner, difficulty = "EASY" });
+            Drave.Insert("Recruitments", new { userId = owner, airlineId = "gone-" + owner, fromAirline = true, accepted = false, rejected = false });
+            Drave.Insert("Recruitments", new { userId = pilot, airlineId, fromAirline = false, accepted = false, rejected = false });
+            Drave.Start(data, "LoginActivity");
+            Helper.SaveString("Username", owner);
+
+            var d = Drave.Start(data, "MessagesActivity", new Dictionary<string, string> { ["airlineId"] = airlineId });
+            Assert.True(Screens.Shows(d, other));
+            d.Tap("tab2Button");
+            d.Tap("tab2Button");
+            var request = "txtNameCell1 \"" + pilot + "\"";
+            Assert.True(Screens.Shows(d, request));
+            d.Wait(1);
+            Assert.Single(d.Screen().Split('\n'), l => l.Contains(request));
         }
 
         static void PickCessna(Commands d)

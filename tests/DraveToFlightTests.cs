@@ -103,13 +103,13 @@ namespace Tests
             var lines = d.Lines.ToList();
             int at = 0;
             foreach (var text in new[] { "toast: Found Infinite Flight", "toast: Connected successfully", "audio/music_generic.mp3",
-                "sound: SafetyWelcome", "sound: V1VolumeOn", "sound: VRVolumeOn", "sound: FAKeepSeatbeltFastened", "sound: PrepareForDescent",
+                "sound: SafetyWelcome", "audio/safety_Generic.mp3", "audio/music_generic.mp3", "sound: V1VolumeOn", "sound: VRVolumeOn", "sound: FAKeepSeatbeltFastened", "sound: PrepareForDescent",
                 "sound: PrepareForLanding", "sound: SafetyCheckWelcome", "dialog: Flight finished" })
             {
                 at = lines.FindIndex(at, l => l.Contains(text));
                 Assert.True(at >= 0, text);
             }
-            Assert.Contains("sound: http://media.example/Content/audio/safety_Generic.mp3", lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("crash:"));
             Assert.Contains("toast: " + ReportItems.BankAngle, lines);
             Assert.Contains("toast: " + ReportItems.AirSpeed10k, lines);
             Assert.Contains(ReportItems.ArrivedOnTime + "\\n" + ReportItems.TaxiMusic + "\\n\\n\\nPoints scored: 55 out of 100\\nPassenger satisfaction: OK [0] OK", report);
@@ -172,11 +172,11 @@ namespace Tests
         [Theory]
         [InlineData("prog1CancelFlight")]
         [InlineData("prog1ViewReport")]
-        public async Task StoppingBeforeLandingSavesNothing(string button)
+        public async Task StoppingBeforeLandingEndsTheMonitoringAndSavesNothing(string button)
         {
             var (d, airline, _) = await Pilot();
-            // The polling goes on to the simulator's crash, whose report is left unanswered.
-            Fly(Flights.Crash, () =>
+            var sim = Flights.Simulator(Flights.Crash);
+            try
             {
                 d.Tap("btStart");
                 Assert.True(d.WaitFor("toast: Connected successfully", 10));
@@ -189,9 +189,55 @@ namespace Tests
                     d.Choose(0);
                 }
                 Assert.True(Screens.Shows(d, "activity SetFlightTimeActivity"));
-                return d;
-            });
+                // The simulator's crash comes after the monitoring has ended, so it reports nothing.
+                d.Wait(4);
+                Assert.DoesNotContain(d.Lines, l => l.StartsWith("dialog: Flight finished"));
+            }
+            finally
+            {
+                Flights.Stop(sim);
+            }
             Assert.DoesNotContain(Drave.Rows("Flights"), f => (string)f["airlineId"] == airline);
+        }
+
+        [Fact]
+        public void FlightGoingOnAfterALostConnectionIsReportedOnce()
+        {
+            var sim = Flights.Simulator(Flights.Start + "engines=1\n4 gs=160 ias=160 runway=1\n12 ground=0 agl=1000 msl=2416 runway=0\n200\n");
+            var d = Drave.Start(activity: "InProgActivity");
+            Assert.True(d.WaitFor("toast: Connected successfully", 10));
+            d.Wait(3);
+            Flights.Stop(sim);
+            Assert.True(d.WaitFor("toast: Lost connection", 10));
+            sim = Flights.Simulator("0 lat=47.4515 lon=8.5615 msl=2416 agl=1000 gs=150 ias=150 weight=62000 engines=1\n"
+                + "8 msl=1416 agl=0 ground=1 runway=1 gs=100 ias=100 spoilers=Full flaps=3\n16 gs=0 ias=0\n20\n");
+            try
+            {
+                Assert.True(d.WaitFor("dialog: Flight finished", 30));
+                d.Wait(2);
+                Assert.Single(d.Lines, l => l.StartsWith("dialog: Flight finished"));
+            }
+            finally
+            {
+                Flights.Stop(sim);
+            }
+        }
+
+        [Fact]
+        public void WithoutMusicTheBriefingStillStopsOnTheRunway()
+        {
+            Environment.SetEnvironmentVariable("DEVICE_SOUND_SECONDS", "5");
+            try
+            {
+                var (d, _) = Fly(Flights.Clean, () => Drave.Start(activity: "InProgActivity",
+                    extras: Flights.Extras("PlaySafety=true", "SafetyFile=safety_Generic.mp3")));
+                Assert.Contains("sound: SafetyWelcome", d.Lines);
+                Assert.DoesNotContain("sound: http://media.example/Content/audio/safety_Generic.mp3", d.Lines);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICE_SOUND_SECONDS", "0");
+            }
         }
 
         [Fact]

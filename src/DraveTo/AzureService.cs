@@ -135,9 +135,14 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    // On a failed push this table is force-purged, which drops its cached rows and
-                    // its pending operations so the next pull starts fresh.
-                    await airlinePilotsTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    // On a failed push this table's cached rows are purged so the next pull starts
+                    // fresh; while it still has changes queued the purge refuses, and they stay
+                    // for the next push.
+                    try
+                    {
+                        await airlinePilotsTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -182,8 +187,12 @@ namespace DraveTo
                 {
                     var erre = ex;
                     // Same recovery as the other tables: a failed push discards this table's cache
-                    // and queued changes.
-                    await usersTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    // but keeps its queued changes.
+                    try
+                    {
+                        await usersTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -223,7 +232,11 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    await recruitmentTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    try
+                    {
+                        await recruitmentTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -265,7 +278,11 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    await airlinesTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    try
+                    {
+                        await airlinesTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -305,7 +322,11 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    await planesTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    try
+                    {
+                        await planesTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -346,7 +367,11 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    await userPlanesTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    try
+                    {
+                        await userPlanesTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {
@@ -387,7 +412,11 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    await flightsTable.PurgeAsync(null, null, true, CancellationToken.None);
+                    try
+                    {
+                        await flightsTable.PurgeAsync(null, null, false, CancellationToken.None);
+                    }
+                    catch (InvalidOperationException) { }
                 }
                 catch (Exception ex)
                 {

@@ -86,14 +86,7 @@ namespace DraveTo
             FindViewById<Button>(Resource.Id.buttonBack).Click += (sender, e) => { SignOut(); };
 
             var btSignout = FindViewById<Button>(Resource.Id.btSignout);
-            btSignout.Click += (e, o) =>
-            {
-                var intent = new Intent(this, typeof(MainActivity));
-                // ClearTop brings back the existing MainActivity and closes the screens above it,
-                // instead of stacking a new one.
-                intent.SetFlags(ActivityFlags.ClearTop);
-                StartActivity(intent);
-            };
+            btSignout.Click += (e, o) => { SignOut(); };
 
             btEasy = FindViewById<Button>(Resource.Id.btEasy);
             btMed = FindViewById<Button>(Resource.Id.btMedium);
@@ -384,6 +377,7 @@ namespace DraveTo
             // first airline, and the user is asked to sign out.
             if (allAirlines.Count == 0)
             {
+                spinner.Visibility = ViewStates.Gone;
                 await Helper.ShowAlert(this, "Sorry, something went wrong. Please sign out and try again.", null);
                 btEasy.Enabled = true;
                 btMed.Enabled = true;

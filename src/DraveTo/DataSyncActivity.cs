@@ -67,64 +67,72 @@ namespace DraveTo
         }
 
         /// <summary>
-        /// Async void on a worker: a failing sync step throws unobserved, progress freezes and
-        /// login is never opened.
+        /// Async void on a worker: a failing sync step is logged and login opens as after the last
+        /// step, unless back was pressed.
         /// </summary>
         private async void SyncTables()
         {
-            AzureService azureService = await Helper.GetAzureService();
+            try
+            {
+                AzureService azureService = await Helper.GetAzureService();
 
-            // Each step adds 15%, with the last step jumping from 90 to 100, which is what
-            // launches login.
-            UpdateStatus("Syncing planes (step 1/7)");
-            await azureService.SyncPlanesTable(true, true);
-            UpdateProgressBar(15);
+                // Each step adds 15%, with the last step jumping from 90 to 100, which is what
+                // launches login.
+                UpdateStatus("Syncing planes (step 1/7)");
+                await azureService.SyncPlanesTable(true, true);
+                UpdateProgressBar(15);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing airlines (step 2/7)");
-            await azureService.SyncAirlinesTable(true, true);
-            UpdateProgressBar(30);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing airlines (step 2/7)");
+                await azureService.SyncAirlinesTable(true, true);
+                UpdateProgressBar(30);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing airline pilots (step 3/7)");
-            await azureService.SyncAirlinePilotsTable(true, true);
-            UpdateProgressBar(45);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing airline pilots (step 3/7)");
+                await azureService.SyncAirlinePilotsTable(true, true);
+                UpdateProgressBar(45);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing recruitments (step 4/7)");
-            await azureService.SyncRecruitmentTable(true, true);
-            UpdateProgressBar(60);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing recruitments (step 4/7)");
+                await azureService.SyncRecruitmentTable(true, true);
+                UpdateProgressBar(60);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing user planes (step 5/7)");
-            await azureService.SyncUserPlanesTable(true, true);
-            UpdateProgressBar(75);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing user planes (step 5/7)");
+                await azureService.SyncUserPlanesTable(true, true);
+                UpdateProgressBar(75);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing flights (step 6/7)");
-            await azureService.SyncFlightsTable(true, true);
-            UpdateProgressBar(90);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing flights (step 6/7)");
+                await azureService.SyncFlightsTable(true, true);
+                UpdateProgressBar(90);
 
-            if (stopThread) 
-                return;
-            UpdateStatus("Syncing users (step 7/7)");
-            await azureService.SyncUsersTable(true, true);
-            UpdateProgressBar(100);
+                if (stopThread) 
+                    return;
+                UpdateStatus("Syncing users (step 7/7)");
+                await azureService.SyncUsersTable(true, true);
+                UpdateProgressBar(100);
 
-            // This check runs after the final step, by which point 100% has already queued the
-            // LoginActivity start, so pressing back this late does not prevent it.
-            if (stopThread)
-                return;
+                // Pressing back during the final step still prevents the LoginActivity start, which
+                // checks stopThread when 100% is shown.
+                if (stopThread)
+                    return;
+            }
+            catch (System.Exception ex)
+            {
+                Helper.LogError("Syncing tables", ex);
+                UpdateProgressBar(100);
+            }
         }
 
         /// <summary>
         /// Reaching exactly 100 starts LoginActivity; callers must pass 100 only once, after the
-        /// final table.
+        /// final table or a failed step.
         /// </summary>
         private void UpdateProgressBar(int newPercent)
         {
@@ -134,7 +142,7 @@ namespace DraveTo
                 {
                     progressBar.Progress = newPercent;
 
-                    if (newPercent == 100)
+                    if (newPercent == 100 && !stopThread)
                     {
                         this.StartActivity(typeof(LoginActivity));
                     }

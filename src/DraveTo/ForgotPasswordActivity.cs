@@ -75,7 +75,7 @@ namespace DraveTo
                     streamWriter.Flush();
                     streamWriter.Close();
                 }
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                var httpResponse = (HttpWebResponse)await httpWebRequest.GetResponseAsync();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     azureResponse = streamReader.ReadToEnd();

@@ -58,11 +58,12 @@ namespace DraveTo
         }
 
         /// <summary>
-        /// Builds one shared AzureService on the first call; later calls return that same instance.
+        /// Builds one shared AzureService on the first call; later calls return that same instance
+        /// once it has initialized, and build it again while it has not.
         /// </summary>
         public static async Task<AzureService> GetAzureService()
         {
-            if (azureService == null)
+            if (azureService == null || !azureService.IsIntialized)
             {
                 // Platform setup runs before the client is constructed.
                 CurrentPlatform.Init();
@@ -229,6 +230,8 @@ namespace DraveTo
                 });
             }
 
+            // Back and taps outside leave the alert open, so the task completes only with a choice.
+            builder.SetCancelable(false);
             var dialog = builder.Create();
             dialog.Window.SetType(Android.Views.WindowManagerTypes.SystemAlert);
             dialogs.Add(dialog);

@@ -48,6 +48,7 @@ namespace DraveTo
         bool received = false;
         bool gotdata = false;
         bool allowIsLanded = false;
+        bool cancelled = false;
         IFConnectorClient client;
         IFConnectorClient client2;
         BroadcastReceiver br;
@@ -144,7 +145,13 @@ namespace DraveTo
                         {
                             if (_playMusic)
                             {
-                                _musicPlayer.Start();
+                                // Music was stopped for the briefing, so it is prepared again.
+                                try
+                                {
+                                    _musicPlayer.Prepare();
+                                    _musicPlayer.Start();
+                                }
+                                catch { }
                             }
                         };
                         _safetyPlayer.Start();
@@ -163,8 +170,12 @@ namespace DraveTo
                             // After Stop, Android's MediaPlayer must be prepared again before
                             // Start. Music is stopped on the runway or above 35 kts, so it needs
                             // Prepare here.
-                            _musicPlayer.Prepare();
-                            _musicPlayer.Start();
+                            try
+                            {
+                                _musicPlayer.Prepare();
+                                _musicPlayer.Start();
+                            }
+                            catch { }
                         }
                     };
                 }
@@ -215,7 +226,7 @@ namespace DraveTo
             {
                 try
                 {
-                    _musicPlayer.Stop();
+                    _musicPlayer?.Stop();
                     _safetyPlayer.Stop();
                 } catch { }
                 Cancel();
@@ -265,7 +276,7 @@ namespace DraveTo
                     // Polls the broadcast listener every 100 ms and keeps waiting until an
                     // endpoint is found. On a connected network that isn't Wi-Fi, no search runs
                     // and the loopback address is used.
-                    while (!received)
+                    while (!received && !cancelled)
                     {
                         if (br.FoundEndPoint != null)
                         {
@@ -302,7 +313,7 @@ namespace DraveTo
             bool wasConnected = false;
             // Retries straight away after each failure until a connection succeeds, showing each
             // error.
-            while (!wasConnected)
+            while (!wasConnected && !cancelled)
             {
                 try
                 {
@@ -352,7 +363,7 @@ namespace DraveTo
             bool _playedVoltsOn = false;
             bool _playedVR = false;
 
-            while (!gotdata)
+            while (!gotdata && !cancelled)
             {
                 var result2 = client2.CurrentCommandResult;
 
@@ -404,8 +415,9 @@ namespace DraveTo
                         received = false;
                         // Reconnects by nesting a fresh ConnectToIF and GetAirplaneState inside
                         // this call. The taxi, V1 and VR flags are locals, so they start false
-                        // again in the nested loop.
+                        // again in the nested loop, which also ends the flight and its report.
                         ConnectToIF();
+                        return;
                     }
 
                     Thread.Sleep(500);
@@ -424,7 +436,7 @@ namespace DraveTo
                     client.ExecuteCommand(commandName, null);
                     if (selectedPlane != null)
                     {
-                        client.ExecuteCommand(commandName2, null);
+                        client2.ExecuteCommand(commandName2, null);
                     }
                     continue;
                 }
@@ -488,7 +500,7 @@ namespace DraveTo
                         _stoppedMusic = true;
                         try
                         {
-                            _musicPlayer.Stop();
+                            _musicPlayer?.Stop();
                             _safetyPlayer.Stop();
                         } catch { }
                     }
@@ -497,7 +509,7 @@ namespace DraveTo
                         _stoppedMusic = true;
                         try
                         {
-                            _musicPlayer.Stop();
+                            _musicPlayer?.Stop();
                             _safetyPlayer.Stop();
                         } catch { }
                     }
@@ -732,8 +744,9 @@ namespace DraveTo
                                 if (_playSafety)
                                 {
                                     // With the safety option on, the post-landing clip plays once,
-                                    // and its completion restarts the music. Without it, Start is
-                                    // called on every poll under 45 kts.
+                                    // and its completion restarts the music. Without it, the music
+                                    // stopped on the runway is prepared and started on every poll
+                                    // under 45 kts.
                                     if (!_playedPostLanding)
                                     {
                                         _playedPostLanding = true;
@@ -748,6 +761,7 @@ namespace DraveTo
                                 {
                                     try
                                     {
+                                        _musicPlayer.Prepare();
                                         _musicPlayer.Start();
                                     }
                                     catch { }
@@ -773,7 +787,8 @@ namespace DraveTo
 
             RunOnUiThread(() =>
             {
-                GenerateReport(true);
+                if (!cancelled)
+                    GenerateReport(true);
                 Helper.SaveString("ThreadId", string.Empty);
             });
         }
@@ -932,7 +947,7 @@ namespace DraveTo
                 // and DescentRate give 80 - 30 - 10 = 40, "Needs improvement". TaxiMusic and
                 // ArrivedOnTime give 105, clamped to 100, "Perfect".
                 int score = 80;
-                foreach (var r in Report)
+                foreach (var r in Report.ToList())
                 {
                     message += r + "\r\n";
 
@@ -1229,6 +1244,8 @@ namespace DraveTo
 
         void Cancel()
         {
+            // Ends the searching, connecting and polling loops of the worker thread.
+            cancelled = true;
             base.OnBackPressed();
         }
     }

@@ -101,6 +101,7 @@ namespace DraveTo
                 Helper.SaveString("Username", tbEmail.Text);
                 Helper.SaveString("Password", tbPassword.Text);
                 Helper.SaveString("IsFirstLaunch", "true");
+                btSignIn.Enabled = false;
                 ShowHome();
             }
 
@@ -140,6 +141,7 @@ namespace DraveTo
                 {
                     spinner.Visibility = Android.Views.ViewStates.Gone;
                     await Helper.ShowAlert(this, "You need an internet connection to sign in.", null);
+                    btSignIn.Enabled = true;
                     return;
                 }
                 var azureService = await Helper.GetAzureService();
@@ -158,6 +160,7 @@ namespace DraveTo
                 {
                     spinner.Visibility = Android.Views.ViewStates.Gone;
                     await Helper.ShowAlert(this, "The login details are incorrect.", null);
+                    btSignIn.Enabled = true;
                     return;
                 }
             }

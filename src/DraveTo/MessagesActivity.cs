@@ -79,8 +79,8 @@ namespace DraveTo
             // Create new list every time we repopulate
             TableItemsPilots = new List<CustomTableCell>();
 
-            // Each adapter holds a reference to the static list. Clear and Add on TableItems are
-            // seen by the adapter even before UpdateList runs.
+            // Each adapter holds the list it was given; each load fills a new list and hands it
+            // over with UpdateList once it is complete.
             table2.Adapter = new CustomListAdapter(this, TableItemsPilots);
             table.Adapter = new CustomListAdapter(this, TableItems);
 
@@ -133,7 +133,7 @@ namespace DraveTo
         /// </summary>
         private async void LoadPilotRequests()
         {
-            TableItemsPilots.Clear();
+            var tableItemsPilots = new List<CustomTableCell>();
 
             spinner.Visibility = ViewStates.Visible;
 
@@ -155,11 +155,11 @@ namespace DraveTo
                     scoreSum += f.Score;
                 }
 
-                TableItemsPilots.Add(new CustomTableCell
+                tableItemsPilots.Add(new CustomTableCell
                 {
                     Screen = "PILOT",
                     Title = invite.UserId,
-                    AvgRating = flights.Count > 0 ? scoreSum / flights.Count : 0,
+                    AvgRating = flights.Count > 0 ? Convert.ToInt32(scoreSum * 1.0 / flights.Count) : 0,
                     AllowAccept = true,
                     AllowReject = true,
                     RecruitmentObject = invite,
@@ -168,6 +168,7 @@ namespace DraveTo
             }
 
             spinner.Visibility = ViewStates.Gone;
+            TableItemsPilots = tableItemsPilots;
             ((CustomListAdapter)table2.Adapter).UpdateList(TableItemsPilots);
         }
 
@@ -206,8 +207,8 @@ namespace DraveTo
             // the id set used to de-duplicate the general list depend on this id.
             recruitList = recruitList.FindAll(x => !string.IsNullOrEmpty(x.AirlineId));
 
-            // Clear the old list
-            MessagesActivity.TableItems.Clear();
+            // The rows go into a new list, which replaces the shown one once it is complete
+            var tableItems = new List<CustomTableCell>();
 
 
 
@@ -233,9 +234,10 @@ namespace DraveTo
 
                 string airlineId = recruitList[i].AirlineId;
 
-                // This assumes every pending invitation points at an airline in the synced table.
-                // If none matches, airline[0] throws before any rows are shown.
+                // An invitation from an airline missing from the synced table is left out.
                 List<Airline> airline = allAirlines.Where(x => x.Id == airlineId).ToList();
+                if (airline.Count == 0)
+                    continue;
 
 
                 string title = airline[0].AirlineName;
@@ -264,10 +266,9 @@ namespace DraveTo
                         scoreSum += flight.Score;
                     }
 
-                    // Integer division runs before the multiply, so the average is truncated:
-                    // scores summing to 250 over 3 flights give 83, not 83.33. The multiply by 1.0
-                    // only converts the already-truncated value to double.
-                    avgRating = (scoreSum / flights.Count) * 1.0;
+                    // The average keeps its fraction and is rounded when shown: scores summing to
+                    // 250 over 3 flights give 83.33, shown as 83.
+                    avgRating = scoreSum * 1.0 / flights.Count;
                 }
 
 
@@ -297,7 +298,7 @@ namespace DraveTo
 
 
 
-                MessagesActivity.TableItems.Add(new CustomTableCell
+                tableItems.Add(new CustomTableCell
                 {
                     Screen = "AIRLINE",
                     Title = title,
@@ -316,7 +317,7 @@ namespace DraveTo
 
             // Airlines that already have a pending invitation are taken out of the general list.
             // Each airline then shows once, either with Accept/Reject or with a join request.
-            HashSet<string> recruitAirlineIds = new HashSet<string>(MessagesActivity.TableItems.Select(x => x.AirlineId));
+            HashSet<string> recruitAirlineIds = new HashSet<string>(tableItems.Select(x => x.AirlineId));
 
             airlines.RemoveAll(x => recruitAirlineIds.Contains(x.Id));
             // Add airlines but without pending messages.
@@ -344,10 +345,8 @@ namespace DraveTo
                         scoreSum += flight.Score;
                     }
 
-                    // Integer division truncates before the multiply by 1.0, the same as for
-                    // pending invitations. For example, 7 / 2 gives 3, so any fractional rating is
-                    // dropped.
-                    avgRating = (scoreSum / flights.Count) * 1.0;
+                    // The same average as for pending invitations, rounded when shown.
+                    avgRating = scoreSum * 1.0 / flights.Count;
                 }
 
 
@@ -369,7 +368,7 @@ namespace DraveTo
                     totalIncome7Day += flight.Income;
                 }
 
-                MessagesActivity.TableItems.Add(new CustomTableCell
+                tableItems.Add(new CustomTableCell
                 {
                     Screen = "AIRLINE",
                     Title = airline.AirlineName,
@@ -386,6 +385,7 @@ namespace DraveTo
 
             spinner.Visibility = ViewStates.Gone;
             // Finally set our table items source
+            MessagesActivity.TableItems = tableItems;
             ((CustomListAdapter)table.Adapter).UpdateList(MessagesActivity.TableItems);
         }
 
@@ -415,9 +415,9 @@ namespace DraveTo
                     streamWriter.Close();
                 }
 
-                // GetResponse is synchronous and runs on the calling thread, the UI thread here.
-                // Any non-success status throws a WebException, which the catch below reports.
-                var httpResponse = (HttpWebResponse)http.GetResponse();
+                // Awaited, so the UI thread is free while the server answers. Any non-success
+                // status throws a WebException, which the catch below reports.
+                var httpResponse = (HttpWebResponse)await http.GetResponseAsync();
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
@@ -463,7 +463,7 @@ namespace DraveTo
                     streamWriter.Close();
                 }
 
-                var httpResponse = (HttpWebResponse)http.GetResponse();
+                var httpResponse = (HttpWebResponse)await http.GetResponseAsync();
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
@@ -629,18 +629,19 @@ namespace DraveTo
                     Recruitment invite = item.RecruitmentObject;
                     // The shared Recruitment object is changed before the server call, so it keeps
                     // the new flags even if UpdateInvite fails. The reload afterward runs whatever
-                    // the result was.
+                    // the result was; the confirmation shows only after a success.
                     invite.Accepted = true;
                     invite.Rejected = false;
 
-                    await ((MessagesActivity)context).UpdateInvite(invite);
-
-                    if (item.Screen == "AIRLINE")
-                        await Helper.ShowAlert(
-                            context,
-                            "You should now be able to select this airline from the airline selection screen");
-                    else
-                        await Helper.ShowAlert(context, "This pilot has been recruited");
+                    if (await ((MessagesActivity)context).UpdateInvite(invite))
+                    {
+                        if (item.Screen == "AIRLINE")
+                            await Helper.ShowAlert(
+                                context,
+                                "You should now be able to select this airline from the airline selection screen");
+                        else
+                            await Helper.ShowAlert(context, "This pilot has been recruited");
+                    }
 
                     ((MessagesActivity)context).ReloadData();
                 }
@@ -669,9 +670,8 @@ namespace DraveTo
                     invite.Accepted = false;
                     invite.Rejected = true;
 
-                    await ((MessagesActivity)context).UpdateInvite(invite);
-
-                    await Helper.ShowAlert(context, "This invitation has been rejected");
+                    if (await ((MessagesActivity)context).UpdateInvite(invite))
+                        await Helper.ShowAlert(context, "This invitation has been rejected");
 
                     ((MessagesActivity)context).ReloadData();
                 }
@@ -691,13 +691,12 @@ namespace DraveTo
 
                 if (result == 0)
                 {
-                    // First update Recruitment with new invitation
-                    await ((MessagesActivity)context).SendRequest(airlineId);
-                    // This confirmation shows even when SendRequest returned false, right after
-                    // its error alert.
-                    await Helper.ShowAlert(
-                        context, 
-                        "Your request has been sent. You will be notified when the airline accepts/rejects.");
+                    // First update Recruitment with new invitation; the confirmation shows only
+                    // when SendRequest succeeded, its error alert otherwise.
+                    if (await ((MessagesActivity)context).SendRequest(airlineId))
+                        await Helper.ShowAlert(
+                            context, 
+                            "Your request has been sent. You will be notified when the airline accepts/rejects.");
 
                     ((MessagesActivity)context).ReloadData();
                 }

@@ -518,6 +518,7 @@ namespace DraveTo
 
                     var origVal = xxxx[0].PurchasedAge;
                     lbOrigHours.Text = "(" + origVal + " hours)";
+                    lbPriceNew.Text = "$" + string.Format("{0:n0}", xxxx[0].PurchaseVal);
 
                     lbPriceUsed.Text = "$" + string.Format("{0:n0}", Helper.GetUsedPrice(hours, firstPlane.NewPrice, isCrashed));
 
@@ -562,8 +563,8 @@ namespace DraveTo
             Bitmap bitmap = null;
             try
             {
-                istr = assetManager.Open(filePath);
-                bitmap = BitmapFactory.DecodeStream(istr);
+                using (istr = assetManager.Open(filePath))
+                    bitmap = BitmapFactory.DecodeStream(istr);
             }
             catch (System.Exception)
             {

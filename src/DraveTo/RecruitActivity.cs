@@ -65,64 +65,73 @@ namespace DraveTo
         }
 
         /// <summary>
-        /// Async void: exceptions from the service calls are not observed by any caller, and the
-        /// spinner then stays visible.
+        /// Async void: an exception from the service calls hides the spinner and shows the error,
+        /// as SendInvite does.
         /// </summary>
         public async void LoadData()
         {
-            AzureService azureService = await Helper.GetAzureService();
-            List<AspNetUser> list = await azureService.GetUsers();
-
-            List<Flight> flights = await azureService.GetFlights();
-
-            // This result is not read below.
-            List<Airline> _airlines = await azureService.FilterAirlineById(airlineId);
-            List<AirlinePilot> _airlinePilots = await azureService.FilterAirlinePilotByAirlineId(airlineId);
-            List<Recruitment> recruitments = await azureService.FilterRecruitmentsByAirlineId(airlineId);
-          
-            RecruitActivity.TableItems.Clear();
-            foreach (var user in list)
+            try
             {
-                CustomTableCell cell = new CustomTableCell
+                AzureService azureService = await Helper.GetAzureService();
+                List<AspNetUser> list = await azureService.GetUsers();
+
+                List<Flight> flights = await azureService.GetFlights();
+
+                // This result is not read below.
+                List<Airline> _airlines = await azureService.FilterAirlineById(airlineId);
+                List<AirlinePilot> _airlinePilots = await azureService.FilterAirlinePilotByAirlineId(airlineId);
+                List<Recruitment> recruitments = await azureService.FilterRecruitmentsByAirlineId(airlineId);
+          
+                RecruitActivity.TableItems.Clear();
+                foreach (var user in list)
                 {
-                    AllowInvite = true,
-                    Title = user.UserName,
-                    Subtitle = "UphWya6Q6",
-                    Flights = ""
-                };
-
-                // Counts flights by exact username match; a user with no flights shows "0".
-                List<Flight> userFlights = flights.FindAll(x => x.UserId == user.UserName);
-                cell.Flights = userFlights.Count + "";
-
-                // Find returns the first match only, so a user with several pilot rows for this
-                // airline is judged by the first one.
-                AirlinePilot airlinePilot = _airlinePilots.Find(x => x.UserId == user.UserName);
-
-                if (airlinePilot != null)
-                {
-                    // Invite is hidden only when a recruitment already exists for this pilot row;
-                    // users with no pilot row can always be invited.
-                    Recruitment recruitment = recruitments.Find(x => x.UserId == airlinePilot.UserId);
-                    if (recruitment == null)
+                    CustomTableCell cell = new CustomTableCell
                     {
-                        cell.AllowInvite = true;
+                        AllowInvite = true,
+                        Title = user.UserName,
+                        Subtitle = "UphWya6Q6",
+                        Flights = ""
+                    };
+
+                    // Counts flights by exact username match; a user with no flights shows "0".
+                    List<Flight> userFlights = flights.FindAll(x => x.UserId == user.UserName);
+                    cell.Flights = userFlights.Count + "";
+
+                    // Find returns the first match only, so a user with several pilot rows for this
+                    // airline is judged by the first one.
+                    AirlinePilot airlinePilot = _airlinePilots.Find(x => x.UserId == user.UserName);
+
+                    if (airlinePilot != null)
+                    {
+                        // Invite is hidden only when a recruitment already exists for this pilot row;
+                        // users with no pilot row can always be invited.
+                        Recruitment recruitment = recruitments.Find(x => x.UserId == airlinePilot.UserId);
+                        if (recruitment == null)
+                        {
+                            cell.AllowInvite = true;
+                        }
+                        else
+                        {
+                            cell.AllowInvite = false;
+                        }
                     }
                     else
                     {
-                        cell.AllowInvite = false;
+                        cell.AllowInvite = true;
                     }
-                }
-                else
-                {
-                    cell.AllowInvite = true;
+
+                    RecruitActivity.TableItems.Add(cell);
                 }
 
-                RecruitActivity.TableItems.Add(cell);
+                ((CustomListAdapter)table.Adapter).UpdateList(RecruitActivity.TableItems);
+                spinner.Visibility = ViewStates.Gone;
             }
-
-            ((CustomListAdapter)table.Adapter).UpdateList(RecruitActivity.TableItems);
-            spinner.Visibility = ViewStates.Gone;
+            catch (Exception ex)
+            {
+                spinner.Visibility = ViewStates.Gone;
+                Helper.ShowAlert(this,
+                    "Sorry there was an error. Please try again later. Error details: " + ex.Message, null);
+            }
         }
 
         /// <summary>
@@ -261,9 +270,9 @@ namespace DraveTo
                     streamWriter.Close();
                 }
 
-                // Synchronous call; it blocks the calling thread until the server answers. A
+                // Awaited, so the calling thread is free until the server answers. A
                 // non-success status code throws WebException, which lands in the catch.
-                var httpResponse = (HttpWebResponse)request.GetResponse();
+                var httpResponse = (HttpWebResponse)await request.GetResponseAsync();
 
                 using (var streamReader = new System.IO.StreamReader(httpResponse.GetResponseStream()))
                 {

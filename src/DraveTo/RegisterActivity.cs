@@ -75,7 +75,7 @@ namespace DraveTo
                     streamWriter.Flush();
                     streamWriter.Close();
                 }
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                var httpResponse = (HttpWebResponse)await httpWebRequest.GetResponseAsync();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     azureResponse = streamReader.ReadToEnd();
@@ -111,7 +111,7 @@ namespace DraveTo
                                 streamWriter.Flush();
                                 streamWriter.Close();
                             }
-                            var httpResponse2 = (HttpWebResponse)httpWebRequest2.GetResponse();
+                            var httpResponse2 = (HttpWebResponse)await httpWebRequest2.GetResponseAsync();
                             using (var streamReader = new StreamReader(httpResponse2.GetResponseStream()))
                             {
                                 azureResponse = streamReader.ReadToEnd();
@@ -122,6 +122,12 @@ namespace DraveTo
                                 spinner.Visibility = Android.Views.ViewStates.Gone;
                                 Helper.SaveString("Password", string.Empty);
                                 StartActivity(typeof(CreateAirlineActivity));
+                            }
+                            else
+                            {
+                                spinner.Visibility = Android.Views.ViewStates.Gone;
+                                await Helper.ShowAlert(this, "New account successfully created, please sign in again", null);
+                                OnBackPressed();
                             }
                         }
                         catch

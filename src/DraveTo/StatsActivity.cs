@@ -99,12 +99,12 @@ namespace DraveTo
         LinearLayout spinner;
 
         /// <summary>
-        /// These are static and replaced in every OnCreate, so a new instance takes them over from
-        /// any older one still alive.
+        /// Each instance fills its own lists, so an older instance still loading leaves a new
+        /// one's tables alone.
         /// </summary>
-        public static List<CustomTableCell> TableItemsEasy;
-        public static List<CustomTableCell> TableItemsMedium;
-        public static List<CustomTableCell> TableItemsHard;
+        public List<CustomTableCell> TableItemsEasy;
+        public List<CustomTableCell> TableItemsMedium;
+        public List<CustomTableCell> TableItemsHard;
         ListView tableEasy;
         ListView tableMed;
         ListView tableHard;
@@ -309,6 +309,11 @@ namespace DraveTo
                 startDate = year;
             }
 
+            // Until LoadData has read both local tables the spinner stays; LoadData then shows the
+            // chosen tabs.
+            if (localAirlinesList == null || localFlightsList == null)
+                return;
+
             if ( bottomTab == 0)
             {
                 GetIncome(startDate);
@@ -464,8 +469,11 @@ namespace DraveTo
             }
             catch (Exception e)
             {
-                // If the error comes mid-loop, the spinner stays visible and the tables show only
-                // part of the data.
+                // If the error comes mid-loop, the tables show only part of the data.
+                spinner.Visibility = Android.Views.ViewStates.Gone;
+                ((CustomListAdapter)tableEasy.Adapter).UpdateList(TableItemsEasy);
+                ((CustomListAdapter)tableMed.Adapter).UpdateList(TableItemsMedium);
+                ((CustomListAdapter)tableHard.Adapter).UpdateList(TableItemsHard);
                 Helper.SendEmail("developer@example.com", "Error", "Error in statsactivity (removed thread version) ", "Error in statsactivity, GetIncome(" + startDate + ") at step: " + processingStep + " - " + e.Message, string.Empty);
             }
         }

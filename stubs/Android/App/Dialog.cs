@@ -1,7 +1,7 @@
 // Stand-in for Android.App.Dialog and AlertDialog(+Builder): Show prints one line
 // `dialog: <title - message> [0] A [1] B ...` and makes it the open dialog; choosing an item or
 // button (numbered items first, then positive, negative, neutral) dismisses it and fires the
-// handler with Which = item index or -1/-2/-3.
+// handler with Which = item index or -1/-2/-3. Back dismisses a dialog unless it is not cancelable.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +24,9 @@ namespace Android.App
         public Window Window { get; } = new Window();
 
         public bool IsShowing { get; private set; }
+
+        /// <summary>False: Back leaves the dialog open.</summary>
+        internal bool Cancelable { get; set; } = true;
 
         public virtual void Show()
         {
@@ -166,6 +169,12 @@ namespace Android.App
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
                 dialog.SetButton((int)DialogButtonType.Neutral, text, handler);
+                return this;
+            }
+
+            public Builder SetCancelable(bool cancelable)
+            {
+                dialog.Cancelable = cancelable;
                 return this;
             }
 

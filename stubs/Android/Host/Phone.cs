@@ -203,12 +203,15 @@ namespace Android.Host
             Current?.Resume();
         }
 
-        /// <summary>The Back key: closes the open dialog, else the current activity's OnBackPressed.</summary>
+        /// <summary>The Back key: closes the open dialog (unless it is not cancelable), else the current activity's OnBackPressed.</summary>
         public static void Back()
         {
             var dialog = OpenDialog;
             if (dialog != null)
-                dialog.Dismiss();
+            {
+                if (dialog.Cancelable)
+                    dialog.Dismiss();
+            }
             else
                 Current?.OnBackPressed();
         }

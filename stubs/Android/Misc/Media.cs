@@ -1,6 +1,7 @@
 // Stand-in for Android.Media.MediaPlayer: Start prints `sound: <raw name or url>` unless the player
 // is already playing; a player that is not looping raises Completion on the UI thread after
-// DEVICE_SOUND_SECONDS (default 1).
+// DEVICE_SOUND_SECONDS (default 1). As on Android, a stopped player must be prepared again before
+// it starts.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace Android.Media
         readonly string source;
         readonly UiLoop loop = Phone.Ui;
         bool playing;
+        bool stopped;
 
         MediaPlayer(string source)
         {
@@ -45,10 +47,13 @@ namespace Android.Media
 
         public void Prepare()
         {
+            stopped = false;
         }
 
         public void Start()
         {
+            if (stopped)
+                throw new InvalidOperationException("MediaPlayer: start called in state Stopped");
             if (playing)
                 return;
             playing = true;
@@ -75,6 +80,7 @@ namespace Android.Media
         public void Stop()
         {
             playing = false;
+            stopped = true;
             loop.Remove(this, null);
         }
     }
