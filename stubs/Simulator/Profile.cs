@@ -9,7 +9,8 @@ using Fds.IFAPI;
 namespace Simulator
 {
     /// <summary>
-    /// Profile file: header lines "aircraft NAME", "engines N", "mtow KG", "mlw KG", then one line
+    /// Profile file: header lines "aircraft NAME", "engines N", "mtow KG", "mlw KG", "nolights" (the
+    /// lights request gets an empty reply, as a fresh session of the simulator can), then one line
     /// per point in time, "SECONDS key=value ...". A key keeps its value until a later line sets
     /// it. Numbers (lat lon msl agl gs ias vs hdg bank g weight) are interpolated between lines;
     /// the rest (flaps spoilers reverse landing strobe engines ground runway pushback crashed stall
@@ -25,6 +26,7 @@ namespace Simulator
         public int EngineCount = 2;
         public double MaxTakeoffWeight = double.MaxValue;
         public double MaxLandingWeight = double.MaxValue;
+        public bool NoLights;
 
         readonly List<double> times = new List<double>();
         readonly List<Dictionary<string, double>> points = new List<Dictionary<string, double>>();
@@ -67,6 +69,7 @@ namespace Simulator
                         case "engines": profile.EngineCount = int.Parse(rest, CultureInfo.InvariantCulture); break;
                         case "mtow": profile.MaxTakeoffWeight = Number(rest); break;
                         case "mlw": profile.MaxLandingWeight = Number(rest); break;
+                        case "nolights": profile.NoLights = true; break;
                         default: throw new FormatException(path + ":" + lineNumber + ": unknown setting " + words[0]);
                     }
                     continue;

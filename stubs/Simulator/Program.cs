@@ -135,7 +135,7 @@ namespace Simulator
                 case "Airplane.GetEnginesState":
                     return IFConnectorClient.ToJson(profile.EnginesAt(time));
                 case "Airplane.GetLightsState":
-                    return IFConnectorClient.ToJson(profile.LightsAt(time));
+                    return profile.NoLights ? "" : IFConnectorClient.ToJson(profile.LightsAt(time));
                 default:
                     return IFConnectorClient.ToJson(new APIResponse { Result = APIResult.Error, Type = typeof(APIResponse).FullName });
             }

@@ -45,6 +45,10 @@ namespace Java.Util
             Language = language;
         }
 
+        public Locale(string language, string country) : this(language)
+        {
+        }
+
         internal string Language { get; }
     }
 }

@@ -216,6 +216,9 @@ namespace Android.Widget
 
         public static Toast MakeText(Context context, string text, ToastLength duration)
         {
+            // As on Android, a toast needs a thread with a Looper, and only the UI thread has one.
+            if (!Phone.IsUiThread)
+                throw new InvalidOperationException("Can't create handler inside thread that has not called Looper.prepare()");
             return new Toast(text);
         }
 
