@@ -257,6 +257,8 @@ namespace WelteRel
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
+                        ShowNotification("Flight monitoring stopped: " + e.Message);
+                        Helper.SaveString("ThreadId", "");
                     }
                 }
                 catch (Exception)
@@ -273,7 +275,16 @@ namespace WelteRel
             AzureService azure = await Helper.GetAzureService();
             List<Plane> data;
 
-            data = await azure.planesTable.Where(x => x.Name == planeName).ToListAsync();
+            try
+            {
+                data = await azure.planesTable.Where(x => x.Name == planeName).ToListAsync();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                ShowNotification("Error loading plane " + planeName);
+                return;
+            }
             if (data.Count == 1)
             {
                 selectedPlane = data[0];
@@ -548,7 +559,9 @@ namespace WelteRel
                         // nests a new polling loop inside this one. received is cleared first so
                         // discovery listens again.
                         FindIF();
-
+                        // The nested loop has then finished the flight and its report.
+                        if (gotdata)
+                            return;
                     }
                 }
                 else
@@ -684,7 +697,7 @@ namespace WelteRel
                         && client4.CurrentCommandResult != null)
                     {
                         var lights = Serializer.DeserializeJson<AirplaneLightsInfo>(client4.CurrentCommandResult);
-                        if (!lights.LandingLights)
+                        if (lights != null && !lights.LandingLights)
                         {
                             Report.Add(ReportItems.LandingLights);
                             AddToLog(ReportItems.LandingLights);
@@ -701,7 +714,7 @@ namespace WelteRel
                         if (client4.CurrentCommandResult != null)
                         {
                             var lights = Serializer.DeserializeJson<AirplaneLightsInfo>(client4.CurrentCommandResult);
-                            if (lights.StrobeLights)
+                            if (lights != null && lights.StrobeLights)
                             {
                                 _strobeOnTakeOff = true;
                                 _stoppedMusic = true;
@@ -843,7 +856,7 @@ namespace WelteRel
                                 && !Report.Contains(ReportItems.LandingLights) && client4.CurrentCommandResult != null)
                             {
                                 var lights = Serializer.DeserializeJson<AirplaneLightsInfo>(client4.CurrentCommandResult);
-                                if (!lights.LandingLights)
+                                if (lights != null && !lights.LandingLights)
                                 {
                                     Report.Add(ReportItems.LandingLights);
                                     ShowNotification(ReportItems.LandingLights);
@@ -995,7 +1008,7 @@ namespace WelteRel
                         if (client3.CurrentCommandResult != null)
                         {
                             var res = Serializer.DeserializeJson<AirplaneEnginesInfo>(client3.CurrentCommandResult);
-                            if (res.Engines != null)
+                            if (res?.Engines != null)
                             {
                                 if (res.Engines.Count > 0 && res.Engines[0].State == EngineState.Off)
                                 {
@@ -1105,6 +1118,9 @@ namespace WelteRel
             // The context is stored for toasts posted from worker threads via the main looper.
             appContext = this.BaseContext;
 
+            if (intent == null)
+                return StartCommandResult.Sticky;
+
             if (intent.Action.Equals("WelteRel.action.START_SERVICE"))
             {
                 if (isStarted)
@@ -1201,7 +1217,7 @@ namespace WelteRel
         /// <summary>
         /// Builds the score and report text and saves them through Helper.SaveString for the app to
         /// show. The method is async void and catches every exception, so failures never reach the
-        /// caller; errorOccurredDuringStep only tracks progress.
+        /// caller; the user is told at which errorOccurredDuringStep it failed.
         /// </summary>
         public async void GenerateReport(bool landed)
         {
@@ -1386,7 +1402,7 @@ namespace WelteRel
 
                         UpdateNotification("Switch to WelteRel to see flight report");
                         if (appContext != null)
-                            Toast.MakeText(appContext, "Switch to WelteRel to see flight report", ToastLength.Long).Show();
+                            new Handler(Looper.MainLooper).Post(() => Toast.MakeText(appContext, "Switch to WelteRel to see flight report", ToastLength.Long).Show());
 
                         // Kill music, music thread, play music thread and in threads this user must also be under 
                         StopThreadAndSounds();
@@ -1432,7 +1448,8 @@ namespace WelteRel
             }
             catch (Exception ex)
             {
-
+                Console.WriteLine(ex.Message);
+                ShowNotification("Error creating the flight report (step " + errorOccurredDuringStep + ")");
             }
         }
 
@@ -1472,7 +1489,7 @@ namespace WelteRel
 
             UpdateNotification("Switch to WelteRel to see flight report");
             if (appContext != null)
-                Toast.MakeText(appContext, "Switch to WelteRel to see flight report", ToastLength.Long).Show();
+                new Handler(Looper.MainLooper).Post(() => Toast.MakeText(appContext, "Switch to WelteRel to see flight report", ToastLength.Long).Show());
 
             // Kill music, music thread, play music thread and in threads this user must also be under 
             StopThreadAndSounds();
