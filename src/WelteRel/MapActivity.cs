@@ -118,7 +118,7 @@ namespace WelteRel
                 _trackingSession = tracking;
             }
 
-            // A single session sets the total to 1. The spinner is not hidden on this path.
+            // A single session sets the total to 1; the spinner hides once it is drawn.
             if (_trackingSession != "")
             {
                 _total = 1;
@@ -135,8 +135,15 @@ namespace WelteRel
 
         private async void GetAirlines()
         {
-            var azure = await Helper.GetAzureService();
-            airlines = await azure.airlinesTable.ToListAsync();
+            try
+            {
+                var azure = await Helper.GetAzureService();
+                airlines = await azure.airlinesTable.ToListAsync();
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine(ex.Message);
+            }
         }
 
         private async void LoadLiveSessions()
@@ -153,9 +160,11 @@ namespace WelteRel
                 RedrawMap(session.PartitionKey, session.UserId, session.AirlineId);
             }
 
-            (this).RunOnUiThread(() => {
-                spinner.Visibility = ViewStates.Gone;
-            });
+            // With sessions, the last one drawn hides the spinner.
+            if (sessions.Count == 0)
+                (this).RunOnUiThread(() => {
+                    spinner.Visibility = ViewStates.Gone;
+                });
         }
 
         /// <summary>
@@ -165,7 +174,17 @@ namespace WelteRel
         private async void RedrawMap(string trackingSession, string userId,string airlineId)
         {
             string theTrackingSession = trackingSession;
-            var data = await WelteRel.Common.TrackingInfo.GetTrackingInfo(theTrackingSession);
+            List<WelteRel.Common.TrackingEntity> data;
+            try
+            {
+                data = await WelteRel.Common.TrackingInfo.GetTrackingInfo(theTrackingSession);
+            }
+            catch (Exception ex)
+            {
+                // Drawn as a session without points, so the loaded count still reaches the total.
+                System.Console.WriteLine(ex.Message);
+                data = new List<WelteRel.Common.TrackingEntity>();
+            }
 
             List<WelteRel.Common.TrackingEntity> coords = new List<WelteRel.Common.TrackingEntity>();
             PolylineOptions rectOptions = new PolylineOptions();
@@ -187,6 +206,8 @@ namespace WelteRel
                     // reaches the total.
                     _loaded++;
                     lbLoadingText.Text = "Loaded " + _loaded + " of " + _total + " flights";
+                    if (_loaded >= _total)
+                        spinner.Visibility = ViewStates.Gone;
 
                     Android.Gms.Maps.Model.Polyline polyline;
                     PolylineOptions options = rectOptions;
@@ -231,7 +252,7 @@ namespace WelteRel
                     // The marker sits at the last stored point, rotated to its heading, so it
                     // shows the latest position and direction.
                     markerOptions.SetPosition(new LatLng(coords[coords.Count() - 1].Latitude, coords[coords.Count() - 1].Longitude));
-                    markerOptions.SetTitle(userIdT);
+                    markerOptions.SetTitle(airline == "" ? userIdT : userIdT + " - " + airline);
                     markerOptions.InvokeIcon(BitmapDescriptorFactory.FromResource(Resource.Drawable.cursor));
                     markerOptions.SetRotation((float)coords[coords.Count() - 1].Heading);
 

@@ -96,8 +96,7 @@ namespace WelteRel
                 }                                              
             }
 
-            // This line reads intent.Extras even when the null check above was false.
-            string messageToDisplay = intent.Extras.GetString("message");
+            string messageToDisplay = intent?.Extras?.GetString("message");
             if (!string.IsNullOrEmpty(messageToDisplay))
             {
 				createNotification("MelriNia", messageToDisplay);

@@ -223,9 +223,8 @@ namespace WelteRel
         }
 
         /// <summary>
-        /// Runs as async void from the click handler, so an exception from the backend is not
-        /// caught here. In that case the spinner stays visible and the screen does not navigate
-        /// back.
+        /// Runs as async void from the click handler. When the backend fails, the spinner is hidden,
+        /// the error is shown and the screen stays.
         /// </summary>
         public async void SaveFlight(int flightDuration, int points, int passengers, long income, bool didPlaneCrash, int cargo, int maxCargo, string trackingSession)
         {
@@ -252,47 +251,56 @@ namespace WelteRel
             flight.TrackingSession = trackingSession;
             flight.RouteId = routeId;
 
-            AzureService azure = await Helper.GetAzureService();
-
-            // The flight is added before the plane update. If the plane lookup later fails, the
-            // flight stays saved but the plane is not aged.
-            await azure.AddFlight(flight);
-
-            //Update plane mileage
-            var planes = await azure.userPlanesTable
-                .Where(x => x.Sold != true && x.PlaneId == selectedPlaneId && x.AirlineId == airlineId)
-                .ToListAsync();
-
-            // The plane is updated only when exactly one unsold record matches this plane and
-            // airline. Zero matches or duplicates leave every plane unchanged.
-            if (planes.Count == 1)
+            try
             {
-                var userplane = planes[0];
+                AzureService azure = await Helper.GetAzureService();
 
-                // Age grows by 50 per hour of duration. A 90-minute flight gives 1.5 * 50 = 75.
-                // Convert.ToInt32 rounds half to even, so 45 minutes (37.5) adds 38.
-                var age = userplane.Age + Convert.ToInt32((flightDuration / 60.00) * 50);
+                // The flight is added before the plane update. If the plane lookup later fails, the
+                // flight stays saved but the plane is not aged.
+                await azure.AddFlight(flight);
 
-                // The stored value is kept unless exactly one catalogue plane is found to reprice
-                // from.
-                int? currentValue = userplane.CurrentVal;
-                var listOfPlanes = await azure.planesTable
-                    .Where(x => x.Id == userplane.PlaneId)
+                //Update plane mileage
+                var planes = await azure.userPlanesTable
+                    .Where(x => x.Sold != true && x.PlaneId == selectedPlaneId && x.AirlineId == airlineId)
                     .ToListAsync();
 
-                if (listOfPlanes.Count == 1)
+                // The plane is updated only when exactly one unsold record matches this plane and
+                // airline. Zero matches or duplicates leave every plane unchanged.
+                if (planes.Count == 1)
                 {
-                    var plane = listOfPlanes[0];
-                    currentValue = CommonHelper.GetUsedPrice(age, plane.NewPrice, didPlaneCrash);
+                    var userplane = planes[0];
+
+                    // Age grows by 50 per hour of duration. A 90-minute flight gives 1.5 * 50 = 75.
+                    // Convert.ToInt32 rounds half to even, so 45 minutes (37.5) adds 38.
+                    var age = userplane.Age + Convert.ToInt32((flightDuration / 60.00) * 50);
+
+                    // The stored value is kept unless exactly one catalogue plane is found to reprice
+                    // from.
+                    int? currentValue = userplane.CurrentVal;
+                    var listOfPlanes = await azure.planesTable
+                        .Where(x => x.Id == userplane.PlaneId)
+                        .ToListAsync();
+
+                    if (listOfPlanes.Count == 1)
+                    {
+                        var plane = listOfPlanes[0];
+                        currentValue = CommonHelper.GetUsedPrice(age, plane.NewPrice, didPlaneCrash);
+                    }
+
+                    userplane.CurrentVal = currentValue;
+                    userplane.Age = age;
+                    // The crash flag is overwritten on every save, so a later flight without a crash
+                    // sets it back to false.
+                    userplane.IsCrashed = didPlaneCrash;
+
+                    await azure.UpdateUserPlane(userplane);
                 }
-
-                userplane.CurrentVal = currentValue;
-                userplane.Age = age;
-                // The crash flag is overwritten on every save, so a later flight without a crash
-                // sets it back to false.
-                userplane.IsCrashed = didPlaneCrash;
-
-                await azure.UpdateUserPlane(userplane);
+            }
+            catch (Exception ex)
+            {
+                spinner.Visibility = ViewStates.Gone;
+                Helper.ShowAlert(this, "Sorry there was an error. Please try again later. Error details: " + ex.Message);
+                return;
             }
 
             spinner.Visibility = ViewStates.Gone;
