@@ -42,7 +42,7 @@ namespace WelteRel
             var config = this.Resources.Configuration;
             // The locale is forced to en-GB before any layout is inflated, so resources and
             // formatting below use that locale whatever the device setting.
-            config.Locale = new Java.Util.Locale("en-GB");
+            config.Locale = new Java.Util.Locale("en", "GB");
             this.Resources.UpdateConfiguration(config, this.Resources.DisplayMetrics);
 			
 			// Helper.context is set before the first Helper.RetrieveString call, which runs right

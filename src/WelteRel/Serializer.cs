@@ -24,9 +24,8 @@ namespace WelteRel
                 
                 serializer.WriteObject(memoryStream, data);
             
-                // Encoding.Default decodes the bytes here while DeserializeJson encodes with UTF8,
-                // so the two only round-trip when both encodings agree.
-                json = Encoding.Default.GetString(memoryStream.ToArray());
+                // The serializer writes UTF-8, which DeserializeJson encodes back with as well.
+                json = Encoding.UTF8.GetString(memoryStream.ToArray());
             }
             return json;
         }

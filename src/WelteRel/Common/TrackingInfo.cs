@@ -115,9 +115,10 @@ namespace WelteRel.Common
                 // Specify what you post to the API.  In our case json
                 request.AddParameter("application/json", "{\"userid\":\"" + userId + "\",\"planeid\":\"" + planeId + "\",\"cargo\":\"" + cargo + "\",\n\"trackingsession\":\"" + trackingSession + "\",\n\"routeid\" : \"" + routeId + "\",\"airlineid\":\"" + airlineId + "\"}",ParameterType.RequestBody);
 
-                // Synchronous call inside an async method; the response is not checked, so a
-                // rejected post goes unnoticed.
+                // Synchronous call inside an async method; a rejected or failed post is logged.
                 var res = client.Execute(request);
+                if (!res.IsSuccessful)
+                    Console.WriteLine("Flight in progress not registered: " + (int)res.StatusCode + " " + res.ErrorMessage);
             }
             catch (Exception ex)
             {

@@ -118,7 +118,8 @@ namespace WelteRel.Helpers
         {
             double theta = lon1 - lon2;
             double dist = Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2)) + Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(theta));
-            dist = Math.Acos(dist);
+            // Rounding can push the cosine just above 1 for the same point, where Acos gives NaN.
+            dist = Math.Acos(Math.Min(1, dist));
             dist = rad2deg(dist);
             // Degrees of arc times 60 gives nautical miles, and times 1.1515 turns them into
             // statute miles.
@@ -337,7 +338,7 @@ namespace WelteRel.Helpers
 
         /// <summary>
         /// True only once the response body has been read. Any exception, including the
-        /// WebException GetResponse raises for an error status, gives false.
+        /// WebException GetResponseAsync raises for an error status, gives false.
         /// </summary>
         public static async Task<bool> SendInviteFromAirline(string airlineId, string username)
         {
@@ -368,7 +369,7 @@ namespace WelteRel.Helpers
 
                 }
 
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                var httpResponse = (HttpWebResponse)await httpWebRequest.GetResponseAsync();
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
@@ -425,7 +426,8 @@ namespace WelteRel.Helpers
 
         /// <summary>
         /// The send is not awaited, so this returns before delivery and send errors are never seen
-        /// here. Apostrophes are removed from the body, which is wrapped in one paragraph.
+        /// here; the client is disposed once the send ends. Apostrophes are removed from the body,
+        /// which is wrapped in one paragraph.
         /// </summary>
         public static void SendEmail(string to, string subject, string heading, string bodyHtml, string messagePlain)
         {
@@ -458,7 +460,7 @@ namespace WelteRel.Helpers
 
                 sendMailRequest.Content = jsonObject;
 
-                client.SendAsync(sendMailRequest);
+                client.SendAsync(sendMailRequest).ContinueWith(t => client.Dispose());
             }
             catch (Exception ex)
             {
