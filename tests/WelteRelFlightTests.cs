@@ -188,13 +188,15 @@ namespace Tests
             string output;
             try
             {
-                output = DeviceProcess.Run(data, "wait 40\n", "WelteRel", "InProgActivity", "PlayMusic=true", "Time='1'").output;
+                output = DeviceProcess.Run(data, "wait 40\nscreen\n", "WelteRel", "InProgActivity", "PlayMusic=true", "Time='1'").output;
             }
             finally
             {
                 Flights.Stop(sim);
             }
             Assert.Contains("toast: Switch to WelteRel to see flight report", output);
+            // The service opened the main screen, which ends a side-loaded app.
+            Assert.DoesNotContain("activity InProgActivity", output);
 
             var screen = Commands.Start("WelteRel", "ReportActivity", dataDir: data).Screen();
             Assert.Contains("TextView textView7 \"100/100\"", screen);
@@ -230,6 +232,43 @@ namespace Tests
             Assert.DoesNotContain(ReportItems.BankAngle, Helper.RetrieveString("ReportText"));
             Assert.Equal("0", Helper.RetrieveString("ReportPoints"));
             Assert.Equal("True", Helper.RetrieveString("ReportCrashed"));
+        }
+
+        [Fact]
+        public void FlightWithoutLightsDataIsStillMonitoredToItsReport()
+        {
+            Fly("nolights\n" + Flights.Clean, "SelectedPlane=Airbus A320", "AirlineRating='80'", "airlineId=air-1");
+            Assert.Contains(ReportItems.NoScheduledFlightTime, Helper.RetrieveString("ReportText"));
+        }
+
+        [Fact]
+        public void StickyRestartWithANullIntentDoesNotCrashTheService()
+        {
+            var device = Commands.Start("WelteRel", "LoginActivity", dataDir: DeviceProcess.NewDataDir());
+            // Android recreates a killed sticky service as a new instance and passes a null intent.
+            Phone.Invoke(() =>
+            {
+                var service = new IFPAXService();
+                service.OnCreate();
+                service.OnStartCommand(null, 0, 1);
+            });
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
+        }
+
+        [Fact]
+        public void WithTheBackendDownAFlightStartsAndASaveFailsWithoutACrash()
+        {
+            var data = DeviceProcess.NewDataDir();
+            var (_, output) = DeviceProcess.Run(DeviceProcess.BackendDown, data, "wait 3\n", "WelteRel", "InProgActivity", "SelectedPlane=Airbus A320");
+            Assert.DoesNotContain("crash:", output);
+            Assert.Contains("toast: Error loading plane Airbus A320", output);
+
+            Commands.Start("WelteRel", "ReportActivity", dataDir: data);
+            Helper.SaveString("ReportPoints", "95");
+            (_, output) = DeviceProcess.Run(DeviceProcess.BackendDown, data, "tap btSave\nwait 3\nscreen\n", "WelteRel", "ReportActivity");
+            Assert.DoesNotContain("crash:", output);
+            Assert.Contains("dialog: Sorry there was an error", output);
+            Assert.DoesNotContain("LinearLayout spinner", output);
         }
 
         [Fact]

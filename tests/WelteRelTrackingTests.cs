@@ -37,6 +37,20 @@ namespace Tests
             var device = Device.Commands.Start("WelteRel", "MapActivity", dataDir: DeviceProcess.NewDataDir());
             Assert.True(device.WaitFor("map: line 2 points from (47.45,8.56) to (47.47,8.5)", 10));
             Assert.True(device.WaitFor("map: marker \"" + pilot + "\" at (47.47,8.5) heading 280", 5));
+
+            // Opened for one session, the map hides its loading spinner once that session is drawn.
+            device = Device.Commands.Start("WelteRel", "MapActivity", Flights.Extras("trackingSession=" + session), DeviceProcess.NewDataDir());
+            Assert.True(device.WaitFor("map: line 2 points", 10));
+            Assert.True(Screens.Gone(device, "LinearLayout spinner", 5));
+        }
+
+        [Fact]
+        public void MapStaysOpenWhenTheBackendIsDown()
+        {
+            var (code, output) = DeviceProcess.Run(DeviceProcess.BackendDown, DeviceProcess.NewDataDir(), "wait 3\nscreen\n", "WelteRel", "MapActivity");
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("crash:", output);
+            Assert.Contains("activity MapActivity", output);
         }
 
         [Fact]
@@ -46,6 +60,11 @@ namespace Tests
             device.Push("{\"message\":\"Your airline has a new pilot\"}");
             Assert.True(device.WaitFor("notification: MelriNia - Your airline has a new pilot", 5));
             Assert.True(device.WaitFor("dialog: MelriNia - Your airline has a new pilot", 5));
+
+            // A push without extras shows the unknown-message notification.
+            device.Push("{}");
+            Assert.True(device.WaitFor("notification: Unknown message details", 5));
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
         }
 
         [Fact]
