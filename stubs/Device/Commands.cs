@@ -90,6 +90,10 @@ namespace Device
                 try
                 {
                     a();
+                    // The frame after each command lays out the shown lists.
+                    var root = Phone.Current?.Window.DecorView;
+                    foreach (var list in root == null ? new List<ListView>() : All(root).OfType<ListView>().Where(Shown).ToList())
+                        list.Layout();
                 }
                 catch (DeviceException e)
                 {

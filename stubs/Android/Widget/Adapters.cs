@@ -1,6 +1,7 @@
 // Stand-in for Android's adapters and adapter views: ListView and Spinner materialise one row
 // view per item (GetView(position, null, this)) when the adapter is set and on
-// NotifyDataSetChanged; the rows are the view's children.
+// NotifyDataSetChanged; the rows are the view's children. A ListView whose adapter's count changed
+// without NotifyDataSetChanged throws at the device's next layout pass, as on Android.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -162,6 +163,14 @@ namespace Android.Widget
     {
         public ListView(Context context) : base(context)
         {
+        }
+
+        /// <summary>A layout pass: a count changed without NotifyDataSetChanged throws, as ListView.layoutChildren does.</summary>
+        internal void Layout()
+        {
+            if (Adapter != null && Adapter.Count != ChildCount)
+                throw new InvalidOperationException("The content of the adapter has changed but ListView did not receive a notification. "
+                    + "Make sure the content of your adapter is not modified from a background thread, but only from the UI thread.");
         }
     }
 
