@@ -108,6 +108,52 @@ namespace Tests
         }
 
         [Fact]
+        public void OpeningThePilotTabTwiceListsEachApplicantOnce()
+        {
+            string owner = Api.NewUser(), pilot = Api.NewUser();
+            var mine = Api.NewAirline(owner, "Twice " + owner);
+            Invite(mine, pilot, false);
+
+            var device = Open(owner, "MessagesActivity", mine);
+            device.Tap("btnTab2");
+            Assert.True(Shows(device, "TextView txtTitle \"" + pilot + "\""));
+            device.Tap("btnTab2");
+            device.Tap("btnTab2");
+            Assert.True(Gone(device, "LinearLayout spinner"));
+            device.Wait(0.5);
+            Assert.Single(Rows(device.Screen()), r => r.Contains(pilot));
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
+        }
+
+        static string MessagesAgainst(FakeBackend backend, string input)
+        {
+            return backend.Serving(() => DeviceProcess.Run(DeviceProcess.NewDataDir(), input, "WelteRel", "MessagesActivity", "isCargo=false").output);
+        }
+
+        [Fact]
+        public void AirlineListBearsAnEmptyReplyFounderlessAirlinesAndASlowServer()
+        {
+            var answers = new Dictionary<string, (int, string)> { ["/api/airlinemsgs"] = (200, "") };
+            using var backend = new FakeBackend(answers);
+            var output = MessagesAgainst(backend, "wait 2\nscreen\n");
+            Assert.DoesNotContain("crash:", output);
+            Assert.DoesNotContain("LinearLayout spinner", output);
+
+            answers["/api/airlinemsgs"] = (200, "[{\"airlineId\":\"a1\",\"airlineName\":\"Nameless Air\"},"
+                + "{\"airlineId\":\"a2\",\"airlineName\":\"Founded Air\",\"airlineFounder\":\"Fred\"}]");
+            output = MessagesAgainst(backend, "wait 2\ntype txtSearch fred\nscreen\n");
+            Assert.DoesNotContain("crash:", output);
+            Assert.Single(Rows(output));
+            Assert.Contains("TextView txtTitle \"Founded Air\"", output);
+
+            // A tap on the tab while the server has not answered leaves the screen answering.
+            backend.Hold();
+            output = MessagesAgainst(backend, "wait 1\ntap btnTab1\nscreen\n");
+            Assert.Contains("LinearLayout spinner", output);
+            Assert.DoesNotContain("Founded Air", output);
+        }
+
+        [Fact]
         public void InvitePilotsListsTheirRecordAndSendsTheInvitation()
         {
             string owner = Api.NewUser(), pilot = Api.NewUser();

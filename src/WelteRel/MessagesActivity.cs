@@ -102,10 +102,9 @@ namespace WelteRel
                 txtSearch.Text = "";
             };
 
-            // The first load runs on a pool thread, so Tab1_Click and LoadAirlineData wrap their
-            // view changes in RunOnUiThread, while the blocking client.Execute call stays off the
-            // UI thread.
-            ThreadPool.QueueUserWorkItem(c =>
+            // The first load runs on the UI thread like every later one, so the lists shared with the
+            // adapters only change there; LoadAirlineData awaits its network call.
+            RunOnUiThread(() =>
             {
                 Tab1_Click(null, null);
             });
@@ -136,13 +135,12 @@ namespace WelteRel
                     if (!String.IsNullOrEmpty(searchString))
                     {
                         // Matching is case-insensitive and finds the text anywhere in the title or
-                        // subtitle. Airline rows read Subtitle without a null check, so a missing
-                        // founder name throws here.
+                        // subtitle; an airline row may have no founder name.
                         if (m.Title.ToLower().Contains(searchString.ToLower()))
                         {
                             fItems.Add(m);
                         }
-                        else if (m.Subtitle.ToLower().Contains(searchString.ToLower()))
+                        else if (m.Subtitle != null && m.Subtitle.ToLower().Contains(searchString.ToLower()))
                         {
                             fItems.Add(m);
                         }
@@ -218,9 +216,9 @@ namespace WelteRel
         private async void LoadPilotRequests()
         {
 
-            // The list is cleared before the awaits, so while loading, the adapter still holds
-            // this same list, which is now empty or partly filled.
-            TableItemsPilots.Clear();
+            // Rows are gathered apart and the adapter's list is only refilled after the awaits, so
+            // the adapter never shows a half-filled list and overlapping loads add no copies.
+            var pilots = new List<CustomTableCell>();
 
             spinner.Visibility = ViewStates.Visible;
 
@@ -274,7 +272,7 @@ namespace WelteRel
                 // format below.
                 double hoursFlown = (totalMin / 60.0);
 
-                TableItemsPilots.Add(new CustomTableCell
+                pilots.Add(new CustomTableCell
                 {
                     Screen = "PILOT",
                     Title = invite.UserId,
@@ -292,6 +290,8 @@ namespace WelteRel
             spinner.Visibility = ViewStates.Gone;
 
             this.spinner.Visibility = ViewStates.Gone;
+            TableItemsPilots.Clear();
+            TableItemsPilots.AddRange(pilots);
             ((CustomListAdapter)table2.Adapter).UpdateList(TableItemsPilots);
         }
 
@@ -303,10 +303,6 @@ namespace WelteRel
                 spinner.Visibility = ViewStates.Visible;
             });
             
-            // TableItems is shared with the adapter, so it must only be cleared and refilled
-            // before the UpdateList call that runs on the UI thread.
-            TableItems.Clear();
-
             string userid = WebUtility.UrlDecode(Helper.RetrieveString("Username"));
 
             // The user id is URL-decoded before it is put into the query string, and it is
@@ -315,11 +311,14 @@ namespace WelteRel
             var request = new RestRequest(Method.GET);
             request.AddHeader("cache-control", "no-cache");
             request.AddHeader("content-type", "application/json");
-            IRestResponse response = client.Execute(request);
+            IRestResponse response = await client.ExecuteAsync(request);
 
-            // The response body is used as-is; if it is empty or not a JSON array, airlineInvites
-            // may be null and the Where call below throws.
-            List<MessageListItem> airlineInvites = JsonConvert.DeserializeObject<List<MessageListItem>>(response.Content);
+            // An empty body (e.g. no network) gives no airlines.
+            List<MessageListItem> airlineInvites = JsonConvert.DeserializeObject<List<MessageListItem>>(response.Content) ?? new List<MessageListItem>();
+
+            // TableItems is shared with the adapter, so it is cleared and refilled here, after the
+            // await and on the UI thread, just before the UpdateList call below.
+            TableItems.Clear();
 
 
             // Airlines with a RecruitId are pending invitations; they are added first so they sit
@@ -412,9 +411,8 @@ namespace WelteRel
                 }
 
 
-                // GetResponse blocks the calling thread until the server answers; an HTTP error
-                // status throws and is caught below.
-                var httpResponse = (HttpWebResponse)request.GetResponse();
+                // An HTTP error status throws and is caught below.
+                var httpResponse = (HttpWebResponse)await request.GetResponseAsync();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     var result = streamReader.ReadToEnd();
@@ -467,7 +465,7 @@ namespace WelteRel
                 }
 
 
-                var httpResponse = (HttpWebResponse)request.GetResponse();
+                var httpResponse = (HttpWebResponse)await request.GetResponseAsync();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     var result = streamReader.ReadToEnd();
@@ -642,10 +640,9 @@ namespace WelteRel
 
                 if (optionSelected == 0)
                 {
-                    // The result of the update is not checked: the confirmation message and the
-                    // reload run even when UpdateInvite returned false after showing its own
-                    // error.
+                    // When UpdateInvite fails it has shown its own error, and nothing changed.
                     bool success = await ((MessagesActivity)this.context).UpdateInvite(item.RecruitmentId, true, false);
+                    if (!success) return;
 
                     if (item.Screen == "AIRLINE")
                     {
@@ -689,6 +686,7 @@ namespace WelteRel
                 if (optionSelected == 0)
                 {
                     bool success = await ((MessagesActivity)this.context).UpdateInvite(item.RecruitmentId, false, true);
+                    if (!success) return;
 
                     await Helper.ShowAlert(this.context, "This invitation has been rejected");
                     //refresh data
@@ -716,9 +714,9 @@ namespace WelteRel
 
                 if (optionSelected == 0)
                 {
-                    // As with accept and reject, the "request sent" message appears whatever
-                    // SendRequest returns.
+                    // As with accept and reject, a failed SendRequest has shown its own error.
                     bool success = await ((MessagesActivity)this.context).SendRequest(airlineId);
+                    if (!success) return;
 
                     await Helper.ShowAlert(this.context, "Your request has been sent. You will be notified when the airline accepts/rejects.");
 
