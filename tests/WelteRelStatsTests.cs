@@ -44,6 +44,33 @@ namespace Tests
         }
 
         [Fact]
+        public void QuickTabTapsListEachAirlineOnceAndTellTheTableOfEachChange()
+        {
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            Api.Flight(Api.NewAirline("o" + tag, "Quick " + tag), "p", 1, 100, 80);
+
+            var device = OpenStats();
+            Assert.True(Shows(device, "Quick " + tag));
+            foreach (var tab in new[] { "scrollablebutton2", "tabFlights", "scrollablebutton3", "scrollablebutton1" })
+                device.Tap(tab);
+            Assert.True(Gone(device, "profilespinner"));
+            device.Wait(1);
+            Assert.Single(Rows(device.Screen()), r => r.Contains("Quick " + tag));
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
+        }
+
+        [Fact]
+        public void AnErrorPageFromTheStatsServiceLeavesTheTableEmpty()
+        {
+            using var backend = new FakeBackend(new Dictionary<string, (int, string)> { ["/api/getstats"] = (503, "<html><body>Service Unavailable</body></html>") });
+            var (code, output) = backend.Serving(() => DeviceProcess.Run(DeviceProcess.NewDataDir(), "wait 2\nscreen\n", "WelteRel", "StatsActivity", "isCargo=false"));
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("crash:", output);
+            Assert.Contains("activity StatsActivity", output);
+            Assert.DoesNotContain("profilespinner", output);
+        }
+
+        [Fact]
         public void StatsPeriodsCountFlightsSinceTheirStart()
         {
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -235,10 +235,17 @@ namespace WelteRel
                     request.AddHeader("cache-control", "no-cache");
                     request.AddHeader("content-type", "application/json");
                     IRestResponse response = client.Execute(request);
-                    // Any deserialization error here throws on a thread-pool thread, outside any
-                    // handler. A null result leaves the table empty because the Get* methods
-                    // return early on null.
-                    localDataCache = JsonConvert.DeserializeObject<List<Stat>>(response.Content);
+                    // A body that is not the stats list (an error page or message) is caught, as a
+                    // throw on this thread-pool thread would end the app. A null result leaves the
+                    // table empty because the Get* methods return early on null.
+                    try
+                    {
+                        localDataCache = JsonConvert.DeserializeObject<List<Stat>>(response.Content);
+                    }
+                    catch (Exception)
+                    {
+                        localDataCache = null;
+                    }
                     RunOnUiThread(() =>
                     {
                         EndLoad(startDate);
@@ -255,6 +262,8 @@ namespace WelteRel
         /// </summary>
         void EndLoad(DateTime startDate)
         {
+            // Each load refills the list from scratch, so loads that overlap add no copies.
+            TableItems.Clear();
             if (bottomTab == 0)
             {
                 GetIncome(startDate);
@@ -329,17 +338,18 @@ namespace WelteRel
         }
 
         /// <summary>
-        /// The table is cleared on the calling thread before the new start date is chosen on the UI
-        /// thread. The start date uses device local time: topTab 1 means the last 24 hours, 2 the
-        /// last 7 days, 3 since the 1st of this month, and 4 since 1 January. Any other value keeps
-        /// "now".
+        /// The table is cleared, and the adapter told, on the UI thread before the new start date
+        /// is chosen there. The start date uses device local time: topTab 1 means the last 24
+        /// hours, 2 the last 7 days, 3 since the 1st of this month, and 4 since 1 January. Any
+        /// other value keeps "now".
         /// </summary>
         void SwitchTabs(bool reloaData)
         {
-            TableItems.Clear();
             DateTime startDate = DateTime.Now;
             RunOnUiThread(() =>
             {
+                TableItems.Clear();
+                ((CustomListAdapter)table.Adapter).NotifyDataSetChanged();
                 spinner.Visibility = ViewStates.Visible;
                 bar1.Visibility = ViewStates.Invisible;
                 bar2.Visibility = ViewStates.Invisible;
