@@ -175,13 +175,43 @@ namespace Tests
             device.Pick("tableManage", 0);
             device.Type("TextField3", "5");
             device.Choose(0);
-            Assert.True(Shows(device, "TextView Frequency \"5\""));
+            Assert.True(Watch(device, screen => screen.Contains("TextView Frequency \"5\"")));
 
             device.Pick("tableManage", 0);
             device.Choose(1);
             device.Choose(0);
-            device.Wait(1);
+            Assert.True(Watch(device, screen => !screen.Contains("LSZH - LFSB")));
             Assert.DoesNotContain(Api.Rows("Routes"), r => r.GetProperty("airlineId").GetString() == airline);
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
+        }
+
+        /// <summary>Reads the screen frame after frame, without a pause, until it is as wanted.</summary>
+        static bool Watch(Commands device, Func<string, bool> wanted)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end;)
+                if (wanted(device.Screen()))
+                    return true;
+            return false;
+        }
+
+        [Fact]
+        public void RoutesOfACargoPlaneOrASoldPlaneShowAndAskForAnOwnedPlane()
+        {
+            var user = Api.NewUser();
+            var airline = Api.NewAirline(user, "Fleet " + user);
+            Own(airline);
+            Api.Insert("UserPlanes", "{\"planeId\":\"plane-b738\",\"airlineId\":\"" + airline + "\",\"sold\":true}");
+            Api.Insert("Routes", "{\"airlineId\":\"" + airline + "\",\"planeId\":\"plane-a332f\",\"startICAO\":\"LSZH\",\"endICAO\":\"LFSB\",\"frequency\":3,\"inactive\":false}");
+            Api.Insert("Routes", "{\"airlineId\":\"" + airline + "\",\"planeId\":\"plane-b738\",\"startICAO\":\"EDDF\",\"endICAO\":\"LFSB\",\"frequency\":2,\"inactive\":false}");
+            var device = Routes(user, airline);
+            Assert.Contains("TextView title \"LSZH - LFSB\"", device.Screen());
+
+            device.Tap("tab_button_3");
+            device.Pick("tableManage", Row(device.Screen(), "EDDF - LFSB"));
+            device.Type("TextField3", "4");
+            device.Choose(0);
+            Assert.True(device.WaitFor("dialog: Please select a plane that your airline owns", 5));
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
         }
 
         [Fact]

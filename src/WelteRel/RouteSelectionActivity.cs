@@ -99,9 +99,9 @@ namespace WelteRel
 				// A new row is inflated each time, and convertView is not reused.
 				view = context.LayoutInflater.Inflate(Resource.Layout.RouteSelectionSelectItemLayout, parent, false);
 
-				// First() throws if the route's plane is missing from AllPlanes, which holds only
-				// planes matching the current cargo setting.
-				string planeName = context.AllPlanes.Where(x => x.Id == item.RouteDetails.PlaneId).First().Name;
+				// The route's plane may be missing from AllPlanes, which holds only planes matching
+				// the current cargo setting; the plane name is then left blank.
+				string planeName = context.AllPlanes.Where(x => x.Id == item.RouteDetails.PlaneId).FirstOrDefault()?.Name;
 
 				// Only the first row shows the side panel; it is hidden on all others.
 				if (position != 0)
@@ -156,7 +156,7 @@ namespace WelteRel
 				var item = this[position];
 
 				view = context.LayoutInflater.Inflate(Resource.Layout.RouteSelectionCompleteItemLayout, parent, false);
-				string planeName = context.AllPlanes.Where(x => x.Id == item.PlaneId).First().Name;
+				string planeName = context.AllPlanes.Where(x => x.Id == item.PlaneId).FirstOrDefault()?.Name;
 				// "ddd" gives the short weekday name in the current culture.
 				view.FindViewById<TextView>(Resource.Id.day).Text = item.FlightDetails.FlightDate.ToString("ddd");
 				view.FindViewById<TextView>(Resource.Id.title).Text = item.Title;
@@ -212,7 +212,7 @@ namespace WelteRel
 				var item = this[position];
 
 				view = context.LayoutInflater.Inflate(Resource.Layout.RouteSelectionManageItemLayout, parent, false);
-				string planeName = context.AllPlanes.Where(x => x.Id == item.RouteDetails.PlaneId).First().Name;
+				string planeName = context.AllPlanes.Where(x => x.Id == item.RouteDetails.PlaneId).FirstOrDefault()?.Name;
 
 				view.FindViewById<TextView>(Resource.Id.title).Text = item.Title;
 				view.FindViewById<TextView>(Resource.Id.subtitle).Text = planeName;
@@ -393,6 +393,9 @@ namespace WelteRel
 				TableSelectItems.Clear();
 				TableCompleteItems.Clear();
 				RoutesRemainingFlights.Clear();
+				((ManageListAdapter)tableManage.Adapter).NotifyDataSetChanged();
+				((SelectListAdapter)tableSelect.Adapter).NotifyDataSetChanged();
+				((CompleteListAdapter)tableComplete.Adapter).NotifyDataSetChanged();
 
 				spinner.Visibility = ViewStates.Visible;
 			});
@@ -546,9 +549,9 @@ namespace WelteRel
 			var adapter = new ArrayAdapter<string>(this, Resource.Layout.DialogSpinnerItemLayout, planes.ToArray());
 			adapter.SetDropDownViewResource(Resource.Layout.DialogSpinnerItemLayout);
 			dropdown.Adapter = adapter;
-			// planes[0] assumes at least one owned plane. The ItemSelected handler keeps this
-			// value in step with the dropdown.
-			string selectedPlane = planes[0];
+			// With no owned plane (or the route's plane sold) nothing is selected. The ItemSelected
+			// handler keeps this value in step with the dropdown.
+			string selectedPlane = planes.FirstOrDefault();
 			dropdown.ItemSelected += (sender, e) =>
 			{
 				selectedPlane = planes[e.Position];
@@ -581,6 +584,11 @@ namespace WelteRel
 				// The plane is looked up by display name, so two owned planes with the same name
 				// resolve to the first one.
 				var plane = UserPlanes.Where(x => x.Name == selectedPlane).ToList();
+				if (plane.Count == 0)
+				{
+					Helper.ShowAlert(this, "Please select a plane that your airline owns", new string[] { "OK" });
+					return;
+				}
 				var selectedPlaneId = plane[0].Id;
 				// The duplicate check runs only when adding. A route counts as a duplicate when
 				// plane, start and end all match; codes are compared upper-cased and trimmed.
@@ -642,14 +650,16 @@ namespace WelteRel
 
 			
 			List<Flight> flights = new List<Flight>();
-			// Flights holds only this week's flights, so the choice below between retiring and
-			// deleting looks at this week alone.
+			// Flights holds only this week's flights; when it has none of the route, its earlier
+			// flights are fetched for the choice below between retiring and deleting.
 			if (Flights != null)
 			{
 				flights = Flights.Where(x => x.RouteId == routeId).ToList();
 				if (flights == null) flights = new List<Flight>();
 			}
 			AzureService azure = await Helper.GetAzureService();
+			if (flights.Count == 0)
+				flights = await azure.flightsTable.Where(x => x.RouteId == routeId).ToListAsync();
 			var routes = await azure.routesTable.Where(x => x.Id== routeId).ToListAsync();
 			if (routes.Count == 1)
 			{
