@@ -37,6 +37,26 @@ namespace Tests
         }
 
         [Fact]
+        public void RegisterKeepsTheScreenAnsweringUntilTheServerReplies()
+        {
+            using var backend = new FakeBackend(new Dictionary<string, (int, string)> { ["/.auth/login/register"] = (200, "{}") });
+            var device = Commands.Start("WelteRel", "RegisterActivity", dataDir: DeviceProcess.NewDataDir());
+            foreach (var (id, text) in new[] { ("loginEmail", "slow@example.com"), ("tbConfirmEmail", "slow@example.com"),
+                ("tbUsername", "slow"), ("tbPassword", "secret1"), ("tbConfirmPassword", "secret1") })
+                device.Type(id, text);
+            backend.Hold();
+            var screen = backend.Serving(() =>
+            {
+                device.Tap("btRegister");
+                return device.Screen();
+            });
+            Assert.Equal(0, backend.Answered);
+            Assert.Contains("LinearLayout spinner", screen);
+            backend.Release();
+            Assert.True(device.WaitFor("dialog: Thank you. You can now proceed to login.", 5));
+        }
+
+        [Fact]
         public void RegisterRefusesBadFormsAndTakenAccounts()
         {
             var device = Commands.Start("WelteRel", "RegisterActivity", dataDir: DeviceProcess.NewDataDir());
@@ -124,6 +144,22 @@ namespace Tests
             var row = Api.Rows("Airlines").Single(r => r.GetProperty("airlineName").GetString() == name);
             Assert.Equal("MEDIUM", row.GetProperty("difficulty").GetString());
             Assert.Equal(row.GetProperty("id").GetString(), Android.Host.Phone.Current.Intent.GetStringExtra("airlineId"));
+        }
+
+        [Fact]
+        public void AirlinesStayShownWhenTheRequestCountFails()
+        {
+            var data = DeviceProcess.NewDataDir();
+            Commands.Start("WelteRel", "LoginActivity", dataDir: data);
+            Helper.SaveString("Username", "counted");
+            using var backend = new FakeBackend(new Dictionary<string, (int, string)>
+            {
+                ["/api/myairlines"] = (200, "[{\"id\":\"a1\",\"userId\":\"counted\",\"airlineName\":\"Counted Air\",\"founder\":\"Cy\"}]"),
+                ["/api/getmsgcount"] = (500, "Internal Server Error")
+            });
+            var output = backend.Serving(() => DeviceProcess.Run(data, "wait 3\nscreen\n", "WelteRel", "CreateAirlineActivity", "isCargo=false").output);
+            Assert.DoesNotContain("crash:", output);
+            Assert.Contains("TextView tvAirlineName \"Counted Air\"", output);
         }
 
         [Fact]

@@ -367,20 +367,26 @@ namespace WelteRel
             spinner.Visibility = ViewStates.Gone;
         }
 
-        void UpdateMessageCount(string airlineId)
+        async void UpdateMessageCount(string airlineId)
         {
-            // The airline id and username are added to the query string without escaping.
-            var client = new RestClient(Keys.AzureServiceUrl + "/api/"+ "getmsgcount?airlineid=" + airlineId + "&userid=" + Helper.RetrieveString("Username"));
+            // The username is escaped for the query string, as GetMyAirlines does.
+            var client = new RestClient(Keys.AzureServiceUrl + "/api/"+ "getmsgcount?airlineid=" + airlineId + "&userid=" + System.Uri.EscapeDataString(Helper.RetrieveString("Username")));
             var request = new RestRequest(Method.GET);
             request.AddHeader("cache-control", "no-cache");
             request.AddHeader("content-type", "application/json");
 
-            // Execute is blocking, so the UI thread waits for the network reply; a body that is
-            // not an integer makes DeserializeObject throw.
-            IRestResponse response = client.Execute(request);
-            var count = JsonConvert.DeserializeObject<int>(response.Content);
-            var tvCount = FindViewById<TextView>(Resource.Id.tvCount);
-            tvCount.Text = count.ToString();
+            // The reply is awaited off the UI thread; when the request fails or the body is not
+            // an integer, the count shown is left as it is.
+            try
+            {
+                IRestResponse response = await client.ExecuteAsync(request);
+                var count = JsonConvert.DeserializeObject<int>(response.Content);
+                var tvCount = FindViewById<TextView>(Resource.Id.tvCount);
+                tvCount.Text = count.ToString();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public async void SaveAirline(string difficulty)
@@ -398,9 +404,9 @@ namespace WelteRel
             if (newAirlineName.Length < 2)  // Airline names need at least 2 characters
                 allowSave = false;
 
-            // Inside the class " -." is a range from space to dot, so characters such as '!', '#'
-            // and ',' also match; an empty string matches too.
-            Regex regexItem = new Regex("^[a-zA-Z0-9 -.]*$");
+            // Letters, digits, space, dot and dash (last in the class, so not a range); an empty
+            // string matches too.
+            Regex regexItem = new Regex("^[a-zA-Z0-9 .-]*$");
 
             if(!regexItem.IsMatch(tvAirlineName.Text))
                 allowSave = false;
@@ -434,7 +440,7 @@ namespace WelteRel
             if (string.IsNullOrEmpty(Helper.RetrieveString("Username")))
             {
                 await Helper.ShowAlert(this, "Sorry there was a problem with your account. Please sign out and back in again.");
-                // This path returns without enabling btMed again.
+                btMed.Enabled = true;
                 return;
             }
             //show loading bar

@@ -178,7 +178,7 @@ namespace WelteRel
 
 
 
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                var httpResponse = (HttpWebResponse)await httpWebRequest.GetResponseAsync();
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
 
@@ -214,7 +214,11 @@ namespace WelteRel
 
                 var httpResponse = ex.Response.GetResponseStream();
 
-                var response = new StreamReader(httpResponse).ReadToEnd();
+                string response;
+
+                using (ex.Response)
+                using (var reader = new StreamReader(httpResponse))
+                    response = reader.ReadToEnd();
 
                 await Helper.ShowAlert(this, response);
 
