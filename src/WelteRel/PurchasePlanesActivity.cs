@@ -281,7 +281,7 @@ namespace WelteRel
             if (name.Length > 25) valid = false;
             if (name.Length < 2) valid = false;
 
-            Regex r = new Regex("^[a-zA-Z0-9 -.]*$");
+            Regex r = new Regex("^[a-zA-Z0-9 .-]*$");
             if (!r.IsMatch(name)) valid = false;
 
             if (!valid)
@@ -660,7 +660,8 @@ namespace WelteRel
                     int totalHours = planes[0].PurchasedAge;
                     this.lbOrigHours.Text = "(" + totalHours + " hours)";
 
-                    this.lbPriceUsed.Text = "$" + string.Format("{0:n0}", CommonHelper.GetUsedPrice(age, firstPlane.NewPrice, planes[0].IsCrashed));
+                    this.lbPriceNew.Text = "$" + string.Format("{0:n0}", planes[0].PurchaseVal);
+                    this.lbPriceUsed.Text = "$" + string.Format("{0:n0}", planes[0].CurrentVal ?? CommonHelper.GetUsedPrice(age, firstPlane.NewPrice, planes[0].IsCrashed));
 
                     this.lbUsedPriceHeading.Text = "Current Val";
                     this.lbNewPriceHeading.Text = "Purchase Price";
@@ -722,8 +723,8 @@ namespace WelteRel
             Bitmap bitmap = null;
             try
             {
-                istr = assetManager.Open(filePath);
-                bitmap = BitmapFactory.DecodeStream(istr);
+                using (istr = assetManager.Open(filePath))
+                    bitmap = BitmapFactory.DecodeStream(istr);
             }
             catch (Exception)
             {
