@@ -10,8 +10,8 @@ namespace Tests
 {
     /// <summary>
     /// A failing or slow backend on a free local port: each path gets its set status and body
-    /// (404 otherwise); while held, requests wait for Release (10 s at most). Answered counts
-    /// the answers begun.
+    /// (404 otherwise); while held, requests wait for Release (10 s at most). Received and
+    /// Answered count the requests come in and the answers begun.
     /// </summary>
     sealed class FakeBackend : IDisposable
     {
@@ -19,7 +19,7 @@ namespace Tests
         readonly Dictionary<string, (int status, string body)> answers;
         readonly ManualResetEventSlim released = new ManualResetEventSlim(true);
         public readonly string Url;
-        public int Answered;
+        public int Received, Answered;
 
         public FakeBackend(Dictionary<string, (int, string)> answers)
         {
@@ -46,6 +46,7 @@ namespace Tests
                 catch (Exception) { return; }
                 _ = Task.Run(() =>
                 {
+                    Interlocked.Increment(ref Received);
                     released.Wait(10000);
                     Interlocked.Increment(ref Answered);
                     var (status, body) = answers.TryGetValue(c.Request.Url.AbsolutePath, out var a) ? a : (404, "Not Found");

@@ -48,8 +48,11 @@ namespace Tests
             var screen = backend.Serving(() =>
             {
                 device.Tap("btRegister");
+                for (int i = 0; i < 50 && backend.Received == 0; i++)
+                    System.Threading.Thread.Sleep(100);
                 return device.Screen();
             });
+            Assert.Equal(1, backend.Received);
             Assert.Equal(0, backend.Answered);
             Assert.Contains("LinearLayout spinner", screen);
             backend.Release();
