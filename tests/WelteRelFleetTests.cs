@@ -70,6 +70,7 @@ namespace Tests
             device.Choose(1);
             Assert.True(Shows(device, "\"$100,002,000\""));
             Assert.True(Api.Rows("UserPlanes").Single(r => r.GetProperty("airlineId").GetString() == airline).GetProperty("sold").GetBoolean());
+            Assert.DoesNotContain(device.Lines, l => l.StartsWith("crash:"));
         }
 
         [Fact]

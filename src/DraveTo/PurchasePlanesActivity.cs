@@ -511,6 +511,9 @@ namespace DraveTo
                 if (userPlaneIds.Contains(firstPlane.Id))
                 {
                     var xxxx = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
+                    // Sold while this load ran: the sale's own reload shows the fleet.
+                    if (xxxx.Count == 0)
+                        return;
                     var hours = xxxx[0].Age;
                     lbHours.Text = "(" + hours + " hours)";
                     lbOrigHours.Visibility = ViewStates.Visible;

@@ -653,6 +653,9 @@ namespace WelteRel
                 if (userPlaneIds.Contains(firstPlane.Id))
                 {
                     var planes = await azure.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
+                    // Sold while this load ran: the sale's own reload shows the fleet.
+                    if (planes.Count == 0)
+                        return;
                     int age = planes[0].Age;
                     this.lbHours.Text = "(" + age + " hours)";
                     this.lbOrigHours.Visibility = Android.Views.ViewStates.Visible;
