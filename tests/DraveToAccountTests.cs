@@ -197,15 +197,11 @@ namespace Tests
         public async Task ChangesMadeWhileTheBackendIsDownStayQueued()
         {
             var shared = Environment.GetEnvironmentVariable("BACKEND_URL");
-            var backend = Servers.Start("Backend", "--data", DeviceProcess.NewDataDir());
-            var line = backend.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("BACKEND_URL", line.Substring(line.IndexOf("http")));
+            Environment.SetEnvironmentVariable("BACKEND_URL", DeviceProcess.BackendDown["BACKEND_URL"]);
             Drave.Start(activity: "LoginActivity");
             var svc = new AzureService();
             Environment.SetEnvironmentVariable("BACKEND_URL", shared);
             await svc.Initialize();
-            backend.Kill();
-            backend.WaitForExit();
 
             var airline = await svc.AddAirline(new Airline { AirlineName = "Offline", UserId = "nobody", Difficulty = "EASY" });
             var plane = await svc.AddUserPlane(new UserPlane { UserId = "nobody", PlaneId = "plane-c172", AirlineId = airline.Id });

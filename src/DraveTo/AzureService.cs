@@ -100,6 +100,19 @@ namespace DraveTo
             Helper.SaveString("HardRefresh", "Yes");
         }
 
+        /// <summary>
+        /// Purges the table's cached rows unforced: while it still has changes queued the purge
+        /// refuses, and they stay for the next push.
+        /// </summary>
+        static async Task PurgeCache<T>(IMobileServiceSyncTable<T> table)
+        {
+            try
+            {
+                await table.PurgeAsync(null, null, false, CancellationToken.None);
+            }
+            catch (InvalidOperationException) { }
+        }
+
         // Data sync operations 
         public async Task SyncAirlinePilotsTable(bool pushData = false, bool pullData = false)
         {
@@ -136,13 +149,8 @@ namespace DraveTo
                 {
                     var erre = ex;
                     // On a failed push this table's cached rows are purged so the next pull starts
-                    // fresh; while it still has changes queued the purge refuses, and they stay
-                    // for the next push.
-                    try
-                    {
-                        await airlinePilotsTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    // fresh; its queued changes stay for the next push.
+                    await PurgeCache(airlinePilotsTable);
                 }
                 catch (Exception ex)
                 {
@@ -188,11 +196,7 @@ namespace DraveTo
                     var erre = ex;
                     // Same recovery as the other tables: a failed push discards this table's cache
                     // but keeps its queued changes.
-                    try
-                    {
-                        await usersTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(usersTable);
                 }
                 catch (Exception ex)
                 {
@@ -232,11 +236,7 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    try
-                    {
-                        await recruitmentTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(recruitmentTable);
                 }
                 catch (Exception ex)
                 {
@@ -278,11 +278,7 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    try
-                    {
-                        await airlinesTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(airlinesTable);
                 }
                 catch (Exception ex)
                 {
@@ -322,11 +318,7 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    try
-                    {
-                        await planesTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(planesTable);
                 }
                 catch (Exception ex)
                 {
@@ -367,11 +359,7 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    try
-                    {
-                        await userPlanesTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(userPlanesTable);
                 }
                 catch (Exception ex)
                 {
@@ -412,11 +400,7 @@ namespace DraveTo
                 catch (MobileServicePushFailedException ex)
                 {
                     var erre = ex;
-                    try
-                    {
-                        await flightsTable.PurgeAsync(null, null, false, CancellationToken.None);
-                    }
-                    catch (InvalidOperationException) { }
+                    await PurgeCache(flightsTable);
                 }
                 catch (Exception ex)
                 {
