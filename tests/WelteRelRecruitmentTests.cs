@@ -57,6 +57,8 @@ namespace Tests
             device.Choose(0);
             Assert.True(Flies(pilot, inviting));
 
+            // The list reloads after the dialog closes; its rows are read once the reload is done.
+            Assert.True(Gone(device, "Button btnAccept"));
             Assert.True(Shows(device, "Asked " + pilot));
             device.Tap("btnRequest", Row(device.Screen(), "Asked " + pilot));
             device.Choose(0);
