@@ -391,11 +391,11 @@ namespace WelteRel
 
         public async void SaveAirline(string difficulty)
         {
-            var tvAirlineName = FindViewById<EditText>(Resource.Id.etNewAirline);
+            var etNewAirline = FindViewById<EditText>(Resource.Id.etNewAirline);
             var tbFounder = FindViewById<EditText>(Resource.Id.etFounder);
             var allowSave = true;
             // Length rules use the trimmed name, but the regex below checks the untrimmed text.
-            var newAirlineName = tvAirlineName.Text.Trim();
+            var newAirlineName = etNewAirline.Text.Trim();
 
             if (newAirlineName.Length > 25)
                 allowSave = false;
@@ -408,7 +408,7 @@ namespace WelteRel
             // string matches too.
             Regex regexItem = new Regex("^[a-zA-Z0-9 .-]*$");
 
-            if(!regexItem.IsMatch(tvAirlineName.Text))
+            if(!regexItem.IsMatch(etNewAirline.Text))
                 allowSave = false;
 
             if (!allowSave)

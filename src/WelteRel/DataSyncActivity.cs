@@ -61,7 +61,7 @@ namespace WelteRel
             progressBar.Progress = 0;
             // ProgressTintList exists only from API 21 on. Older devices keep the default bar
             // colour.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 progressBar.ProgressTintList = Android.Content.Res.ColorStateList.ValueOf(BrandColors.Gold);
 
             lbStatus = FindViewById<TextView>(Resource.Id.lbStatus);

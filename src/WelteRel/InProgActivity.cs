@@ -80,8 +80,8 @@ namespace WelteRel
             // on first run, start the service
             spinner = FindViewById<LinearLayout>(Resource.Id.progressSpinner);
            
-            ImageView imageView1 = FindViewById<ImageView>(Resource.Id.ativityBackground);
-            Helper.SetBackgroundImage(this.WindowManager.DefaultDisplay, imageView1, this.Resources);
+            ImageView backgroundImage = FindViewById<ImageView>(Resource.Id.ativityBackground);
+            Helper.SetBackgroundImage(this.WindowManager.DefaultDisplay, backgroundImage, this.Resources);
 
             // The service is started on every OnCreate, including after recreation, whatever
             // isStarted holds.
@@ -99,14 +99,14 @@ namespace WelteRel
             Button btnViewReport = FindViewById<Button>(Resource.Id.btnViewReport);
             btnViewReport.Typeface = tfTitle;
          
-            Button btnCanButton = FindViewById<Button>(Resource.Id.btCancel);
-            btnCanButton.Typeface = tfTitle;
+            Button btnCancel = FindViewById<Button>(Resource.Id.btCancel);
+            btnCancel.Typeface = tfTitle;
 
             Button btnHelp = FindViewById<Button>(Resource.Id.btnHelp);
             btnHelp.Typeface = tfTitle;
            
 
-            btnCanButton.Click += delegate
+            btnCancel.Click += delegate
             {
                 StopThreadAndSounds();
                 // base.OnBackPressed closes this screen after the service has been stopped.

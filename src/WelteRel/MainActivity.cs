@@ -194,17 +194,17 @@ namespace WelteRel
 		{
             try
             {
-                var Uri = Keys.Backend(@"https://api.example/api/getversion?platform=android");
+                var url = Keys.Backend(@"https://api.example/api/getversion?platform=android");
 
-                var request = WebRequest.Create(Uri) as HttpWebRequest;
+                var request = WebRequest.Create(url) as HttpWebRequest;
 
                 request.ContentType = @"application/json";
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                using (var i = new StreamReader(response.GetResponseStream()))
+                using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    var availableString = i.ReadToEnd();
+                    var availableString = reader.ReadToEnd();
                     // The endpoint returns the version as a JSON string, so the quotes are removed
                     // before parsing; for example "42" becomes 42.
                     availableString = availableString.Replace("\"", "");

@@ -173,11 +173,10 @@ namespace WelteRel
         /// </summary>
         private async void RedrawMap(string trackingSession, string userId,string airlineId)
         {
-            string theTrackingSession = trackingSession;
             List<WelteRel.Common.TrackingEntity> data;
             try
             {
-                data = await WelteRel.Common.TrackingInfo.GetTrackingInfo(theTrackingSession);
+                data = await WelteRel.Common.TrackingInfo.GetTrackingInfo(trackingSession);
             }
             catch (Exception ex)
             {
@@ -187,13 +186,13 @@ namespace WelteRel
             }
 
             List<WelteRel.Common.TrackingEntity> coords = new List<WelteRel.Common.TrackingEntity>();
-            PolylineOptions rectOptions = new PolylineOptions();
+            PolylineOptions lineOptions = new PolylineOptions();
 
             foreach(var r in data)
             {
                 if(r.Latitude != 0)
                 {
-                    rectOptions.Add(new LatLng(r.Latitude, r.Longitude));
+                    lineOptions.Add(new LatLng(r.Latitude, r.Longitude));
                     coords.Add(r);
                 }
             }
@@ -210,8 +209,7 @@ namespace WelteRel
                         spinner.Visibility = ViewStates.Gone;
 
                     Android.Gms.Maps.Model.Polyline polyline;
-                    PolylineOptions options = rectOptions;
-                    polyline = _map.AddPolyline(options);
+                    polyline = _map.AddPolyline(lineOptions);
                     polyline.Color = (int)BrandColors.DarkGold;
                     // Dictionary.Add throws on a repeated session key. The catch below then logs
                     // the error and skips the marker for that session.
@@ -224,10 +222,10 @@ namespace WelteRel
                         return;
                     }
 
-                    var userIdT = userId;
+                    var markerUser = userId;
                     if (string.IsNullOrEmpty(userId))
                     {
-                        userIdT = "Anonymous";
+                        markerUser = "Anonymous";
                     }
 
                     var airline = airlineId;
@@ -252,7 +250,7 @@ namespace WelteRel
                     // The marker sits at the last stored point, rotated to its heading, so it
                     // shows the latest position and direction.
                     markerOptions.SetPosition(new LatLng(coords[coords.Count() - 1].Latitude, coords[coords.Count() - 1].Longitude));
-                    markerOptions.SetTitle(airline == "" ? userIdT : userIdT + " - " + airline);
+                    markerOptions.SetTitle(airline == "" ? markerUser : markerUser + " - " + airline);
                     markerOptions.InvokeIcon(BitmapDescriptorFactory.FromResource(Resource.Drawable.cursor));
                     markerOptions.SetRotation((float)coords[coords.Count() - 1].Heading);
 

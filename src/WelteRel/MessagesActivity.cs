@@ -248,23 +248,23 @@ namespace WelteRel
                     totalPax += f.Passengers;
                 }
 
-                double totalScore = 0;
+                double avgScore = 0;
 
                 // A pilot with no flights keeps a score of 0, and the division below is never
                 // reached with a zero count.
                 if (flights.Count > 0)
                 {
-                    int avg = 0;
+                    int scoreSum = 0;
                     foreach (Flight f in flights)
                     {
-                        avg += f.Score;
+                        scoreSum += f.Score;
                     }
 
                     // Integer division: the score sum is divided by the flight count before the
                     // result becomes a double, so fractions are dropped (e.g. scores 90, 85, 80
                     // sum to 255, and 255 / 3 gives 85; scores 90 and 85 give 175 / 2 = 87, not
                     // 87.5).
-                    totalScore = ((avg / flights.Count) * 1);
+                    avgScore = ((scoreSum / flights.Count) * 1);
 
                 }
 
@@ -276,7 +276,7 @@ namespace WelteRel
                 {
                     Screen = "PILOT",
                     Title = invite.UserId,
-                    AvgRating = Convert.ToInt32(totalScore),
+                    AvgRating = Convert.ToInt32(avgScore),
                     AllowAccept = true,
                     AllowReject = true,
                     RecruitmentId = invite.Id,
@@ -314,7 +314,7 @@ namespace WelteRel
             IRestResponse response = await client.ExecuteAsync(request);
 
             // An empty body (e.g. no network) gives no airlines.
-            List<MessageListItem> airlineInvites = JsonConvert.DeserializeObject<List<MessageListItem>>(response.Content) ?? new List<MessageListItem>();
+            List<MessageListItem> airlines = JsonConvert.DeserializeObject<List<MessageListItem>>(response.Content) ?? new List<MessageListItem>();
 
             // TableItems is shared with the adapter, so it is cleared and refilled here, after the
             // await and on the UI thread, just before the UpdateList call below.
@@ -323,7 +323,7 @@ namespace WelteRel
 
             // Airlines with a RecruitId are pending invitations; they are added first so they sit
             // above the plain airline rows added by the next loop.
-            List<MessageListItem> pendingInvites = airlineInvites.Where(x => !String.IsNullOrEmpty(x.RecruitId)).ToList();
+            List<MessageListItem> pendingInvites = airlines.Where(x => !String.IsNullOrEmpty(x.RecruitId)).ToList();
 
 
             foreach (MessageListItem invite in pendingInvites)
@@ -345,7 +345,7 @@ namespace WelteRel
 
             // Only airlines without a recruitment record are added here, each offering a join
             // request instead of accept and reject, so no airline appears twice.
-            foreach (MessageListItem airline in airlineInvites)
+            foreach (MessageListItem airline in airlines)
             {
                 if (String.IsNullOrEmpty(airline.RecruitId))
                 {
@@ -629,13 +629,11 @@ namespace WelteRel
 
                 if (item.Screen == "AIRLINE")
                 {
-                    var option = await Helper.ShowAlert(this.context, "Are you sure you would like to JOIN this airline?", new string[] { "Yes", "No" });
-                    optionSelected = option;
+                    optionSelected = await Helper.ShowAlert(this.context, "Are you sure you would like to JOIN this airline?", new string[] { "Yes", "No" });
                 }
                 else
                 {
-                    var option = await Helper.ShowAlert(this.context, "Are you sure you would like to recruit this pilot?", new string[] { "Yes", "No" });
-                    optionSelected = option;
+                    optionSelected = await Helper.ShowAlert(this.context, "Are you sure you would like to recruit this pilot?", new string[] { "Yes", "No" });
                 }
 
                 if (optionSelected == 0)
@@ -673,13 +671,11 @@ namespace WelteRel
 
                 if (item.Screen == "AIRLINE")
                 {
-                    var option = await Helper.ShowAlert(this.context, "Are you sure you would like to REJECT this airline?", new string[] { "Yes", "No" });
-                    optionSelected = option;
+                    optionSelected = await Helper.ShowAlert(this.context, "Are you sure you would like to REJECT this airline?", new string[] { "Yes", "No" });
                 }
                 else
                 {
-                    var option = await Helper.ShowAlert(this.context, "Are you sure you would like to REJECT this pilot?", new string[] { "Yes", "No" });
-                    optionSelected = option;
+                    optionSelected = await Helper.ShowAlert(this.context, "Are you sure you would like to REJECT this pilot?", new string[] { "Yes", "No" });
                 }
 
 
@@ -708,9 +704,7 @@ namespace WelteRel
 
                 string airlineId = item.AirlineId;
 
-                var option = await Helper.ShowAlert(this.context, "Are you sure you want to offer to join this airline?", new string[] { "Yes", "No" });
-
-                int optionSelected = option;
+                int optionSelected = await Helper.ShowAlert(this.context, "Are you sure you want to offer to join this airline?", new string[] { "Yes", "No" });
 
                 if (optionSelected == 0)
                 {

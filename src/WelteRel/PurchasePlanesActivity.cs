@@ -54,9 +54,8 @@ namespace WelteRel
             Helper.context = this;
             // Create your application here
             SetContentView(Resource.Layout.PurchasePlanes);
-            string airlineId = this.Intent.GetStringExtra("airlineId");
+            selectedAirlineId = this.Intent.GetStringExtra("airlineId");
             isCargo = this.Intent.GetBooleanExtra("isCargo", false);
-            selectedAirlineId = airlineId;
 
             // controls
             spinner = FindViewById<LinearLayout>(Resource.Id.loadingPanelPurchasePlanes);
@@ -78,45 +77,45 @@ namespace WelteRel
             var ivImage = FindViewById<ImageView>(Resource.Id.ivAircraftBackPx);
             Helper.SetBackgroundImage(this.WindowManager.DefaultDisplay, ivImage, this.Resources);
 
-            Typeface futura = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
+            Typeface trivialRegular = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
             Typeface roboto = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
             Typeface trivialLight = Typeface.CreateFromAsset(Assets, "Trivial-Light.otf");
-            Typeface trivial = Typeface.CreateFromAsset(Assets, "Trivial-Bold.otf");
+            Typeface trivialBold = Typeface.CreateFromAsset(Assets, "Trivial-Bold.otf");
 
             btAirlineName = FindViewById<Button>(Resource.Id.btAirlineNamePx);
             var lbFundsTitle = FindViewById<TextView>(Resource.Id.lbAircraftTitle);
-            lbFundsTitle.Typeface = futura;
+            lbFundsTitle.Typeface = trivialRegular;
             btSell = FindViewById<Button>(Resource.Id.btSell);
             btBuyNew = FindViewById<Button>(Resource.Id.btBuyNew);
             btBuyUsed = FindViewById<Button>(Resource.Id.btBuyUsed);
             btSelect = FindViewById<Button>(Resource.Id.btSelectPlane);
             btBack = FindViewById<Button>(Resource.Id.btBackPurchasePlanesPx);
 
-            btSell.Typeface = futura;
-            btBuyNew.Typeface = futura;
-            btBuyUsed.Typeface = futura;
-            btSelect.Typeface = futura;
-            btBack.Typeface = futura;
-            lbFunds.Typeface = trivial;
+            btSell.Typeface = trivialRegular;
+            btBuyNew.Typeface = trivialRegular;
+            btBuyUsed.Typeface = trivialRegular;
+            btSelect.Typeface = trivialRegular;
+            btBack.Typeface = trivialRegular;
+            lbFunds.Typeface = trivialBold;
 
-            lbPriceUsed.Typeface = futura;
-            lbPriceNew.Typeface = futura;
-            lbHours.Typeface = futura;
-            lbAirlineRating.Typeface = trivial;
-            lbSeatsFirst.Typeface = futura;
-            lbSeatsBus.Typeface = futura;
-            lbSeatsEcon.Typeface = futura;
-            lbUsedPriceHeading.Typeface = futura;
-            lbNewPriceHeading.Typeface = futura;
+            lbPriceUsed.Typeface = trivialRegular;
+            lbPriceNew.Typeface = trivialRegular;
+            lbHours.Typeface = trivialRegular;
+            lbAirlineRating.Typeface = trivialBold;
+            lbSeatsFirst.Typeface = trivialRegular;
+            lbSeatsBus.Typeface = trivialRegular;
+            lbSeatsEcon.Typeface = trivialRegular;
+            lbUsedPriceHeading.Typeface = trivialRegular;
+            lbNewPriceHeading.Typeface = trivialRegular;
             lbOrigHours.Typeface = trivialLight;
 
             var tbFirst = FindViewById<TextView>(Resource.Id.tbFirst);
             var lbBus = FindViewById<TextView>(Resource.Id.tbBusiness);
             var tbEcon = FindViewById<TextView>(Resource.Id.tbEcon);
 
-            tbFirst.Typeface = futura;
-            lbBus.Typeface = futura;
-            tbEcon.Typeface = futura;
+            tbFirst.Typeface = trivialRegular;
+            lbBus.Typeface = trivialRegular;
+            tbEcon.Typeface = trivialRegular;
             
             btSell.Click += (sender, e) => 
             {
@@ -143,7 +142,7 @@ namespace WelteRel
                 AirlineNameClicked();
             };
 
-            btAirlineName.Typeface = futura;
+            btAirlineName.Typeface = trivialRegular;
             btBack.Click += (sender, e) =>
             {
                 var activity = new Intent(this, typeof(MainActivity));
@@ -153,7 +152,7 @@ namespace WelteRel
 
             var btUser = FindViewById<Button>(Resource.Id.btUsernameClickablePurchasePlanePx);
             btUser.Text = Helper.RetrieveString("Username");
-            btUser.Typeface = futura;
+            btUser.Typeface = trivialRegular;
             btUser.Click += BtUser_Click;
 
             if (isCargo)
@@ -367,11 +366,11 @@ namespace WelteRel
             if(allplanes.Count == 1)
             {
                 var firstPlane = allplanes[0];
-                var segmentRating = lbAirlineRating.Text.Replace("%", "");
+                var airlineRating = lbAirlineRating.Text.Replace("%", "");
                 var activity = new Intent(this, typeof(RouteSelectionActivity));
                 activity.PutExtra("SelectedPlane", JsonConvert.SerializeObject(firstPlane));
                 activity.PutExtra("Airline", JsonConvert.SerializeObject(this.airline));
-                activity.PutExtra("AirlineRating", segmentRating);
+                activity.PutExtra("AirlineRating", airlineRating);
                 activity.PutExtra("isCargo", this.isCargo);
                 activity.PutExtra("isOwner", CheckIfOwner());
                 this.StartActivity(activity);
@@ -550,8 +549,7 @@ namespace WelteRel
             // load the selected airlines info
             btAirlineName.Text = airline.AirlineName;
             //define the airlines rating
-            var rating = await GetAirlineRating();
-            lbAirlineRating.Text = rating;
+            lbAirlineRating.Text = await GetAirlineRating();
             string difficulty = airline.Difficulty;
 
             //load the planes data
@@ -881,9 +879,7 @@ namespace WelteRel
             }
 
             val = val / count;
-            string rating = val.ToString() + "%";
-
-            return rating;
+            return val.ToString() + "%";
         }
 
         private async void BtPlane_Click(object sender, EventArgs e)

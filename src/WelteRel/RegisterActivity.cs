@@ -212,12 +212,12 @@ namespace WelteRel
 
                 spinner.Visibility = ViewStates.Gone;
 
-                var httpResponse = ex.Response.GetResponseStream();
+                var errorStream = ex.Response.GetResponseStream();
 
                 string response;
 
                 using (ex.Response)
-                using (var reader = new StreamReader(httpResponse))
+                using (var reader = new StreamReader(errorStream))
                     response = reader.ReadToEnd();
 
                 await Helper.ShowAlert(this, response);

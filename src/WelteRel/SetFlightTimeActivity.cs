@@ -435,32 +435,32 @@ namespace WelteRel
             // The in-flight screen reads these extras by key, so renaming any key here means
             // renaming it there too. SelectedPlane, AirlineRating, airlineId and Route are passed
             // through unchanged from the intent that opened this screen.
-            var secondActivity = new Intent(this, typeof(InProgActivity));
+            var intent = new Intent(this, typeof(InProgActivity));
 
-            secondActivity.PutExtra("Time", minutes.ToString()); //number is 0, if text box isn't a number
-            secondActivity.PutExtra("SelectedPlane", this.Intent.GetStringExtra("SelectedPlane"));
-            secondActivity.PutExtra("AirlineRating", this.Intent.GetStringExtra("AirlineRating"));
-            secondActivity.PutExtra("airlineId", this.Intent.GetStringExtra("airlineId"));
+            intent.PutExtra("Time", minutes.ToString()); //number is 0, if text box isn't a number
+            intent.PutExtra("SelectedPlane", this.Intent.GetStringExtra("SelectedPlane"));
+            intent.PutExtra("AirlineRating", this.Intent.GetStringExtra("AirlineRating"));
+            intent.PutExtra("airlineId", this.Intent.GetStringExtra("airlineId"));
 
-            secondActivity.PutExtra("PlayMusic", chkPlayMusic.Checked);
-            secondActivity.PutExtra("PlaySafety", chkPlaySafety.Checked);
-            secondActivity.PutExtra("PlayVSpeeds", chkPlayVSpeeds.Checked);
-            secondActivity.PutExtra("CheckRemote", chkRemote.Checked);
+            intent.PutExtra("PlayMusic", chkPlayMusic.Checked);
+            intent.PutExtra("PlaySafety", chkPlaySafety.Checked);
+            intent.PutExtra("PlayVSpeeds", chkPlayVSpeeds.Checked);
+            intent.PutExtra("CheckRemote", chkRemote.Checked);
 
-            secondActivity.PutExtra("SoundFolder", selectedTab);
-            secondActivity.PutExtra("Route", this.Intent.GetStringExtra("Route"));
+            intent.PutExtra("SoundFolder", selectedTab);
+            intent.PutExtra("Route", this.Intent.GetStringExtra("Route"));
 
             // The seek bar runs 0 to 100 and the next screen expects 0 to 1. For example, progress
             // 75 becomes 0.75f. The float cast comes before the division so that 75 / 100 does not
             // truncate to 0.
             float masterVolume = (float)vol.Progress / 100;
 
-            secondActivity.PutExtra("Volume", masterVolume);
+            intent.PutExtra("Volume", masterVolume);
 
             //convert to 0-1 and pass
             float masterVolume2 = (float)vol2.Progress / 100;
 
-            secondActivity.PutExtra("Volume2", masterVolume2);
+            intent.PutExtra("Volume2", masterVolume2);
 
             // These three options are stored with inverted meaning. An empty string means checked
             // and "false" means unchecked. OnCreate only reacts to a non-empty value, so a missing
@@ -510,7 +510,7 @@ namespace WelteRel
             Helper.SaveString("Vol1", vol.Progress.ToString());
             Helper.SaveString("Vol2", vol2.Progress.ToString());
 
-            StartActivity(secondActivity);
+            StartActivity(intent);
         }
 
         protected InterstitialAd mInterstitialAd;

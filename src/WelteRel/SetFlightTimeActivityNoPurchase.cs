@@ -866,7 +866,7 @@ namespace WelteRel
 			// "SelectedSound" and sent as "SoundFolder", so changing a button label changes the
 			// key. The lowercased label must still equal a case in SelectTab, or the choice is
 			// restored as generic on the next visit.
-			selectedTab = ((TextView)button).Text.ToLower();
+			selectedTab = button.Text.ToLower();
 		}
 	}
 }

@@ -139,11 +139,11 @@ namespace WelteRel
 
             Helper.SetBackgroundImage(WindowManager.DefaultDisplay, backgroundImage, Resources);
 
-            Typeface kristen = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
+            Typeface trivialRegular = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
             // Extra from the launching intent, defaulting to passenger data when absent. It is
             // sent to the service as "true" or "false".
             CargoMode = Intent.GetBooleanExtra("isCargo", false);
-            FindViewById<TextView>(Resource.Id.upgrade).Typeface = kristen;
+            FindViewById<TextView>(Resource.Id.upgrade).Typeface = trivialRegular;
             spinner = FindViewById<LinearLayout>(Resource.Id.profilespinner);
             table = FindViewById<ListView>(Resource.Id.table);
             tabIncome = FindViewById<Button>(Resource.Id.tabIncome);
@@ -153,13 +153,13 @@ namespace WelteRel
             tab2 = FindViewById<Button>(Resource.Id.scrollablebutton2);
             tab3 = FindViewById<Button>(Resource.Id.scrollablebutton3);
             tab4 = FindViewById<Button>(Resource.Id.scrollablebutton4);
-            tab1.Typeface = kristen;
-            tab2.Typeface = kristen;
-            tab3.Typeface = kristen;
-            tab4.Typeface = kristen;
-            tabIncome.Typeface = kristen;
-            tabFlights.Typeface = kristen;
-            tabRating.Typeface = kristen;
+            tab1.Typeface = trivialRegular;
+            tab2.Typeface = trivialRegular;
+            tab3.Typeface = trivialRegular;
+            tab4.Typeface = trivialRegular;
+            tabIncome.Typeface = trivialRegular;
+            tabFlights.Typeface = trivialRegular;
+            tabRating.Typeface = trivialRegular;
 
             bar1 = FindViewById<ImageView>(Resource.Id.bar1);
             bar2 = FindViewById<ImageView>(Resource.Id.bar2);
@@ -171,7 +171,7 @@ namespace WelteRel
             bar4.Visibility = ViewStates.Invisible;
 
             Button btnBack = FindViewById<Button>(Resource.Id.scrollableBack);
-            btnBack.Typeface = kristen;
+            btnBack.Typeface = trivialRegular;
             btnBack.Click += (sender, e) =>
             {
                 OnBackPressed();
@@ -369,14 +369,12 @@ namespace WelteRel
                 else if (topTab == 3)
                 {
                     bar3.Visibility = ViewStates.Visible;
-                    DateTime firstDay = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-                    startDate = firstDay;
+                    startDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
                 }
                 else if (topTab == 4)
                 {
                     bar4.Visibility = ViewStates.Visible;
-                    DateTime firstDay = new DateTime(DateTime.Now.Year, 1, 1);
-                    startDate = firstDay;
+                    startDate = new DateTime(DateTime.Now.Year, 1, 1);
                 }
 
                 LoadData(startDate, reloaData);
@@ -392,7 +390,6 @@ namespace WelteRel
 			// Rows are ranked by descending value, and ties keep the order the service sent them
 			// in. The rank counts from #1 for the top entry.
 			var stats = localDataCache.OrderByDescending(x => x.AvgRating);
-            int i = 1;
             int count = 1;
             foreach (Stat result in stats)
             {
@@ -402,7 +399,6 @@ namespace WelteRel
                 tableitem.Rank = "#" + count;
                 TableItems.Add(tableitem);
                 count += 1;
-                i += 1;
             }
         }
 
@@ -413,7 +409,6 @@ namespace WelteRel
                 return;
             }
             var stats = localDataCache.OrderByDescending(x => x.Income);
-            int i = 1;
             int count = 1;
             foreach (Stat result in stats)
             {
@@ -425,7 +420,6 @@ namespace WelteRel
                 tableitem.Rank = "#" + count;
                 TableItems.Add(tableitem);
                 count += 1;
-                i += 1;
             }
         }
 
@@ -436,7 +430,6 @@ namespace WelteRel
                 return;
             }
             var stats = localDataCache.OrderByDescending(x => x.Flights);
-            int i = 1;
             int count = 1;
             foreach (Stat result in stats)
             {
@@ -446,7 +439,6 @@ namespace WelteRel
                 tableitem.Rank = "#" + count;
                 TableItems.Add(tableitem);
                 count += 1;
-                i += 1;
             }
         }
     }
