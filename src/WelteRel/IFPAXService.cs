@@ -111,12 +111,12 @@ namespace WelteRel
             base.OnCreate();
             Log.Info(TAG, "OnCreate: the service is initializing.");
             handler = new Handler();
-            // With music or announcements enabled, sounds load first and LoadSounds1 then starts
-            // the connection; otherwise the connection starts directly.
+            // With music or announcements enabled, sounds load first and LoadPreflightSounds then
+            // starts the connection; otherwise the connection starts directly.
             runnable = new Action(() =>
             {
                 if (_playMusic || _playSafety)
-                    LoadSounds1();
+                    LoadPreflightSounds();
                 else
                     StartConnection();
             });
@@ -304,7 +304,7 @@ namespace WelteRel
             }
         }
 
-        void LoadSounds1()
+        void LoadPreflightSounds()
         {
             bool error = false;
 
@@ -336,8 +336,8 @@ namespace WelteRel
                     _armDoorsPlayer.Looping = false;
                     _armDoorsPlayer.SetVolume(_safetyVolume, _safetyVolume);
 
-                    // This handler is added each time LoadSounds1 runs, and it attaches another
-                    // completion handler to the safety player every time it fires.
+                    // This handler is added each time LoadPreflightSounds runs, and it attaches
+                    // another completion handler to the safety player every time it fires.
                     _armDoorsPlayer.Completion += (sender, e) =>
                     {
                         try
@@ -372,7 +372,7 @@ namespace WelteRel
             StartConnection();
         }
 
-        void LoadSounds2()
+        void LoadInFlightSounds()
         {
             bool error = false;
 
@@ -671,7 +671,7 @@ namespace WelteRel
 
                         // The descent, seatbelt and post-landing sounds load only once airborne,
                         // on a pool thread so streaming them does not stall this polling loop.
-                        ThreadPool.QueueUserWorkItem(c => { LoadSounds2(); });
+                        ThreadPool.QueueUserWorkItem(c => { LoadInFlightSounds(); });
                     }
 
                     // Moving over 3 knots or starting pushback counts as the start of the flight;
@@ -1087,7 +1087,7 @@ namespace WelteRel
                 {
                     // Toasts have to be shown on the main thread, and this method is called from
                     // worker threads.
-                    var ignoredResult = new Handler(Looper.MainLooper).Post(() =>
+                    new Handler(Looper.MainLooper).Post(() =>
                     {
                         Toast.MakeText(appContext, msg, ToastLength.Short).Show();
                     });
@@ -1422,7 +1422,7 @@ namespace WelteRel
                     {
                         // Income is computed from passengers first and replaced by the cargo
                         // formula for cargo flights.
-                        long income = WelteRel.Helpers.CommonHelper.CalcIncomeFromPassengers(selectedPlane, (int)_passengers, _totSeats, flightDuration);
+                        long income = WelteRel.Helpers.CommonHelper.CalcIncomeFromPassengers(selectedPlane, _passengers, _totSeats, flightDuration);
                         if (isCargo)
                             income = WelteRel.Helpers.CommonHelper.CalcIncomeFromCargo(selectedPlane, _cargo, _maxCargo, flightDuration);
 
@@ -1438,7 +1438,7 @@ namespace WelteRel
                         }
                         catch { }
 
-                        LoadFlightReport(reportText, _totSeats, (int)_passengers, pointsScored, income, flightDuration, planeCrashed, scoreRating, _cargo, _maxCargo);
+                        LoadFlightReport(reportText, _totSeats, _passengers, pointsScored, income, flightDuration, planeCrashed, scoreRating, _cargo, _maxCargo);
                     }
                 }
 
@@ -1581,9 +1581,7 @@ namespace WelteRel
             notificationIntent.SetFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTask);
             notificationIntent.PutExtra("has_service_been_started", true);
 
-            var pendingIntent = PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.UpdateCurrent);
-
-            return pendingIntent;
+            return PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.UpdateCurrent);
         }
     }
 }

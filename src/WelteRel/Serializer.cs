@@ -89,12 +89,12 @@ namespace WelteRel
                 byte[] bytes = UTF8Encoding.UTF8.GetBytes(xmlData);
                 memoryStream.Write(bytes, 0, bytes.Length);
                 memoryStream.Seek(0, SeekOrigin.Begin);
-                Type type2 = typeof(T);
+                Type type = typeof(T);
                 List<Type> knownTypes = new List<Type>();
                 // APIAircraftState is registered as a known type so payloads containing it can be
                 // read where the declared type does not name it.
                 knownTypes.Add(typeof(Fds.IFAPI.APIAircraftState));
-                DataContractSerializer serializer = new DataContractSerializer(type2, knownTypes);
+                DataContractSerializer serializer = new DataContractSerializer(type, knownTypes);
                 // Max quotas lift the default reader limits on string length, depth and size for
                 // large documents.
                 XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(memoryStream, XmlDictionaryReaderQuotas.Max);

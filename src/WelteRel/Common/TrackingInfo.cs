@@ -155,15 +155,15 @@ namespace WelteRel.Common
 
             //Page through the table results one page at a time and add to list
 
-            var json = await table.ExecuteQueryAsync(query);
+            var rows = await table.ExecuteQueryAsync(query);
 
 
-            foreach (TrackingEntity ssi in json)
+            foreach (TrackingEntity row in rows)
             {
                 // Rows with latitude exactly 0 are skipped, which also drops genuine points on the
                 // equator.
-                if (ssi.Latitude != 0)
-                list.Add(ssi);
+                if (row.Latitude != 0)
+                list.Add(row);
             }
 
             return list;

@@ -26,12 +26,8 @@ namespace WelteRel.Helpers
         /// </summary>
         public static int CalcPassengersFromRating(Plane plane, int airlineRating, int totSeats)
         {
-            int passengers = 0;
-
             var multiplier = airlineRating / 100.0;
-            passengers = Convert.ToInt32(totSeats * multiplier);
-
-            return passengers;
+            return Convert.ToInt32(totSeats * multiplier);
         }
 
 
@@ -41,12 +37,8 @@ namespace WelteRel.Helpers
         /// </summary>
         public static int CalcCargoFromRating(Plane plane, int airlineRating, int maxCargo)
         {
-            int cargo = 0;
-
             var multiplier = airlineRating / 100.0;
-            cargo = Convert.ToInt32(maxCargo * multiplier);
-
-            return cargo;
+            return Convert.ToInt32(maxCargo * multiplier);
         }
 
         /// <summary>
@@ -60,7 +52,7 @@ namespace WelteRel.Helpers
             if (string.IsNullOrEmpty(routeId))
             {
 
-                var newRoute = await azure.AddRoute(new Route()
+                return await azure.AddRoute(new Route()
                 {
                     Id = Guid.NewGuid().ToString(),
                     PlaneId = planeId,
@@ -69,8 +61,6 @@ namespace WelteRel.Helpers
                     StartICAO = start.ToUpper().Trim(),
                     Frequency = frequency
                 });
-
-                return newRoute;
             }
 
             var results = await azure.routesTable.Where(x => x.Id == routeId).ToListAsync();
@@ -83,9 +73,7 @@ namespace WelteRel.Helpers
                 route.Frequency = frequency;
                 route.PlaneId = planeId;
 
-                var updatedRoute = await azure.UpdateRoute(route);
-
-                return updatedRoute;
+                return await azure.UpdateRoute(route);
             }
 
             return null;
@@ -151,9 +139,7 @@ namespace WelteRel.Helpers
             // The hh format shows only the hours within a day, so 1500 minutes (25 h) displays as
             // 01:00.
             TimeSpan time = TimeSpan.FromMinutes(mins);
-            string str = time.ToString(@"hh\:mm");
-
-            return str;
+            return time.ToString(@"hh\:mm");
         }
 
         /// <summary>
@@ -303,9 +289,7 @@ namespace WelteRel.Helpers
             request.AddHeader("content-type", "application/json");
 
             IRestResponse response = client.Execute(request);
-            List<Airline> myairlines = JsonConvert.DeserializeObject<List<Airline>>(response.Content);
-
-            return myairlines;
+            return JsonConvert.DeserializeObject<List<Airline>>(response.Content);
         }
 
         /// <summary>
@@ -456,9 +440,7 @@ namespace WelteRel.Helpers
                     HtmlBody = "<p>" + bodyHtml.Replace("'", "") + "</p>"
                 });
 
-                var jsonObject = new StringContent(mailContent, Encoding.UTF8, "application/json");
-
-                sendMailRequest.Content = jsonObject;
+                sendMailRequest.Content = new StringContent(mailContent, Encoding.UTF8, "application/json");
 
                 client.SendAsync(sendMailRequest).ContinueWith(t => client.Dispose());
             }

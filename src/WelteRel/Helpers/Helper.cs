@@ -54,9 +54,7 @@ namespace WelteRel.Helpers
             ISharedPreferences prefs = Application.Context.GetSharedPreferences(
                 "com.elribex.ifpax", FileCreationMode.Private);
             // Returns null when the key was never saved.
-            var result = prefs.GetString(prefName, null);
-
-            return result;
+            return prefs.GetString(prefName, null);
         }
 
         /// <summary>
@@ -116,10 +114,10 @@ namespace WelteRel.Helpers
             // Decodes at one eighth of the width and height (1/64 of the pixels) to save memory;
             // the stretch below hides the lost detail.
             options.InSampleSize = 8;
-            var bp0 = BitmapFactory.DecodeResource(res, Resource.Drawable.runway, options);
+            var sampledBitmap = BitmapFactory.DecodeResource(res, Resource.Drawable.runway, options);
             // Stretched to the exact screen size, so the aspect ratio is not kept.
-            var bp1 = Bitmap.CreateScaledBitmap(bp0, screenWidth, screenHeight, false);
-            _backImg.SetImageBitmap(bp1);
+            var scaledBitmap = Bitmap.CreateScaledBitmap(sampledBitmap, screenWidth, screenHeight, false);
+            _backImg.SetImageBitmap(scaledBitmap);
         }
     }
 }
