@@ -50,29 +50,29 @@ namespace DraveTo
 			// activity as context.
 			Helper.context = this;
 			selectedTab = "generic";
-			SetContentView (2130968643);
+			SetContentView (Resource.Layout.SetFlightTime);
 
-			ImageView background = FindViewById<ImageView> (2131492964);
+			ImageView background = FindViewById<ImageView> (Resource.Id.background);
 			Helper.SetBackgroundImage (WindowManager.DefaultDisplay, background, Resources);
 
 			Typeface titleFont = Typeface.CreateFromAsset (Assets, "Trivial-Regular.otf");
 			Typeface textFont = Typeface.CreateFromAsset (Assets, "Roboto-Regular.ttf");
-			FindViewById<TextView> (2131492965).Typeface = titleFont;
-			FindViewById<TextView> (2131493033).Typeface = textFont;
-			FindViewById<TextView> (2131493136).Typeface = textFont;
+			FindViewById<TextView> (Resource.Id.lbTitle).Typeface = titleFont;
+			FindViewById<TextView> (Resource.Id.lbTime).Typeface = textFont;
+			FindViewById<TextView> (Resource.Id.lbSounds).Typeface = textFont;
 
-			Button btStart = FindViewById<Button> (2131493192);
+			Button btStart = FindViewById<Button> (Resource.Id.btStart);
 			btStart.Typeface = titleFont;
-			Button btBack = FindViewById<Button> (2131492995);
+			Button btBack = FindViewById<Button> (Resource.Id.btBack);
 			btBack.Typeface = titleFont;
-			EditText tbTime = FindViewById<EditText> (2131493157);
+			EditText tbTime = FindViewById<EditText> (Resource.Id.tbTime);
 			tbTime.Typeface = textFont;
 
-			CheckBox chkPlayMusic = FindViewById<CheckBox> (2131493158);
-			CheckBox chkPlaySafety = FindViewById<CheckBox> (2131493159);
-			CheckBox chkPlayVSpeeds = FindViewById<CheckBox> (2131493160);
-			SeekBar vol = FindViewById<SeekBar> (2131493161);
-			SeekBar vol2 = FindViewById<SeekBar> (2131493162);
+			CheckBox chkPlayMusic = FindViewById<CheckBox> (Resource.Id.chkPlayMusic);
+			CheckBox chkPlaySafety = FindViewById<CheckBox> (Resource.Id.chkPlaySafety);
+			CheckBox chkPlayVSpeeds = FindViewById<CheckBox> (Resource.Id.chkPlayVSpeeds);
+			SeekBar vol = FindViewById<SeekBar> (Resource.Id.vol);
+			SeekBar vol2 = FindViewById<SeekBar> (Resource.Id.vol2);
 
 			// Stores the chosen settings and starts the in-flight screen with them.
 			btStart.Click += (sender, e) => {
@@ -100,10 +100,8 @@ namespace DraveTo
 				intent.PutExtra ("MusicFile", musicFile);
 				// Converts SeekBar progress to a fraction, e.g. a progress of 75 gives 0.75. The
 				// raw progress, not the fraction, is what gets saved below.
-				float volume = vol.Progress / 100f;
-				intent.PutExtra ("Volume", volume);
-				float volume2 = vol2.Progress / 100f;
-				intent.PutExtra ("Volume2", volume2);
+				intent.PutExtra ("Volume", vol.Progress / 100f);
+				intent.PutExtra ("Volume2", vol2.Progress / 100f);
 
 				// Saved flags are stored inverted: an empty string means checked and "false" means
 				// unchecked. The load code below unchecks a box whenever its stored value is
@@ -123,35 +121,35 @@ namespace DraveTo
 
 			// Field assignment order differs from the declarations. Each field must match its
 			// layout id, and all must be set before SelectTab runs at the end of OnCreate.
-			btGeneric = FindViewById<ToggleButton> (2131493163);
-			btBA = FindViewById<ToggleButton> (2131493171);
-			btLufthansa = FindViewById<ToggleButton> (2131493181);
-			btTurkish = FindViewById<ToggleButton> (2131493190);
-			btFrance = FindViewById<ToggleButton> (2131493167);
-			btEmirates = FindViewById<ToggleButton> (2131493176);
-			btAA = FindViewById<ToggleButton> (2131493164);
-			btANA = FindViewById<ToggleButton> (2131493168);
-			btCanada = FindViewById<ToggleButton> (2131493172);
-			btCathay = FindViewById<ToggleButton> (2131493173);
-			btEtihad = FindViewById<ToggleButton> (2131493177);
-			btGaruda = FindViewById<ToggleButton> (2131493178);
-			btKLM = FindViewById<ToggleButton> (2131493179);
-			btKorean = FindViewById<ToggleButton> (2131493180);
-			btMalaysia = FindViewById<ToggleButton> (2131493182);
-			btPIA = FindViewById<ToggleButton> (2131493184);
-			btQantas = FindViewById<ToggleButton> (2131493185);
-			btQatar = FindViewById<ToggleButton> (2131493186);
-			btSingapore = FindViewById<ToggleButton> (2131493188);
-			btThai = FindViewById<ToggleButton> (2131493189);
-			btAeroflot = FindViewById<ToggleButton> (2131493165);
-			btAvianca = FindViewById<ToggleButton> (2131493170);
-			btDelta = FindViewById<ToggleButton> (2131493174);
-			btPhilippine = FindViewById<ToggleButton> (2131493183);
-			btUnited = FindViewById<ToggleButton> (2131493191);
-			btAeromexico = FindViewById<ToggleButton> (2131493166);
-			btAirNewzealand = FindViewById<ToggleButton> (2131493169);
-			btEasyjet = FindViewById<ToggleButton> (2131493175);
-			btRyanair = FindViewById<ToggleButton> (2131493187);
+			btGeneric = FindViewById<ToggleButton> (Resource.Id.btGeneric);
+			btBA = FindViewById<ToggleButton> (Resource.Id.btBA);
+			btLufthansa = FindViewById<ToggleButton> (Resource.Id.btLufthansa);
+			btTurkish = FindViewById<ToggleButton> (Resource.Id.btTurkish);
+			btFrance = FindViewById<ToggleButton> (Resource.Id.btFrance);
+			btEmirates = FindViewById<ToggleButton> (Resource.Id.btEmirates);
+			btAA = FindViewById<ToggleButton> (Resource.Id.btAA);
+			btANA = FindViewById<ToggleButton> (Resource.Id.btANA);
+			btCanada = FindViewById<ToggleButton> (Resource.Id.btCanada);
+			btCathay = FindViewById<ToggleButton> (Resource.Id.btCathay);
+			btEtihad = FindViewById<ToggleButton> (Resource.Id.btEtihad);
+			btGaruda = FindViewById<ToggleButton> (Resource.Id.btGaruda);
+			btKLM = FindViewById<ToggleButton> (Resource.Id.btKLM);
+			btKorean = FindViewById<ToggleButton> (Resource.Id.btKorean);
+			btMalaysia = FindViewById<ToggleButton> (Resource.Id.btMalaysia);
+			btPIA = FindViewById<ToggleButton> (Resource.Id.btPIA);
+			btQantas = FindViewById<ToggleButton> (Resource.Id.btQantas);
+			btQatar = FindViewById<ToggleButton> (Resource.Id.btQatar);
+			btSingapore = FindViewById<ToggleButton> (Resource.Id.btSingapore);
+			btThai = FindViewById<ToggleButton> (Resource.Id.btThai);
+			btAeroflot = FindViewById<ToggleButton> (Resource.Id.btAeroflot);
+			btAvianca = FindViewById<ToggleButton> (Resource.Id.btAvianca);
+			btDelta = FindViewById<ToggleButton> (Resource.Id.btDelta);
+			btPhilippine = FindViewById<ToggleButton> (Resource.Id.btPhilippine);
+			btUnited = FindViewById<ToggleButton> (Resource.Id.btUnited);
+			btAeromexico = FindViewById<ToggleButton> (Resource.Id.btAeromexico);
+			btAirNewzealand = FindViewById<ToggleButton> (Resource.Id.btAirNewzealand);
+			btEasyjet = FindViewById<ToggleButton> (Resource.Id.btEasyjet);
+			btRyanair = FindViewById<ToggleButton> (Resource.Id.btRyanair);
 
 			btGeneric.Click += Handle_Click;
 			btBA.Click += Handle_Click;
@@ -196,7 +194,7 @@ namespace DraveTo
 			if (!string.IsNullOrEmpty (Helper.RetrieveString ("ChkVSpeed"))) {
 				chkPlayVSpeeds.Checked = false;
 			}
-			// int.Parse throws on non-numeric text. The only writer shown saves SeekBar progress
+			// int.Parse throws on non-numeric text. The only writer, the start handler above, saves SeekBar progress
 			// as digits.
 			if (!string.IsNullOrEmpty (Helper.RetrieveString ("Vol1"))) {
 				vol.Progress = int.Parse (Helper.RetrieveString ("Vol1"));
