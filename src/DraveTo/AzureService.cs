@@ -145,18 +145,16 @@ namespace DraveTo
                         await airlinePilotsTable.PullAsync(tableKey, airlinePilotsTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     // On a failed push this table's cached rows are purged so the next pull starts
                     // fresh; its queued changes stay for the next push.
                     await PurgeCache(airlinePilotsTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Other failures are absorbed, so callers can't tell a failed sync from a
                     // successful one.
-                    var errr = ex;
                 }
             }
         }
@@ -191,16 +189,14 @@ namespace DraveTo
                         await usersTable.PullAsync(tableKey, usersTable.CreateQuery().OrderBy(Expression.Lambda<Func<AspNetUser, string>>(Expression.Property(x, typeof(AspNetUser).GetMethod("get_UserName")), x)));
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     // Same recovery as the other tables: a failed push discards this table's cache
                     // but keeps its queued changes.
                     await PurgeCache(usersTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errr = ex;
                 }
             }
         }
@@ -233,14 +229,12 @@ namespace DraveTo
                         await recruitmentTable.PullAsync(tableKey, recruitmentTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     await PurgeCache(recruitmentTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errr = ex;
                 }
             }
         }
@@ -275,14 +269,12 @@ namespace DraveTo
                         await airlinesTable.PullAsync(tableKey, airlinesTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     await PurgeCache(airlinesTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errr = ex;
                 }
             }
         }
@@ -315,14 +307,12 @@ namespace DraveTo
                         await planesTable.PullAsync(tableKey, planesTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     await PurgeCache(planesTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errr = ex;
                 }
             }
         }
@@ -356,14 +346,12 @@ namespace DraveTo
                         await userPlanesTable.PullAsync(tableKey, userPlanesTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     await PurgeCache(userPlanesTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var errr = ex;
                 }
             }
         }
@@ -397,15 +385,13 @@ namespace DraveTo
                         await flightsTable.PullAsync(tableKey, flightsTable.CreateQuery());
                     }
                 }
-                catch (MobileServicePushFailedException ex)
+                catch (MobileServicePushFailedException)
                 {
-                    var erre = ex;
                     await PurgeCache(flightsTable);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     
-                    var errr = ex;
                 }
             }
         }
