@@ -222,7 +222,7 @@ namespace DraveTo
             Button btnCancel = FindViewById<Button>(Resource.Id.prog1CancelFlight);
             btnCancel.Typeface = font1;
 
-            btnCancel.Click += (e, o) =>
+            btnCancel.Click += (sender, e) =>
             {
                 try
                 {
@@ -232,7 +232,7 @@ namespace DraveTo
                 Cancel();
             };
 
-            btnView.Click += (e, o) =>
+            btnView.Click += (sender, e) =>
             {
                 this.ViewReportClick();
             };
@@ -360,7 +360,7 @@ namespace DraveTo
             client.ExecuteCommand(commandName, null);
             client2.ExecuteCommand(commandName2, null);
             bool _playedTaxiSafety = false;
-            bool _playedVoltsOn = false;
+            bool _playedV1 = false;
             bool _playedVR = false;
 
             while (!gotdata && !cancelled)
@@ -369,17 +369,17 @@ namespace DraveTo
 
                 if (result2 != null)
                 {
-                    var plane1 = Serializer.DeserializeJson<APIAircraftInfo>(result2);
-                    if (plane1 != null)
+                    var aircraftInfo = Serializer.DeserializeJson<APIAircraftInfo>(result2);
+                    if (aircraftInfo != null)
                     {
-                        if (plane1.Name != null)
+                        if (aircraftInfo.Name != null)
                         {
-                            this.currentPlane = plane1.Name;
+                            this.currentPlane = aircraftInfo.Name;
                             if (selectedPlane != null)
                             {
                                 // Case-insensitive containment: the selected plane's name must
                                 // contain the name the simulator reports.
-                                if (selectedPlane.Name.ToLower().Contains(plane1.Name.ToLower()))
+                                if (selectedPlane.Name.ToLower().Contains(aircraftInfo.Name.ToLower()))
                                 {
                                     if (!isPlaneAllowed)
                                     {
@@ -519,7 +519,7 @@ namespace DraveTo
                 {
                     // V1 is computed only after 35 kts with a known weight. The callout plays once
                     // per polling loop.
-                    if (!allowIsLanded && !_playedVoltsOn)
+                    if (!allowIsLanded && !_playedV1)
                     {
                         if (airplaneState.Weight > 0 && airplaneState.GroundSpeedKts > 35)
                         {
@@ -530,7 +530,7 @@ namespace DraveTo
                                 {
                                     if (airplaneState.GroundSpeedKts >= v1)
                                     {
-                                        _playedVoltsOn = true;
+                                        _playedV1 = true;
                                         try
                                         {
                                             _v1Player = MediaPlayer.Create(this, Resource.Raw.V1VolumeOn);
@@ -545,7 +545,7 @@ namespace DraveTo
                             catch { }
                         }
                     }
-                    if (_playedVoltsOn && !_playedVR)
+                    if (_playedV1 && !_playedVR)
                     {
                         try
                         {
@@ -875,8 +875,7 @@ namespace DraveTo
             // selectedPlane stays null and the flight is not tied to a plane or saved.
             if (ps.Count == 1)
             {
-                Plane item = ps[0];
-                this.selectedPlane = item;
+                this.selectedPlane = ps[0];
                 this._totSeats = this.selectedPlane.SeatsFirst + this.selectedPlane.SeatsBus + this.selectedPlane.SeatsEcon;
                 this._passengers = CalcPassengersFromRating(selectedPlane, this.airlineRating, _totSeats);
                 ShowNotification("Souls on board: " + _passengers);
@@ -1164,21 +1163,19 @@ namespace DraveTo
         async void SaveFlight(int flightDuration, int points, int passengers, int income, bool didPlaneCrash)
         {
             spinner.Visibility = ViewStates.Visible;
-            Flight s = new Flight() { UserId = Helper.RetrieveString("Username"), PlaneId = selectedPlane.Id, Duration = flightDuration, FlightDate = DateTime.UtcNow, Score = points, Passengers = passengers, Income = income, AirlineId = this.airlineId };
+            Flight flight = new Flight() { UserId = Helper.RetrieveString("Username"), PlaneId = selectedPlane.Id, Duration = flightDuration, FlightDate = DateTime.UtcNow, Score = points, Passengers = passengers, Income = income, AirlineId = this.airlineId };
             AzureService azureService = await Helper.GetAzureService();
-            await azureService.AddFlight(s);
+            await azureService.AddFlight(flight);
             var ups = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == this.selectedPlane.Id && x.AirlineId == this.airlineId).ToListAsync();
             // Only updates when exactly one unsold plane with this plane id belongs to the
             // airline. If the plane row is not found, the current value is kept.
             if (ups.Count == 1)
             {
                 UserPlane up = ups[0];
-                int age = up.Age;
                 // Age grows by 50 per hour flown: 90 minutes adds 75.
                 int newage = up.Age + Convert.ToInt32((flightDuration / 60.0) * 50.0);
 
-                int? currentVal = up.CurrentVal;
-                int? newVal = currentVal;
+                int? newVal = up.CurrentVal;
 
                 var ps = await azureService.planesTable.Where(x => x.Id == up.PlaneId).ToListAsync();
                 if (ps.Count == 1)
@@ -1198,12 +1195,10 @@ namespace DraveTo
 
         int CalcPassengersFromRating(Plane plane, int airlineRating, int totSeats)
         {
-            int passengers = 0;
             // The rating is a percentage of the total seats. A rating of 75 with 130 seats gives
             // 97.5, which Convert.ToInt32 rounds to the even 98.
             double ar = airlineRating / 100.0;
-            passengers = Convert.ToInt32(totSeats * ar);
-            return passengers;
+            return Convert.ToInt32(totSeats * ar);
         }
 
         int CalcIncomeFromPassengers(Plane plane, int passengers, int totSeats, int timeFlown)
@@ -1214,30 +1209,30 @@ namespace DraveTo
             // and 80 seats. Over 60 minutes that is 7200 + 9600 + 24000 = 40800, and times 50 it
             // is 2,040,000. When all three seat counts are 0, every branch is skipped and income
             // is 0.
-            double it = passengers / (totSeats * 1.0);
+            double loadFactor = passengers / (totSeats * 1.0);
             if (plane.SeatsFirst > 0)
             {
-                int fc = 15;
-                int sits = Convert.ToInt32(plane.SeatsFirst * it);
-                income += sits * fc * timeFlown;
+                int ratePerSeatMinute = 15;
+                int seatsFilled = Convert.ToInt32(plane.SeatsFirst * loadFactor);
+                income += seatsFilled * ratePerSeatMinute * timeFlown;
             }
             if (plane.SeatsBus > 0)
             {
-                int fc = 10;
+                int ratePerSeatMinute = 10;
                 // Business cabin, paid at 10 per seat per minute.
-                int sits = Convert.ToInt32(plane.SeatsBus * it);
-                income += sits * fc * timeFlown;
+                int seatsFilled = Convert.ToInt32(plane.SeatsBus * loadFactor);
+                income += seatsFilled * ratePerSeatMinute * timeFlown;
             }
             if (plane.SeatsEcon > 0)
             {
-                int fc = 5;
-                int sits = Convert.ToInt32(plane.SeatsEcon * it);
-                income += sits * fc * timeFlown;
+                int ratePerSeatMinute = 5;
+                int seatsFilled = Convert.ToInt32(plane.SeatsEcon * loadFactor);
+                income += seatsFilled * ratePerSeatMinute * timeFlown;
             }
 
             // The products are int arithmetic. The total before this multiplication must stay
             // below about 42.9 million to fit in an int.
-            income = Convert.ToInt32(income * 50);
+            income = income * 50;
 
             return income;
         }

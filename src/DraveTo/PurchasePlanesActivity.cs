@@ -475,19 +475,19 @@ namespace DraveTo
             planesLayout.RemoveAllViews();
             foreach (Plane plane in planes)
             {
-                Button tv = new Button(this);
-                tv.Typeface = robotoRegular;
-                tv.Text = plane.Name;
-                tv.SetBackgroundColor(Color.Transparent);
-                tv.SetTextColor(Color.White);
+                Button planeButton = new Button(this);
+                planeButton.Typeface = robotoRegular;
+                planeButton.Text = plane.Name;
+                planeButton.SetBackgroundColor(Color.Transparent);
+                planeButton.SetTextColor(Color.White);
                 if (userPlaneIds.Contains(plane.Id))
                 {
-                    tv.SetTextColor(Color.Gray);
+                    planeButton.SetTextColor(Color.Gray);
                 }
 
-                planesLayout.AddView(tv);
+                planesLayout.AddView(planeButton);
 
-                tv.Click += BtPlane_Click;
+                planeButton.Click += BtPlane_Click;
             }
 
             // Set the first plane
@@ -510,18 +510,18 @@ namespace DraveTo
                 //
                 if (userPlaneIds.Contains(firstPlane.Id))
                 {
-                    var xxxx = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
+                    var ownedPlanes = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
                     // Sold while this load ran: the sale's own reload shows the fleet.
-                    if (xxxx.Count == 0)
+                    if (ownedPlanes.Count == 0)
                         return;
-                    var hours = xxxx[0].Age;
+                    var hours = ownedPlanes[0].Age;
                     lbHours.Text = "(" + hours + " hours)";
                     lbOrigHours.Visibility = ViewStates.Visible;
-                    var isCrashed = xxxx[0].IsCrashed;
+                    var isCrashed = ownedPlanes[0].IsCrashed;
 
-                    var origVal = xxxx[0].PurchasedAge;
-                    lbOrigHours.Text = "(" + origVal + " hours)";
-                    lbPriceNew.Text = "$" + string.Format("{0:n0}", xxxx[0].PurchaseVal);
+                    var origHours = ownedPlanes[0].PurchasedAge;
+                    lbOrigHours.Text = "(" + origHours + " hours)";
+                    lbPriceNew.Text = "$" + string.Format("{0:n0}", ownedPlanes[0].PurchaseVal);
 
                     lbPriceUsed.Text = "$" + string.Format("{0:n0}", Helper.GetUsedPrice(hours, firstPlane.NewPrice, isCrashed));
 
@@ -697,9 +697,7 @@ namespace DraveTo
             }
 
             val = val / count;
-            string rating = val.ToString() + "%";
-
-            return rating;
+            return val.ToString() + "%";
         }
 
         private async void BtPlane_Click(object sender, EventArgs e)
@@ -744,21 +742,21 @@ namespace DraveTo
                     btSell.Visibility = ViewStates.Visible;
                     btSelect.Visibility = ViewStates.Visible;
 
-                    var xxxx = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
+                    var ownedPlanes = await azureService.userPlanesTable.Where(x => x.Sold != true && x.PlaneId == firstPlane.Id && x.AirlineId == this.airline.Id).ToListAsync();
 
-                    lbPriceNew.Text = "$" + string.Format("{0:n0}", xxxx[0].PurchaseVal);
+                    lbPriceNew.Text = "$" + string.Format("{0:n0}", ownedPlanes[0].PurchaseVal);
 
-                    int age = xxxx[0].Age;
+                    int age = ownedPlanes[0].Age;
                     lbHours.Text = "(" + age + " hours)";
 
-                    bool isCrashed = xxxx[0].IsCrashed;
+                    bool isCrashed = ownedPlanes[0].IsCrashed;
                     lbHours.Text = "(" + age + " hours)";
 
-                    int origVal = xxxx[0].PurchasedAge;
-                    lbOrigHours.Text = "(" + origVal + " hours)";
+                    int origHours = ownedPlanes[0].PurchasedAge;
+                    lbOrigHours.Text = "(" + origHours + " hours)";
                     lbOrigHours.Visibility = ViewStates.Visible;
 
-                    lbPriceUsed.Text = "$" + string.Format("{0:n0}", xxxx[0].CurrentVal);
+                    lbPriceUsed.Text = "$" + string.Format("{0:n0}", ownedPlanes[0].CurrentVal);
 
                     if (isCrashed)
                     {
