@@ -43,18 +43,18 @@ namespace DraveTo
             var background = FindViewById<ImageView>(Resource.Id.imageView1);
             Helper.SetBackgroundImage(WindowManager.DefaultDisplay, background, Resources);
 
-            var fontBold = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
-            var fontNormal = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
+            var titleFont = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
+            var textFont = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
 
-            FindViewById<TextView>(Resource.Id.tvTitle).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.buttonBack).Typeface = fontBold;
+            FindViewById<TextView>(Resource.Id.tvTitle).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.buttonBack).Typeface = titleFont;
 
-            FindViewById<TextView>(Resource.Id.textViewAirlineName).Typeface = fontNormal;
-            FindViewById<TextView>(Resource.Id.textViewFounderName).Typeface = fontNormal;
+            FindViewById<TextView>(Resource.Id.textViewAirlineName).Typeface = textFont;
+            FindViewById<TextView>(Resource.Id.textViewFounderName).Typeface = textFont;
 
-            FindViewById<Button>(Resource.Id.btRequestHandle1).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.btRequestHandle2).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.btRequestHandle3).Typeface = fontBold;
+            FindViewById<Button>(Resource.Id.btRequestHandle1).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.btRequestHandle2).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.btRequestHandle3).Typeface = titleFont;
             // All three request buttons share one handler, which always opens messages for the
             // user's own airline.
             FindViewById<Button>(Resource.Id.btRequestHandle1).Click += RequestHandle_Click;
@@ -62,21 +62,21 @@ namespace DraveTo
             FindViewById<Button>(Resource.Id.btRequestHandle3).Click += RequestHandle_Click;
 
 
-            FindViewById<TextView>(Resource.Id.tvAirlinesTitle).Typeface = fontNormal;
-            FindViewById<Button>(Resource.Id.btSignout).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.btEasy).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.btMedium).Typeface = fontBold;
-            FindViewById<Button>(Resource.Id.btHard).Typeface = fontBold;
+            FindViewById<TextView>(Resource.Id.tvAirlinesTitle).Typeface = textFont;
+            FindViewById<Button>(Resource.Id.btSignout).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.btEasy).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.btMedium).Typeface = titleFont;
+            FindViewById<Button>(Resource.Id.btHard).Typeface = titleFont;
 
             var btn01 = FindViewById<Button>(Resource.Id.btEnter1);
             var btn02 = FindViewById<Button>(Resource.Id.btEnter2);
             var btn03 = FindViewById<Button>(Resource.Id.btEnter3);
             var btn04 = FindViewById<Button>(Resource.Id.btEnter4);
 
-            btn01.Typeface = fontBold;
-            btn02.Typeface = fontBold;
-            btn03.Typeface = fontBold;
-            btn04.Typeface = fontBold;
+            btn01.Typeface = titleFont;
+            btn02.Typeface = titleFont;
+            btn03.Typeface = titleFont;
+            btn04.Typeface = titleFont;
 
             btn01.Click += (e, o) => { ShowPlanesScreen(airline1); };
             btn02.Click += (e, o) => { ShowPlanesScreen(airline2); };
@@ -261,9 +261,9 @@ namespace DraveTo
                     var otherAirlineJob = jobs[i];
                     // Assumes the airline for each job is already in the local airlines table,
                     // which the earlier full sync of that table fills.
-                    var aline = await svc.airlinesTable.Where(x => x.Id == otherAirlineJob.AirlineId).ToListAsync();
+                    var jobAirlines = await svc.airlinesTable.Where(x => x.Id == otherAirlineJob.AirlineId).ToListAsync();
 
-                    var otherAirline = aline[0];
+                    var otherAirline = jobAirlines[0];
 
                     if (i == 0)
                     {

@@ -22,18 +22,18 @@ namespace DraveTo
             base.OnCreate(savedInstanceState);
             Helper.context = this;
             SetContentView(Resource.Layout.ForgotPassword);
-            var tficon = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
-            var tfforced = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
-            FindViewById<TextView>(Resource.Id.copyright).Typeface = tficon;
+            var titleFont = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
+            var textFont = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
+            FindViewById<TextView>(Resource.Id.copyright).Typeface = titleFont;
             ImageView img = FindViewById<ImageView>(Resource.Id.imageView1);
             Helper.SetBackgroundImage(WindowManager.DefaultDisplay, img, this.Resources);
             tbEmail = (EditText)FindViewById(Resource.Id.tbEmail);
             spinner = (LinearLayout)FindViewById(Resource.Id.spinner);
             btResetPass = (Button)FindViewById(Resource.Id.btResetPass);
             Button btBack = (Button)FindViewById(Resource.Id.btBack);
-            tbEmail.Typeface = tfforced;
-            btResetPass.Typeface = tficon;
-            btBack.Typeface = tficon;
+            tbEmail.Typeface = textFont;
+            btResetPass.Typeface = titleFont;
+            btBack.Typeface = titleFont;
             btResetPass.Click += BtResetPass_Click;
             btBack.Click += (sender, e) =>
             {
@@ -80,10 +80,10 @@ namespace DraveTo
                 {
                     azureResponse = streamReader.ReadToEnd();
                 }
-                Double saveDouble;
-                if (Double.TryParse(azureResponse, out saveDouble))
+                Double responseCode;
+                if (Double.TryParse(azureResponse, out responseCode))
                 {
-                    if (saveDouble == -1)
+                    if (responseCode == -1)
                     {
                         spinner.Visibility = Android.Views.ViewStates.Gone;
                         if (tbEmail.Text.Contains("@"))

@@ -14,7 +14,7 @@ namespace DraveTo
     {
         // GCM registration uses these sender IDs, so they must match the project that sends the
         // pushes.
-        public static string[] SENDER_IDS = new string[] { "YOUR_GCM_SENDER_ID" };
+        public static string[] SENDER_IDS = new string[] { Keys.SenderID };
         public static string TAG = "IFPAXBroadcastReceiver-GCM";
     }
 }

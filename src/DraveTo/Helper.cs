@@ -141,8 +141,7 @@ namespace DraveTo
                     Subject = subject,
                     HtmlBody = "<p>" + bodyHtml.Replace("'", string.Empty) + "</p>"
                 });
-                var content = new System.Net.Http.StringContent(jsonEmailToBeSent, Encoding.UTF8, "application/json");
-                request.Content = content;
+                request.Content = new System.Net.Http.StringContent(jsonEmailToBeSent, Encoding.UTF8, "application/json");
                 client.SendAsync(request);
             }
             catch (Exception) { }
@@ -182,9 +181,7 @@ namespace DraveTo
             ISharedPreferences prefs = Application.Context.GetSharedPreferences(
                 "com.elribex.ifpax", FileCreationMode.Private);
             // Returns null when the key was never saved.
-            var result = prefs.GetString(prefName, null);
-
-            return result;
+            return prefs.GetString(prefName, null);
         }
 
         /// <summary>
@@ -261,10 +258,10 @@ namespace DraveTo
             // Decodes at one eighth of the width and height (1/64 of the pixels) to save memory;
             // the stretch below hides the lost detail.
             options.InSampleSize = 8;
-            var bp0 = BitmapFactory.DecodeResource(res, Resource.Drawable.runway, options);
+            var sampledBitmap = BitmapFactory.DecodeResource(res, Resource.Drawable.runway, options);
             // Stretched to the exact screen size, so the aspect ratio is not kept.
-            var bp1 = Bitmap.CreateScaledBitmap(bp0, screenWidth, screenHeight, false);
-            _backImg.SetImageBitmap(bp1);
+            var scaledBitmap = Bitmap.CreateScaledBitmap(sampledBitmap, screenWidth, screenHeight, false);
+            _backImg.SetImageBitmap(scaledBitmap);
         }
     }
 }

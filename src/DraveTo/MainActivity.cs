@@ -119,7 +119,7 @@ namespace DraveTo
             // Register for push notifications
             Android.Util.Log.Info("MainActivity", "Registering...");
 
-            GcmClient.Register(this, "YOUR_GCM_SENDER_ID");
+            GcmClient.Register(this, Keys.SenderID);
         }
 
         protected override void OnResume()

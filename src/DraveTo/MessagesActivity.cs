@@ -50,15 +50,15 @@ namespace DraveTo
             TextView txt = FindViewById<TextView>(Resource.Id.TextView01);
             txt.Typeface = tf;
 
-            ((TextView)(FindViewById<Button>(Resource.Id.tab1Button))).Typeface = tf;
-            ((TextView)(FindViewById<Button>(Resource.Id.tab2Button))).Typeface = tf;
+            FindViewById<Button>(Resource.Id.tab1Button).Typeface = tf;
+            FindViewById<Button>(Resource.Id.tab2Button).Typeface = tf;
 
-            ((TextView)(FindViewById<Button>(Resource.Id.tab1Button))).Click +=
+            FindViewById<Button>(Resource.Id.tab1Button).Click +=
               new EventHandler(Tab1_Click);
-            ((TextView)(FindViewById<Button>(Resource.Id.tab2Button))).Click +=
+            FindViewById<Button>(Resource.Id.tab2Button).Click +=
                 new EventHandler(Tab2_Click);
-            ((TextView)(FindViewById<Button>(Resource.Id.tab3Button))).Typeface = tf;
-            ((TextView)(FindViewById<Button>(Resource.Id.tab3Button))).Click +=
+            FindViewById<Button>(Resource.Id.tab3Button).Typeface = tf;
+            FindViewById<Button>(Resource.Id.tab3Button).Click +=
                 new EventHandler((object sender, EventArgs e) => {
                     // The third tab acts as a back button. It calls the base implementation
                     // directly.
@@ -235,14 +235,14 @@ namespace DraveTo
                 string airlineId = recruitList[i].AirlineId;
 
                 // An invitation from an airline missing from the synced table is left out.
-                List<Airline> airline = allAirlines.Where(x => x.Id == airlineId).ToList();
-                if (airline.Count == 0)
+                List<Airline> matchingAirlines = allAirlines.Where(x => x.Id == airlineId).ToList();
+                if (matchingAirlines.Count == 0)
                     continue;
 
 
-                string title = airline[0].AirlineName;
-                string subtitle = airline[0].Founder;
-                string userId = airline[0].UserId;
+                string title = matchingAirlines[0].AirlineName;
+                string subtitle = matchingAirlines[0].Founder;
+                string userId = matchingAirlines[0].UserId;
 
                 List<Flight> flights = allFlights.Where(x => x.AirlineId == airlineId).ToList();
 
@@ -541,13 +541,11 @@ namespace DraveTo
 
             public override View GetView(int position, View convertView, ViewGroup parent)
             {
-                var view = convertView;
-
                 CustomTableCell item = this[position];
 
                 // A new row is inflated every time and convertView is ignored. Because of this,
                 // each button's Click list starts empty before the handlers below are attached.
-                view = context.LayoutInflater.Inflate(Resource.Layout.ListMessagesTableCell, parent, false);
+                var view = context.LayoutInflater.Inflate(Resource.Layout.ListMessagesTableCell, parent, false);
                 view.FindViewById<TextView>(Resource.Id.txtNameCell1).Text = item.Title;
                 view.FindViewById<TextView>(Resource.Id.txtCompanyName).Text = item.Subtitle;
 

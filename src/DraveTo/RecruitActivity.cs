@@ -277,10 +277,10 @@ namespace DraveTo
                 using (var streamReader = new System.IO.StreamReader(httpResponse.GetResponseStream()))
                 {
                     // The response body is read to completion but not used.
-                    var result = streamReader.ReadToEnd();
+                    streamReader.ReadToEnd();
                 }
 
-                int selected = await Helper.ShowAlert( this,
+                await Helper.ShowAlert( this,
                     "Your invite has been sent. You will be notified when the user accepts/rejects.", null);
             }
             catch (Exception ex)

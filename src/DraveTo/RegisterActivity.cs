@@ -24,9 +24,9 @@ namespace DraveTo
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.Register);
             Helper.context = this;
-            var tficon = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
-            var tfforced = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
-            FindViewById<TextView>(Resource.Id.copyright).Typeface = tficon;
+            var titleFont = Typeface.CreateFromAsset(Assets, "Trivial-Regular.otf");
+            var textFont = Typeface.CreateFromAsset(Assets, "Roboto-Regular.ttf");
+            FindViewById<TextView>(Resource.Id.copyright).Typeface = titleFont;
             ImageView img = FindViewById<ImageView>(Resource.Id.imageView1);
             Helper.SetBackgroundImage(WindowManager.DefaultDisplay, img, this.Resources);
             spinner = (LinearLayout)FindViewById(Resource.Id.spinner);
@@ -36,9 +36,9 @@ namespace DraveTo
             tbPassword = (EditText)FindViewById(Resource.Id.tbPassword);
             tbConfirmPassword = (EditText)FindViewById(Resource.Id.tbConfirmPassword);
             btRegister = (Button)FindViewById(Resource.Id.btRegister);
-            btRegister.Typeface = tficon;
+            btRegister.Typeface = titleFont;
             Button btBack = (Button)FindViewById(Resource.Id.btBack);
-            btBack.Typeface = tficon;
+            btBack.Typeface = titleFont;
             btBack.Click += (sender, e) =>
             {
                 OnBackPressed();
@@ -80,17 +80,17 @@ namespace DraveTo
                 {
                     azureResponse = streamReader.ReadToEnd();
                 }
-                Double saveDouble;
-                if (Double.TryParse(azureResponse, out saveDouble))
+                Double responseCode;
+                if (Double.TryParse(azureResponse, out responseCode))
                 {
-                    if (saveDouble == -1)
+                    if (responseCode == -1)
                     {
                         spinner.Visibility = Android.Views.ViewStates.Gone;
                         await Helper.ShowAlert(this, "Another user is already registered on that email", null);
                         btRegister.Enabled = true;
                         return true;
                     }
-                    else if (saveDouble == -2)
+                    else if (responseCode == -2)
                     {
                         spinner.Visibility = Android.Views.ViewStates.Gone;
                         await Helper.ShowAlert(this, "Another user is already registered with that username", null);
@@ -104,10 +104,10 @@ namespace DraveTo
                             var httpWebRequest2 = (HttpWebRequest)WebRequest.Create(Constant.AZURE_SERVICE + "api/login?code=" + Constant.AZURE_API_KEY);
                             httpWebRequest2.Method = "POST";
                             httpWebRequest2.ContentType = "application/json";
-                            string regData2 = JsonConvert.SerializeObject(new { Email = tbEmail.Text, Password = Helper.ComputeSha256Hash(tbPassword.Text) });
+                            string loginData = JsonConvert.SerializeObject(new { Email = tbEmail.Text, Password = Helper.ComputeSha256Hash(tbPassword.Text) });
                             using (var streamWriter = new StreamWriter(await httpWebRequest2.GetRequestStreamAsync()))
                             {
-                                streamWriter.Write(regData2);
+                                streamWriter.Write(loginData);
                                 streamWriter.Flush();
                                 streamWriter.Close();
                             }

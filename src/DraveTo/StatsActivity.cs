@@ -122,9 +122,9 @@ namespace DraveTo
             Helper.SetBackgroundImage(this.WindowManager.DefaultDisplay, img, this.Resources);
 
 
-            var tf1 = Typeface.CreateFromAsset(this.Assets, "Trivial-Regular.otf");
+            var titleFont = Typeface.CreateFromAsset(this.Assets, "Trivial-Regular.otf");
             var titleView1 = FindViewById<TextView>(Resource.Id.title_view);
-            titleView1.Typeface = tf1;
+            titleView1.Typeface = titleFont;
 
             spinner = FindViewById<LinearLayout>(Resource.Id.vxv_table_load_object);
 
@@ -141,13 +141,13 @@ namespace DraveTo
             tab3 = FindViewById<Button>(Resource.Id.vxv_table_bar3);
             tab4 = FindViewById<Button>(Resource.Id.vxv_table_bar4);
 
-            tab1.Typeface = tf1;
-            tab2.Typeface = tf1;
-            tab3.Typeface = tf1;
-            tab4.Typeface = tf1;
-            tabIncome.Typeface = tf1;
-            tabFlights.Typeface = tf1;
-            tabRating.Typeface = tf1;
+            tab1.Typeface = titleFont;
+            tab2.Typeface = titleFont;
+            tab3.Typeface = titleFont;
+            tab4.Typeface = titleFont;
+            tabIncome.Typeface = titleFont;
+            tabFlights.Typeface = titleFont;
+            tabRating.Typeface = titleFont;
 
             bar1 = FindViewById<ImageView>(Resource.Id.vxv_table_bar1_active);
             bar2 = FindViewById<ImageView>(Resource.Id.vxv_table_bar2_active);
@@ -160,7 +160,7 @@ namespace DraveTo
             bar4.Visibility = Android.Views.ViewStates.Invisible;
 
             var cButton = FindViewById<Button>(Resource.Id.cancelButton);
-            cButton.Typeface = tf1;
+            cButton.Typeface = titleFont;
 
             cButton.Click += (sender, e) =>
             {
@@ -299,14 +299,12 @@ namespace DraveTo
             else if (topTab == 3)
             {
                 bar3.Visibility = Android.Views.ViewStates.Visible;
-                DateTime month = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-                startDate = month;
+                startDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             }
             else if (topTab == 4)
             {
                 bar4.Visibility = Android.Views.ViewStates.Visible;
-                DateTime year = new DateTime(DateTime.Now.Year, 1, 1);
-                startDate = year;
+                startDate = new DateTime(DateTime.Now.Year, 1, 1);
             }
 
             // Until LoadData has read both local tables the spinner stays; LoadData then shows the
@@ -350,8 +348,8 @@ namespace DraveTo
                 {
                     // This is the mean of the integer scores in double precision. For example,
                     // scores 80 and 85 give 82.5, shown as "82.5%".
-                    double f = ((double)sum / (double)total) * 1.0;
-                    ratingsList.Add(airline.Id, f);
+                    double averageScore = ((double)sum / (double)total) * 1.0;
+                    ratingsList.Add(airline.Id, averageScore);
                 }
                 else
                 {
