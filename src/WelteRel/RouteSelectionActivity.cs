@@ -81,7 +81,7 @@ namespace WelteRel
 				return position;
 			}
 
-			public override CustomTableCell this[int index]  // this命名的成员（索引器）
+			public override CustomTableCell this[int index]
 			{
 				get { return list[index]; }
 			}
@@ -140,7 +140,7 @@ namespace WelteRel
 				return position;
 			}
 
-			public override CompleteTableCell this[int index]  // this命名的成员（索引器）
+			public override CompleteTableCell this[int index]
 			{
 				get { return list[index]; }
 			}
@@ -196,7 +196,7 @@ namespace WelteRel
 				return position;
 			}
 
-			public override CustomTableCell this[int index]  // this命名的成员（索引器）
+			public override CustomTableCell this[int index]
 			{
 				get { return list[index]; }
 			}
